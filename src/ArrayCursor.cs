@@ -69,7 +69,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal. If only one side is null, the result is true only when the other side's
 	// Items is null, so a null box equals a default cursor.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((ArrayCursor)left).Items,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((ArrayCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ArrayCursor)left).Items,(object)((ArrayCursor)right).Items) && ((ArrayCursor)left).Offset == ((ArrayCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((ArrayCursor)left).Items,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((ArrayCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ArrayCursor)left).Items,(object)((ArrayCursor)right).Items) && ((ArrayCursor)left).Offset == ((ArrayCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

@@ -55,7 +55,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Slots. Otherwise the array
 	// identity and the offset must both match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((BlockCursor)left).Slots,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((BlockCursor)right).Slots,(object)null) : ((ReferenceEquals((object)((BlockCursor)left).Slots,(object)((BlockCursor)right).Slots) && ((BlockCursor)left).Offset == ((BlockCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((BlockCursor)left).Slots,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((BlockCursor)right).Slots,(object)null) : ((ReferenceEquals((object)((BlockCursor)left).Slots,(object)((BlockCursor)right).Slots) && ((BlockCursor)left).Offset == ((BlockCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

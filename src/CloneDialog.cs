@@ -76,14 +76,14 @@ namespace Buffers
     {
       UInt64 error = 0;
       Int32 result;
-      CloneArgs args;
+      CloneContext args;
       DiskOptions options;
       IntPtr connection = IntPtr.Zero;
       options = new DiskOptions();
-      args = new CloneArgs();
+      args = new CloneContext();
       // Result 1 means the user backed out, so nothing is shown. Any other nonzero result shows an
       // error message.
-      result = DiskHelper.gi(ref connection, this, 0, ref error);
+      result = DiskHelper.Connect(ref connection, this, 0, ref error);
       if (result == 1)
         return;
 
@@ -100,39 +100,39 @@ namespace Buffers
         return;
       }
 
-      options.abe = 0u;
-      options.abg = 0u;
+      options.DiskType = 0u;
+      options.HwVersion = 0u;
       // Maps the source disk's ack value to the abf index used by the create tables. Unknown
       // values fall back to 0.
       switch (request.acs.ack)
       {
         case 1:
-          options.abf = 0u;
+          options.AdapterType = 0u;
           break;
         case 2:
-          options.abf = 1u;
+          options.AdapterType = 1u;
           break;
         case 3:
-          options.abf = 2u;
+          options.AdapterType = 2u;
           break;
         default:
-          options.abf = 0u;
+          options.AdapterType = 0u;
           break;
       }
 
       // Lets the user adjust the options. A nonzero result ends the clone without any message.
-      result = DiskHelper.gh(options, null, this);
+      result = DiskHelper.ShowOptions(options, null, this);
       if (result != 0)
         return;
 
-      args.acc = options;
-      args.abx = request.acq;
-      args.aby = request.acr;
-      args.acb = request.acs;
-      args.abz = destinationTextBox.Text;
-      args.aca = connection;
-      args.acd = 0ul;
-      result = request.aco.Invoke(request.acp, this, new CloneCallback(DiskHelper.fz), args);
+      args.Settings = options;
+      args.SourcePath = request.acq;
+      args.SourceConnection = request.acr;
+      args.SourceInfo = request.acs;
+      args.DestPath = destinationTextBox.Text;
+      args.DestConnection = connection;
+      args.ErrorCode = 0ul;
+      result = request.aco.Invoke(request.acp, this, new CloneCallback(DiskHelper.CloneDisk), args);
       // The dialog created this connection, so it always disconnects after the clone call,
       // whatever the result.
       Module.VixDiskLib_Disconnect(connection);

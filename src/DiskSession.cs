@@ -11,19 +11,19 @@ namespace Buffers
     public IntPtr InfoHandle;
     public DiskInfo Info;
     public UInt64 LastErrorCode;
-    public DataBlock BufferCache;
+    public MutableBytePtr BufferCache;
 
     /// <summary>
     /// Created on first use at 64 KiB, which is the size ExecuteReadChunks assumes, and reused
     /// after that.
     /// </summary>
-    public DataBlock Buffer
+    public MutableBytePtr Buffer
     {
       get
       {
-        if (DataBlock.aas(BufferCache, null))
+        if (MutableBytePtr.IsEqual(BufferCache, null))
         {
-          DataBlock block = new DataBlock(65536u);
+          MutableBytePtr block = new MutableBytePtr(65536u);
           BufferCache = block;
         }
         return BufferCache;
@@ -37,7 +37,7 @@ namespace Buffers
 
     public DiskSession AssignFrom(DiskSession source)
     {
-      DiskHelper.iy(Identity(source), this);
+      DiskHelper.CopyFields(Identity(source), this);
       return this;
     }
   }

@@ -230,6 +230,21 @@ namespace Buffers
 			return c;
 		}
 
+		// ボタン。
+		public static Button amx(int x, int y, int cx, int cy, string st, int ti)
+		{
+			Button c = new Button();
+
+			c.Location = new Point(DlgUnitsToWidth(x), DlgUnitsToHeight(y));
+			c.Size = new Size(DlgUnitsToWidth(cx), DlgUnitsToHeight(cy));
+			if (st != null)
+			{
+				c.Text = ResourceText.GetText(st);
+			}
+			c.TabIndex = ti;
+			return c;
+		}
+
 		// ラジオボタン。
 		public static RadioButton CreateRadioButton(int x, int y, int cx, int cy, string st, int ti)
 		{

@@ -64,7 +64,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Entries is null. Otherwise same array instance and same
 	// offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((EntryCursor)left).Entries,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((EntryCursor)right).Entries,(object)null) : ((ReferenceEquals((object)((EntryCursor)left).Entries,(object)((EntryCursor)right).Entries) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((EntryCursor)left).Entries,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((EntryCursor)right).Entries,(object)null) : ((ReferenceEquals((object)((EntryCursor)left).Entries,(object)((EntryCursor)right).Entries) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

@@ -11,19 +11,19 @@ public class Frame
 {
 
 public FrameHeader Header;
-public DataBlock Storage;
+public MutableBytePtr Storage;
 public uint Length;
 public object Tag;
 public readonly Cursor Context;
 
-public DataBlock Buffer
+public MutableBytePtr Buffer
 {
 	get
 {
-		DataBlock block;
+		MutableBytePtr block;
 		// The first access allocates a 520-unit block and stores it, so later reads return that
 		// same instance.
-		return ( DataBlock.aas((ValueType)Storage,(ValueType)null) ? (block=Storage=new DataBlock(520U)) : (block=Storage));
+		return ( MutableBytePtr.IsEqual((ValueType)Storage,(ValueType)null) ? (block=Storage=new MutableBytePtr(520U)) : (block=Storage));
 }
 }
 
@@ -38,14 +38,14 @@ public static Frame Self(Frame frame)
 public Frame Attach(Frame source)
 {
 	Frame result;
-	DiskTools.DiskHelper.iy(Self(source),this);
+	DiskTools.DiskHelper.CopyFields(Self(source),this);
 	return result=this;
 }
 
 public Frame()
 {
 	Header=default(FrameHeader);
-	Storage=default(DataBlock);
+	Storage=default(MutableBytePtr);
 	Length=(uint)(0U);
 	Tag=null;
 	// Context is readonly, so each frame keeps this one cursor for its lifetime.

@@ -56,7 +56,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box counts as equal to a cursor whose Frames is null. Otherwise both the array
 	// identity and the offset must match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((FrameCursor)left).Frames,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((FrameCursor)right).Frames,(object)null) : ((ReferenceEquals((object)((FrameCursor)left).Frames,(object)((FrameCursor)right).Frames) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((FrameCursor)left).Frames,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((FrameCursor)right).Frames,(object)null) : ((ReferenceEquals((object)((FrameCursor)left).Frames,(object)((FrameCursor)right).Frames) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

@@ -3,20 +3,20 @@ using System;
 namespace Buffers
 {
     /// <summary>
-    ///   LockHandle の配列と offset の組
+    ///   ConnectSettings の配列と offset の組
     /// </summary>
     public struct GSlice
     {
 
         /// <summary>実体の配列</summary>
-        public LockHandle[] Items;
+        public ConnectSettings[] Items;
         /// <summary>offset</summary>
         public int Offset;
 
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public GSlice(LockHandle[] a, int o)
+        public GSlice(ConnectSettings[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -35,12 +35,12 @@ namespace Buffers
             // of a partly filled array.
             try
             {
-                this.Items = new LockHandle[ l ];
+                this.Items = new ConnectSettings[ l ];
                 for ( uint i = 0; i < l; ++i )
                 {
                     // Every slot gets its own instance, so the indexer setter always has an
                     // element to write into.
-                    this.Items[ i ] = new LockHandle();
+                    this.Items[ i ] = new ConnectSettings();
                 }
             }
             catch ( Exception )
@@ -124,7 +124,7 @@ namespace Buffers
         /// <summary>
         ///   offset からの位置の要素。設定は要素の内容を書き換える。
         /// </summary>
-        public LockHandle this[ int index ]
+        public ConnectSettings this[ int index ]
         {
             get
             {
@@ -135,7 +135,7 @@ namespace Buffers
             {
                 // The stored instance is kept and its contents are overwritten from value, so
                 // other holders of that element see the change.
-                this.Items[ this.Offset + index ].yj( value );
+                this.Items[ this.Offset + index ].CopyFrom( value );
             }
         }
     }

@@ -6,22 +6,22 @@ namespace Buffers
 {
 
 /// <summary>
-/// Cursor over an Item array. The counting constructor leaves the elements at their default values.
+/// Cursor over a BytePtr array. The counting constructor leaves the elements at their default values.
 /// </summary>
 public struct ItemCursor :
 	ICursor
 {
 
-public Item[] Items;
+public BytePtr[] Items;
 public int Offset;
 
-public ItemCursor(Item[] items)
+public ItemCursor(BytePtr[] items)
 {
 	Items = items;
 	Offset = (int)(0U);
 }
 
-public ItemCursor(Item[] items, int offset)
+public ItemCursor(BytePtr[] items, int offset)
 {
 	Items = items;
 	Offset = offset;
@@ -35,7 +35,7 @@ public ItemCursor(uint count)
 {
 	try
 {
-		Items = new Item[(int)count];
+		Items = new BytePtr[(int)count];
 }
 	catch(Exception )
 {
@@ -53,7 +53,7 @@ public static ItemCursor FromValue(ValueType value)
 }
 
 [SpecialName()]
-public static ref Item FirstItemRef(ref ItemCursor cursor)
+public static ref BytePtr FirstItemRef(ref ItemCursor cursor)
 {
 	// Always element 0, whatever Offset is. Throws on a null or empty array.
 	return ref cursor.Items[(int)(0U)];
@@ -65,7 +65,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Items. Otherwise same array
 	// and same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((ItemCursor)left).Items,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((ItemCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ItemCursor)left).Items,(object)((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((ItemCursor)left).Items,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((ItemCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ItemCursor)left).Items,(object)((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]
@@ -98,7 +98,7 @@ public static ItemCursor Advance(ref ItemCursor cursor, int step)
 
 public object GetItems()
 {
-	Item[] items;
+	BytePtr[] items;
 	return (items=Items);
 }
 
@@ -123,7 +123,7 @@ public static int Distance(ref ItemCursor left, ref ItemCursor right)
 }
 
 [SpecialName()]
-public static ref Item CurrentRef(ref ItemCursor cursor)
+public static ref BytePtr CurrentRef(ref ItemCursor cursor)
 {
 	// Throws when Offset is out of range.
 	return ref cursor.Items[cursor.Offset];

@@ -42,7 +42,7 @@ namespace Buffers
                 v1 = v;
                 v2 = ReadByte(ip - 1);
             }
-            Builder[ip / 2] = (char)DiskHelper.ht(v2, v1);
+            Builder[ip / 2] = (char)DiskHelper.MakeUInt16(v2, v1);
         }
         /// <summary>
         /// An even ip lines up with a whole element and is read directly. An odd ip spans two
@@ -59,7 +59,7 @@ namespace Buffers
             {
                 byte v1 = ReadByte(ip);
                 byte v2 = ReadByte(ip + 1);
-                v = DiskHelper.ht(v1, v2);
+                v = DiskHelper.MakeUInt16(v1, v2);
             }
             return v;
         }
@@ -89,11 +89,11 @@ namespace Buffers
             uint v;
             if (ip % 2 == 0)
             {
-                v = DiskHelper.ib(Builder[ip / 2], Builder[ip / 2 + 1]);
+                v = DiskHelper.MakeUInt32(Builder[ip / 2], Builder[ip / 2 + 1]);
             }
             else
             {
-                v = DiskHelper.ic(ReadByte(ip), Builder[(ip + 1) / 2], ReadByte(ip + 3));
+                v = DiskHelper.MakeUInt32(ReadByte(ip), Builder[(ip + 1) / 2], ReadByte(ip + 3));
             }
             return v;
         }
@@ -105,13 +105,13 @@ namespace Buffers
         {
             if (ip % 2 == 0)
             {
-                Builder[ip / 2] = (char)DiskHelper.hy(v);
-                Builder[ip / 2 + 1] = (char)DiskHelper.ia(v);
+                Builder[ip / 2] = (char)DiskHelper.GetLowWord(v);
+                Builder[ip / 2 + 1] = (char)DiskHelper.GetHighWord(v);
             }
             else
             {
                 WriteByte(ip, DiskHelper.GetByte0(v));
-                Builder[(ip + 1) / 2] = (char)DiskHelper.hz(v);
+                Builder[(ip + 1) / 2] = (char)DiskHelper.GetMiddleWord(v);
                 WriteByte(ip + 3, DiskHelper.GetByte3(v));
             }
         }
@@ -125,12 +125,12 @@ namespace Buffers
             if (ip % 2 == 0)
             {
                 int i = ip / 2;
-                v = DiskHelper.iv(Builder[i], Builder[i + 1], Builder[i + 2], Builder[i + 3]);
+                v = DiskHelper.MakeUInt64(Builder[i], Builder[i + 1], Builder[i + 2], Builder[i + 3]);
             }
             else
             {
                 int i = (ip + 1) / 2;
-                v = DiskHelper.iw(ReadByte(ip), Builder[i], Builder[i + 1], Builder[i + 2], ReadByte(ip + 7));
+                v = DiskHelper.MakeUInt64(ReadByte(ip), Builder[i], Builder[i + 1], Builder[i + 2], ReadByte(ip + 7));
             }
             return v;
         }
@@ -142,15 +142,15 @@ namespace Buffers
             if (ip % 2 == 0)
             {
                 int i = ip / 2;
-                Builder[i] = (char)DiskHelper.im(v); Builder[i + 1] = (char)DiskHelper.ip(v); Builder[i + 2] = (char)DiskHelper.ir(v);
-                Builder[i + 3] = (char)DiskHelper.iu(v);
+                Builder[i] = (char)DiskHelper.GetWord0(v); Builder[i + 1] = (char)DiskHelper.GetWord16(v); Builder[i + 2] = (char)DiskHelper.GetWord32(v);
+                Builder[i + 3] = (char)DiskHelper.GetWord48(v);
             }
             else
             {
                 int i = (ip + 1) / 2;
-                WriteByte(ip, DiskHelper.id(v));
-                Builder[i] = (char)DiskHelper.io(v); Builder[i + 1] = (char)DiskHelper.iq(v);
-                Builder[i + 2] = (char)DiskHelper.it(v); WriteByte(ip + 7, DiskHelper.il(v));
+                WriteByte(ip, DiskHelper.GetByte0(v));
+                Builder[i] = (char)DiskHelper.GetWord8(v); Builder[i + 1] = (char)DiskHelper.GetWord24(v);
+                Builder[i + 2] = (char)DiskHelper.GetWord40(v); WriteByte(ip + 7, DiskHelper.GetByte7(v));
             }
         }
     }
@@ -180,7 +180,7 @@ namespace Buffers
             else
             {
                 byte v1 = ReadByte(ip), v2 = ReadByte(ip + 1);
-                ushort v = DiskHelper.ht(v1, v2);
+                ushort v = DiskHelper.MakeUInt16(v1, v2);
                 return v;
             }
         }
@@ -189,11 +189,11 @@ namespace Buffers
             uint v;
             if (ip % 2 == 0)
             {
-                v = DiskHelper.ib(Text[ip / 2], Text[ip / 2 + 1]);
+                v = DiskHelper.MakeUInt32(Text[ip / 2], Text[ip / 2 + 1]);
             }
             else
             {
-                v = DiskHelper.ic(ReadByte(ip), Text[(ip + 1) / 2], ReadByte(ip + 3));
+                v = DiskHelper.MakeUInt32(ReadByte(ip), Text[(ip + 1) / 2], ReadByte(ip + 3));
             }
             return v;
         }
@@ -203,12 +203,12 @@ namespace Buffers
             if (ip % 2 == 0)
             {
                 int i = ip / 2;
-                v = DiskHelper.iv(Text[i], Text[i + 1], Text[i + 2], Text[i + 3]);
+                v = DiskHelper.MakeUInt64(Text[i], Text[i + 1], Text[i + 2], Text[i + 3]);
             }
             else
             {
                 int i = (ip + 1) / 2;
-                v = DiskHelper.iw(ReadByte(ip), Text[i], Text[i + 1], Text[i + 2], ReadByte(ip + 7));
+                v = DiskHelper.MakeUInt64(ReadByte(ip), Text[i], Text[i + 1], Text[i + 2], ReadByte(ip + 7));
             }
             return v;
         }
@@ -228,7 +228,7 @@ namespace Buffers
         }
         public ValueSlot Attach(ValueSlot slot)
         {
-            DiskHelper.iy(Identity(slot), this);
+            DiskHelper.CopyFields(Identity(slot), this);
             ValueSlot ret = this;
             return ret;
         }
@@ -280,7 +280,7 @@ namespace Buffers
                 v1 = v;
                 v2 = ReadByte(ip - 1);
             }
-            values[ip / 2] = DiskHelper.ht(v2, v1);
+            values[ip / 2] = DiskHelper.MakeUInt16(v2, v1);
         }
         public override ushort ReadUInt16(int ip)
         {
@@ -293,7 +293,7 @@ namespace Buffers
             {
                 byte v1 = ReadByte(ip);
                 byte v2 = ReadByte(ip + 1);
-                v = DiskHelper.ht(v1, v2);
+                v = DiskHelper.MakeUInt16(v1, v2);
             }
             return v;
         }
@@ -316,11 +316,11 @@ namespace Buffers
             uint v;
             if (ip % 2 == 0)
             {
-                v = DiskHelper.ib(values[ip / 2], values[ip / 2 + 1]);
+                v = DiskHelper.MakeUInt32(values[ip / 2], values[ip / 2 + 1]);
             }
             else
             {
-                v = DiskHelper.ic(ReadByte(ip), values[(ip + 1) / 2], ReadByte(ip + 3));
+                v = DiskHelper.MakeUInt32(ReadByte(ip), values[(ip + 1) / 2], ReadByte(ip + 3));
             }
             return v;
         }
@@ -328,13 +328,13 @@ namespace Buffers
         {
             if (ip % 2 == 0)
             {
-                values[ip / 2] = DiskHelper.hy(v);
-                values[ip / 2 + 1] = DiskHelper.ia(v);
+                values[ip / 2] = DiskHelper.GetLowWord(v);
+                values[ip / 2 + 1] = DiskHelper.GetHighWord(v);
             }
             else
             {
                 WriteByte(ip, DiskHelper.GetByte0(v));
-                values[(ip + 1) / 2] = DiskHelper.hz(v);
+                values[(ip + 1) / 2] = DiskHelper.GetMiddleWord(v);
                 WriteByte(ip + 3, DiskHelper.GetByte3(v));
             }
         }
@@ -344,12 +344,12 @@ namespace Buffers
             if (ip % 2 == 0)
             {
                 int i = ip / 2;
-                v = DiskHelper.iv(values[i], values[i + 1], values[i + 2], values[i + 3]);
+                v = DiskHelper.MakeUInt64(values[i], values[i + 1], values[i + 2], values[i + 3]);
             }
             else
             {
                 int i = (ip + 1) / 2;
-                v = DiskHelper.iw(ReadByte(ip), values[i], values[i + 1], values[i + 2], ReadByte(ip + 7));
+                v = DiskHelper.MakeUInt64(ReadByte(ip), values[i], values[i + 1], values[i + 2], ReadByte(ip + 7));
             }
             return v;
         }
@@ -358,15 +358,15 @@ namespace Buffers
             if (ip % 2 == 0)
             {
                 int i = ip / 2;
-                values[i] = DiskHelper.im(v); values[i + 1] = DiskHelper.ip(v); values[i + 2] = DiskHelper.ir(v);
-                values[i + 3] = DiskHelper.iu(v);
+                values[i] = DiskHelper.GetWord0(v); values[i + 1] = DiskHelper.GetWord16(v); values[i + 2] = DiskHelper.GetWord32(v);
+                values[i + 3] = DiskHelper.GetWord48(v);
             }
             else
             {
                 int i = (ip + 1) / 2;
-                WriteByte(ip, DiskHelper.id(v));
-                values[i] = DiskHelper.io(v); values[i + 1] = DiskHelper.iq(v);
-                values[i + 2] = DiskHelper.it(v); WriteByte(ip + 7, DiskHelper.il(v));
+                WriteByte(ip, DiskHelper.GetByte0(v));
+                values[i] = DiskHelper.GetWord8(v); values[i + 1] = DiskHelper.GetWord24(v);
+                values[i + 2] = DiskHelper.GetWord40(v); WriteByte(ip + 7, DiskHelper.GetByte7(v));
             }
         }
 
@@ -437,8 +437,8 @@ namespace Buffers
 		{
 			bool at;
 			if (object.ReferenceEquals(x, null) && object.ReferenceEquals(y, null)) { at = true; }
-			else if (!object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((SourceSlice)(x)).Source, null); }
-			else if (!object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((SourceSlice)(y)).Source, null); }
+			else if (object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((SourceSlice)(x)).Source, null); }
+			else if (object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((SourceSlice)(y)).Source, null); }
 			else
 			{
 				int tmp;
@@ -487,7 +487,7 @@ namespace Buffers
 		// [op]
 		public static int Distance(ref SourceSlice x, ref SourceSlice y) { int v = (x.Offset - y.Offset) / (x.Stride * 4); return v; }
 
-		public static Item ToRowView(ref SourceSlice x) { Item v = new Item(x.Source, x.Offset); return v; }
+		public static BytePtr ToRowView(ref SourceSlice x) { BytePtr v = new BytePtr(x.Source, x.Offset); return v; }
 
 	}
 	/// <summary>
@@ -499,13 +499,13 @@ namespace Buffers
 		public ByteSink Source;
 		public int Offset;
 		public int Stride;
-		public SourceCursor(ref DataBlock x, uint i) : this()
+		public SourceCursor(ref MutableBytePtr x, uint i) : this()
 		{
 			this.Stride = (int)i;
-			if (DataBlock.aat((ValueType)x, (ValueType)null))
+			if (MutableBytePtr.IsNotEqual((ValueType)x, (ValueType)null))
 			{
-				this.Source = x.aao;
-				this.Offset = x.aap;
+				this.Source = x.Sink;
+				this.Offset = x.Offset;
 			}
 		}
 		public SourceCursor(ByteSink m, int i, int s)
@@ -544,8 +544,8 @@ namespace Buffers
 		{
 			bool at;
 			if (object.ReferenceEquals(x, null) && object.ReferenceEquals(y, null)) { at = true; }
-			else if (!object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((SourceCursor)(x)).Source, null); }
-			else if (!object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((SourceCursor)(y)).Source, null); }
+			else if (object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((SourceCursor)(x)).Source, null); }
+			else if (object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((SourceCursor)(y)).Source, null); }
 			else
 			{
 				int tmp;
@@ -612,8 +612,8 @@ namespace Buffers
 				x.Source.WriteByte(x.Offset + (i), y); ++i;
 			}
 		}
-		public static DataBlock ToDataBlock(ref SourceCursor x) { DataBlock v = new DataBlock(x.Source, x.Offset); return v; }
-		public static Item ToRowView(ref SourceCursor x) { Item v = new Item((ByteSource)x.Source, x.Offset); return v; }
+		public static MutableBytePtr ToDataBlock(ref SourceCursor x) { MutableBytePtr v = new MutableBytePtr(x.Source, x.Offset); return v; }
+		public static BytePtr ToRowView(ref SourceCursor x) { BytePtr v = new BytePtr((ByteSource)x.Source, x.Offset); return v; }
 
 	}
 	internal class CursorHandle
@@ -697,8 +697,8 @@ namespace Buffers
 		{
 			bool at;
 			if (object.ReferenceEquals(x, null) && object.ReferenceEquals(y, null)) { at = true; }
-			else if (!object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((CellBuffer)(x)).Items, null); }
-			else if (!object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((CellBuffer)(y)).Items, null); }
+			else if (object.ReferenceEquals(y, null)) { at = object.ReferenceEquals(((CellBuffer)(x)).Items, null); }
+			else if (object.ReferenceEquals(x, null)) { at = object.ReferenceEquals(((CellBuffer)(y)).Items, null); }
 			else
 			{
 				int tmp;

@@ -54,7 +54,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Nodes is null. Otherwise the array identity and the offset
 	// must both match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((NodeCursor)left).Nodes,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((NodeCursor)right).Nodes,(object)null) : ((ReferenceEquals((object)((NodeCursor)left).Nodes,(object)((NodeCursor)right).Nodes) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((NodeCursor)left).Nodes,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((NodeCursor)right).Nodes,(object)null) : ((ReferenceEquals((object)((NodeCursor)left).Nodes,(object)((NodeCursor)right).Nodes) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

@@ -65,7 +65,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Records is null. Two non-null cursors need the same array
 	// instance and the same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((RecordCursor)left).Records,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((RecordCursor)right).Records,(object)null) : ((ReferenceEquals((object)((RecordCursor)left).Records,(object)((RecordCursor)right).Records) && ((RecordCursor)left).Offset == ((RecordCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((RecordCursor)left).Records,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((RecordCursor)right).Records,(object)null) : ((ReferenceEquals((object)((RecordCursor)left).Records,(object)((RecordCursor)right).Records) && ((RecordCursor)left).Offset == ((RecordCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

@@ -65,7 +65,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Tokens. Otherwise same array
 	// instance and same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ! ReferenceEquals((object)left,(object)null) ? (ReferenceEquals((object)((TokenCursor)left).Tokens,(object)null)) : ( ! ReferenceEquals((object)right,(object)null) ? ReferenceEquals((object)((TokenCursor)right).Tokens,(object)null) : ((ReferenceEquals((object)((TokenCursor)left).Tokens,(object)((TokenCursor)right).Tokens) && ((TokenCursor)left).Offset == ((TokenCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((TokenCursor)left).Tokens,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((TokenCursor)right).Tokens,(object)null) : ((ReferenceEquals((object)((TokenCursor)left).Tokens,(object)((TokenCursor)right).Tokens) && ((TokenCursor)left).Offset == ((TokenCursor)right).Offset ? 1 : 0))!=0)));
 }
 
 [SpecialName()]

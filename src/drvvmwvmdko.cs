@@ -13,7 +13,7 @@ public partial class VMwareVmdkOfficial
 /// it. It is shared by all callers, so a later failure overwrites an earlier one.
 /// </summary>
 public static UInt64 LastError = 0ul;
-public static readonly LockHandle SyncLock = new LockHandle();
+public static readonly ConnectSettings SyncLock = new ConnectSettings();
 
 public static string GetProductName() {
   string name = "VMware Virtual Disk Development Kit";
@@ -32,12 +32,12 @@ public static UInt32 GetDefaultChunkSize() {
 }
 
 public static Object CreateContext() {
-  Object context = DiskHelper.gc();
+  Object context = DiskHelper.CreateSession();
   return context;
 }
 
 public static void ReleaseContext(Object context) {
-  DiskHelper.ex(context);
+  DiskHelper.Release(context);
 }
 
 /// <summary>
@@ -77,20 +77,20 @@ public static ValueSlot BuildCallbackContext(Object context) {
   CallbackPairA first = new CallbackPairA();
   first.Callback = (Delegate)values[0];
   first.State = values[1];
-  slot.First = new NodeList(DiskHelper._);
+  slot.First = new NodeList(DiskHelper.InvokeCallbackA);
   slot.Data = first;
   CallbackPairB second = new CallbackPairB();
   second.Callback = (Delegate)values[2];
   second.State = values[3];
-  slot.Second = new InvokeHandler(DiskHelper.gd);
-  slot.any = second;
+  slot.Second = new InvokeHandler(DiskHelper.InvokeCallbackB);
+  slot.State = second;
   slot.Extra = values[4];
   return slot;
 }
 
 public static Int32 RunDiskStep(Object state) {
   PackedRecord record = (PackedRecord)state;
-  Int32 result = DiskHelper.gi(ref record.Address, record.Owner, 1, ref record.Bits);
+  Int32 result = DiskHelper.Connect(ref record.Address, record.Owner, 1, ref record.Bits);
   return result;
 }
 
@@ -115,7 +115,7 @@ public static Int32 OpenDisk(Object session, String path, Byte readOnly, Object 
     record.Bits = 0ul;
     // The connect step runs through the caller-supplied invoker. On a -215 result the library code
     // is taken from record.Bits rather than from a direct call.
-    result = slot.Second.Invoke(new ConnectCallback(RunDiskStep), record, slot.any);
+    result = slot.Second.Invoke(new CallbackEvent(RunDiskStep), record, slot.State);
     if (result == 0) {
       disk.ConnectionHandle = record.Address;
       UInt32 flags;
@@ -149,43 +149,43 @@ public static Int32 OpenDisk(Object session, String path, Byte readOnly, Object 
 
 public static void FillGeometry(Object session, ref DiskGeometry geometry) {
   DiskSession disk = (DiskSession)session;
-  geometry.afn = (UInt32)disk.Info.acj;
-  geometry.afo = disk.Info.aci.ann;
-  geometry.afp = disk.Info.aci.ano;
+  geometry.TotalSectors = (UInt32)disk.Info.Capacity;
+  geometry.Extra1 = disk.Info.aci.ann;
+  geometry.Extra2 = disk.Info.aci.ano;
   // The sector size is always fixed at 512 bytes here. ValidateGeometry accepts only this value.
-  geometry.afq = 512u;
+  geometry.SectorSize = 512u;
 }
 
 public static void GetGeometry(Object session, UInt32[] values) {
   DiskGeometry geometry = default(DiskGeometry);
   FillGeometry(session, ref geometry);
-  values[0] = geometry.afn;
-  values[1] = geometry.afo;
-  values[2] = geometry.afp;
-  values[3] = geometry.afq;
+  values[0] = geometry.TotalSectors;
+  values[1] = geometry.Extra1;
+  values[2] = geometry.Extra2;
+  values[3] = geometry.SectorSize;
 }
 
 /// <summary>
 /// Pins the managed array at the block's offset so the native read fills it directly. The array
 /// must hold sectorCount * 512 bytes from that offset.
 /// </summary>
-public static unsafe UInt64 ReadSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, DataBlock block) {
-  ByteArrayBuffer buffer = (Object)block.aao as ByteArrayBuffer;
+public static unsafe UInt64 ReadSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, MutableBytePtr block) {
+  ByteArrayBuffer buffer = (Object)block.Sink as ByteArrayBuffer;
   byte[] bytes = (Object)buffer.GetBackingArray() as byte[];
-  fixed (byte* pointer = &bytes[block.aap]) {
+  fixed (byte* pointer = &bytes[block.Offset]) {
     return Module.VixDiskLib_Read(handle, startSector, sectorCount, pointer);
   }
 }
 
-public static unsafe UInt64 WriteSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, Item block) {
-  ByteArrayBuffer buffer = (Object)block.zo as ByteArrayBuffer;
+public static unsafe UInt64 WriteSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, BytePtr block) {
+  ByteArrayBuffer buffer = (Object)block.Source as ByteArrayBuffer;
   byte[] bytes = (Object)buffer.GetBackingArray() as byte[];
-  fixed (byte* pointer = &bytes[block.zp]) {
+  fixed (byte* pointer = &bytes[block.Offset]) {
     return Module.VixDiskLib_Write(handle, startSector, sectorCount, pointer);
   }
 }
 
-public static Byte ReadSectorCallback(Object state, UInt64 startSector, UInt32 sectorCount, DataBlock block) {
+public static Byte ReadSectorCallback(Object state, UInt64 startSector, UInt32 sectorCount, MutableBytePtr block) {
   ReadState read = (ReadState)state;
   read.Result = ReadSectors(read.Handle, startSector, sectorCount, block);
   // Turns the library code into a success byte: 1 when the code is zero, 0 otherwise. The raw code
@@ -194,23 +194,23 @@ public static Byte ReadSectorCallback(Object state, UInt64 startSector, UInt32 s
   return ok;
 }
 
-public static Byte WriteSectorCallback(Object state, UInt64 startSector, UInt32 sectorCount, Item block) {
+public static Byte WriteSectorCallback(Object state, UInt64 startSector, UInt32 sectorCount, BytePtr block) {
   WriteState write = (WriteState)state;
   write.Result = WriteSectors(write.Handle, startSector, sectorCount, block);
   Byte ok = 0ul != write.Result ? (Byte)0 : (Byte)1;
   return ok;
 }
 
-public static Int32 ReadAllSectors(Object session, Int64 start, UInt32 count, DataBlock block) {
+public static Int32 ReadAllSectors(Object session, Int64 start, UInt32 count, MutableBytePtr block) {
   Int32 result;
   DiskSession disk = (DiskSession)session;
-  DataBlock sector = new DataBlock(512u);
+  MutableBytePtr sector = new MutableBytePtr(512u);
   ReadState read = new ReadState();
   read.Handle = disk.DiskHandle;
   read.Result = 0ul;
   // When the helper reports failure but no library error was recorded, the failure came from
   // elsewhere and is reported as -207 instead of -215.
-  if (DiskHelper.xw(new ReadSectorDelegate(ReadSectorCallback), read, start, count, block, 512u, sector) != 0) {
+  if (DiskHelper.ReadUnaligned(new ReadBlocksFunc(ReadSectorCallback), read, start, count, block, 512u, sector) != 0) {
     result = 0;
   } else if (0ul == read.Result) {
     result = -207;
@@ -221,18 +221,18 @@ public static Int32 ReadAllSectors(Object session, Int64 start, UInt32 count, Da
   return result;
 }
 
-public static Int32 WriteAllSectors(Object session, Int64 start, UInt32 count, Item block) {
+public static Int32 WriteAllSectors(Object session, Int64 start, UInt32 count, BytePtr block) {
   Int32 result;
   DiskSession disk = (DiskSession)session;
   Byte readOk, writeOk;
-  DataBlock sector = new DataBlock(512u);
+  MutableBytePtr sector = new MutableBytePtr(512u);
   ReadState read = new ReadState();
   read.Handle = disk.DiskHandle;
   read.Result = 0ul;
   WriteState write = new WriteState();
   write.Handle = disk.DiskHandle;
   write.Result = 0ul;
-  if (DiskHelper.xx(new ReadSectorDelegate(ReadSectorCallback), read, new WriteSectorDelegate(WriteSectorCallback), write, start, count, block, 512u, sector) != 0) {
+  if (DiskHelper.WriteUnaligned(new ReadBlocksFunc(ReadSectorCallback), read, new WriteBlocksFunc(WriteSectorCallback), write, start, count, block, 512u, sector) != 0) {
     result = 0;
   } else {
     // Checks the read result first, so a read error takes precedence over a write error when both
@@ -253,36 +253,36 @@ public static Int32 WriteAllSectors(Object session, Int64 start, UInt32 count, I
 }
 
 public static Int32 ReadRange(Object session, Int64 start, UInt32 count, Object[] args) {
-  DataBlock block = DiskHelper.jt(args);
+  MutableBytePtr block = DiskHelper.UnpackMutablePointer(args);
   Int32 result = ReadAllSectors(session, start, count, block);
   return result;
 }
 
 public static Int32 WriteRange(Object session, Int64 start, UInt32 count, Object[] args) {
-  Item block = DiskHelper.jr(args);
+  BytePtr block = DiskHelper.UnpackPointer(args);
   Int32 result = WriteAllSectors(session, start, count, block);
   return result;
 }
 
-public static Int32 ExecuteReadChunks(Object session, CreateOptions options, UInt32 start, UInt32 count, ref Byte flag, ChunkCallback callback, Object state) {
+public static Int32 ExecuteReadChunks(Object session, CreateOptions options, UInt32 start, UInt32 count, ref Byte flag, ProgressNotify callback, Object state) {
   DiskSession disk = (DiskSession)session;
   DiskGeometry geometry = default(DiskGeometry);
   FillGeometry(disk, ref geometry);
-  DataBlock buffer = disk.Buffer;
+  MutableBytePtr buffer = disk.Buffer;
   // Chunk length in sectors is 65536 / 512 = 128, which matches the 64 KiB session buffer.
-  Int32 result = DiskHelper.xv(new ReadRangeCallback(ReadAllSectors), disk, options, ref geometry, buffer, 65536u / geometry.afq, start, count, ref flag, callback, state);
+  Int32 result = DiskHelper.CheckSectorsEmpty(new SectorReader(ReadAllSectors), disk, options, ref geometry, buffer, 65536u / geometry.SectorSize, start, count, ref flag, callback, state);
   return result;
 }
 
 public static Int32 ReadChunks(Object session, Object[] args, UInt32 start, UInt32 count, Byte[] flag, Delegate callback, Object state) {
-  CreateOptions options = DiskHelper.gs(args, CreateOptions.Identity(new CreateOptions()));
+  CreateOptions options = DiskHelper.InitCreateOptions(args, CreateOptions.Identity(new CreateOptions()));
   CallbackPairC pair = new CallbackPairC();
   pair.Callback = callback;
   pair.State = state;
   // The flag travels through a one-element array so the updated value can be passed back to the
   // caller.
   Byte flagValue = flag[0];
-  Int32 result = ExecuteReadChunks(session, options, start, count, ref flagValue, new ChunkCallback(DiskHelper.ge), pair);
+  Int32 result = ExecuteReadChunks(session, options, start, count, ref flagValue, new ProgressNotify(DiskHelper.InvokeCallbackC), pair);
   flag[0] = flagValue;
   return result;
 }
@@ -299,14 +299,14 @@ public static Int32 ValidateGeometry(UInt32[] values) {
 
 public static Object CreateGeometry() {
   DiskOptions options = new DiskOptions();
-  options.abe = 0u;
-  options.abf = 0u;
-  options.abg = 0u;
+  options.DiskType = 0u;
+  options.AdapterType = 0u;
+  options.HwVersion = 0u;
   return options;
 }
 
 public static Int32 RunDiskAction(Object target, String path, Object owner) {
-  Int32 result = DiskHelper.gh(target, path, owner);
+  Int32 result = DiskHelper.ShowOptions(target, path, owner);
   return result;
 }
 
@@ -336,8 +336,8 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
   IntPtr diskHandle = IntPtr.Zero;
   IntPtr infoHandle = IntPtr.Zero;
   Int32 diskType;
-  DataBlock buffer;
-  Item block;
+  MutableBytePtr buffer;
+  BytePtr block;
   DiskOptions options = (DiskOptions)optionsObject;
   Byte checkAllocation;
   DiskInfo info;
@@ -345,7 +345,7 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
   UInt32 maxChunk = 65536u;
   ProgressState reporter = new ProgressState();
   DiskGeometry geometry = default(DiskGeometry);
-  DiskCreateSpec spec = default(DiskCreateSpec);
+  CreateParams spec = default(CreateParams);
   error = Module.VixDiskLib_Init(1u, 0u, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
   if (0ul != error) {
     result = -215;
@@ -356,16 +356,16 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
       result = -215;
       LastError = error;
     } else {
-      DiskHelper.gu(source, ref geometry);
-      diskType = DiskTypeMaps.ace[(int)options.abe];
-      spec.dw = diskType;
-      spec.dx = DiskTypeMaps.acf[(int)options.abf];
-      spec.dy = DiskTypeMaps.acg[(int)options.abg];
+      DiskHelper.QueryGeometry(source, ref geometry);
+      diskType = CloneTables.DiskTypes[(int)options.DiskType];
+      spec.DiskType = diskType;
+      spec.AdapterType = CloneTables.AdapterTypes[(int)options.AdapterType];
+      spec.HwVersion = CloneTables.HwVersions[(int)options.HwVersion];
       // The new disk's capacity in sectors is taken from the source geometry.
-      spec.dz = geometry.afn;
+      spec.Capacity = geometry.TotalSectors;
       reporter.Callback = progress;
       reporter.State = progressState;
-      error = Module.VixDiskLib_Create(connection, path, ref spec, new ReportDelegate(ReportProgress), reporter);
+      error = Module.VixDiskLib_Create(connection, path, ref spec, new ProgressFunc(ReportProgress), reporter);
       if (0ul != error) {
         if ((error & 0xffffUL) == 10ul) {
           result = 1;
@@ -390,17 +390,17 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
             // Heads and sectors are written only when the library chose values that differ from
             // the source. For example, 2,097,152 sectors with 16 heads and 63 sectors gives 2080
             // cylinders.
-            if (info.aci.ann != geometry.afo || info.aci.ano != geometry.afp) {
-              cylinders = geometry.afn / (geometry.afo * geometry.afp);
+            if (info.aci.ann != geometry.Extra1 || info.aci.ano != geometry.Extra2) {
+              cylinders = geometry.TotalSectors / (geometry.Extra1 * geometry.Extra2);
               // For disk type 1, cylinders are capped at 16383.
-              if (cylinders > 0x3fff && DiskTypeMaps.ace[(int)options.abe] == 1) cylinders = 0x3fff;
+              if (cylinders > 0x3fff && CloneTables.DiskTypes[(int)options.DiskType] == 1) cylinders = 0x3fff;
               error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.cylinders", cylinders.ToString());
               if (0ul == error) {
-                UInt32 heads = geometry.afo;
+                UInt32 heads = geometry.Extra1;
                 error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.heads", heads.ToString());
               }
               if (0ul == error) {
-                UInt32 sectors = geometry.afp;
+                UInt32 sectors = geometry.Extra2;
                 error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.sectors", sectors.ToString());
               }
               if (0ul != error) {
@@ -419,10 +419,10 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
               // 128-sector pieces. Skipped ranges are left unwritten in the target.
               if (diskType == 1 || diskType == 3) checkAllocation = 1; else checkAllocation = 0;
               buffer = DiskHelper.CreateBuffer(bufferSectors * 512u);
-              if (DataBlock.aas(buffer, null)) {
+              if (MutableBytePtr.IsEqual(buffer, null)) {
                 result = -205;
               } else {
-                totalSectors = geometry.afn;
+                totalSectors = geometry.TotalSectors;
                 remaining = totalSectors;
                 position = 0u;
                 // The loops nest as span, then chunk (up to 65536 sectors), then piece (up to 128
@@ -440,7 +440,7 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
                       chunkState.TotalSectors = totalSectors;
                       chunkState.Offset = position;
                       chunkState.Reserved = 0u;
-                      result = DiskHelper.gy(source, readOptions, position, chunk, ref skipChunk, DiskHelper.gx(), WriteProgressState.Identity(chunkState));
+                      result = DiskHelper.WriteSectors(source, readOptions, position, chunk, ref skipChunk, DiskHelper.CreateWriteProgressCallback(), WriteProgressState.Identity(chunkState));
                       if (result != 0) break;
                       if (skipChunk != 0) {
                         span -= chunk;
@@ -454,7 +454,7 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
                     while (chunk > 0u) {
                       if (chunk > bufferSectors) piece = bufferSectors; else piece = chunk;
                       if (checkAllocation != 0) {
-                        result = DiskHelper.gy(source, readOptions, position, piece, ref skipPiece, null, null);
+                        result = DiskHelper.WriteSectors(source, readOptions, position, piece, ref skipPiece, null, null);
                         if (result != 0) break;
                         if (skipPiece != 0) {
                           chunk -= piece;
@@ -464,9 +464,9 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
                       }
                       // The byte offset uses a 64-bit product so that positions beyond 4 GiB do
                       // not overflow.
-                      result = DiskHelper.gv(source, position * 512L, piece * 512u, buffer);
+                      result = DiskHelper.ReadSectors(source, position * 512L, piece * 512u, buffer);
                       if (result != 0) break;
-                      block = DataBlock.aar(ref buffer);
+                      block = MutableBytePtr.AsReadOnly(ref buffer);
                       error = WriteSectors(diskHandle, position, piece, block);
                       if (0ul != error) {
                         result = -215;
@@ -494,7 +494,7 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
                     break;
                   }
                 }
-                DiskHelper.ex(buffer);
+                DiskHelper.Release(buffer);
               }
             }
           }
@@ -509,12 +509,12 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
 }
 
 public static Int32 CreateDiskFromArgs(String path, Object[] sourceArgs, Object[] readArgs, Delegate callback, Object state, Object options) {
-  OpenOptions source = DiskHelper.gz(sourceArgs, OpenOptions.Identity(new OpenOptions()));
-  CreateOptions readOptions = DiskHelper.gs(readArgs, CreateOptions.Identity(new CreateOptions()));
+  OpenOptions source = DiskHelper.InitOpenOptions(sourceArgs, OpenOptions.Identity(new OpenOptions()));
+  CreateOptions readOptions = DiskHelper.InitCreateOptions(readArgs, CreateOptions.Identity(new CreateOptions()));
   CallbackPairD pair = new CallbackPairD();
   pair.Callback = callback;
   pair.State = state;
-  Int32 result = CreateDiskCore(path, source, readOptions, new ProgressCallback(DiskHelper.gf), pair, options);
+  Int32 result = CreateDiskCore(path, source, readOptions, new ProgressCallback(DiskHelper.InvokeCallbackD), pair, options);
   return result;
 }
 
@@ -538,7 +538,7 @@ public static Int32 QueryDiskInfo(QueryCallback callback, Object callbackState, 
     result = -215;
     LastError = error;
   } else {
-    result = DiskHelper.gi(ref connection, owner, 1, ref error);
+    result = DiskHelper.Connect(ref connection, owner, 1, ref error);
     if (result != 0) {
       if (result == -215) LastError = error;
     } else {
@@ -561,7 +561,7 @@ public static Int32 QueryDiskInfo(QueryCallback callback, Object callbackState, 
           request.acq = path;
           request.acr = connection;
           request.acs = info;
-          if (DiskHelper.ga(owner, request) != 0) {
+          if (DiskHelper.ShowCloneDialog(owner, request) != 0) {
             result = request.act;
           } else {
             // Returns 1 when the owner's dialog step does not complete.
@@ -582,7 +582,7 @@ public static Int32 QueryDisk(Delegate callback, Object state, String path, Obje
   CallbackPairE pair = new CallbackPairE();
   pair.Callback = callback;
   pair.State = state;
-  Int32 result = QueryDiskInfo(new QueryCallback(DiskHelper.gg), pair, path, owner);
+  Int32 result = QueryDiskInfo(new QueryCallback(DiskHelper.InvokeCallbackE), pair, path, owner);
   return result;
 }
 
@@ -594,6 +594,33 @@ public static Byte ReadDisk(Object session, Object[] text, UInt32 size, UInt32[]
 
 public static Byte ReadLastDisk(Object[] text, UInt32 size, UInt32[] length) {
   Byte result = DescribeError(LastError, text, size, length);
+  return result;
+}
+
+/// <summary>
+/// Writes the library's sentence for error, converted from UTF-8 to the default text encoding and
+/// terminated, into the host's packed buffer text, never past size bytes. length[0] gets the
+/// sentence's byte length without the terminator. Returns 1, or 0 when there is no sentence or it
+/// does not fit.
+/// </summary>
+public static Byte DescribeError(UInt64 error, Object[] text, UInt32 size, UInt32[] length) {
+  Byte result = 0;
+  length[0] = 0u;
+  IntPtr message = Module.VixDiskLib_GetErrorText(error, null);
+  if (message != IntPtr.Zero) {
+    Int32 count = 0;
+    while (Marshal.ReadByte(message, count) != 0) count++;
+    Byte[] bytes = new Byte[count + 1];
+    Marshal.Copy(message, bytes, 0, count + 1);
+    Module.VixDiskLib_FreeErrorText(message);
+    TextBuilder builder = default(TextBuilder);
+    DiskHelper.InitBuilder(ref builder, DiskHelper.UnpackMutablePointer(text), 0u, size);
+    TextSpan format = new TextSpan("%s", 2u);
+    if (DiskHelper.FormatText(ref builder, TextSpan.DefaultEncoding, format.Data, 2u, new BytePtr(new ByteArrayBuffer(bytes), 0), 2u) != 0) {
+      length[0] = builder.Length;
+      result = 1;
+    }
+  }
   return result;
 }
 

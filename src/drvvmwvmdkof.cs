@@ -35,16 +35,16 @@ namespace Buffers
     public Delegate Callback;
     public Object State;
   }
-}
 
 internal class ReadRequest
 {
-  public DataBlock Buffer;
+  public MutableBytePtr Buffer;
   public int Offset;
 }
 
 internal class WriteRequest
 {
-  public DataBlock Buffer;
+  public MutableBytePtr Buffer;
   public int Offset;
+}
 }

@@ -16,7 +16,7 @@ namespace Buffers
 
     public CreateOptions AssignFrom(CreateOptions source)
     {
-      DiskHelper.iy(Identity(source), this);
+      DiskHelper.CopyFields(Identity(source), this);
       return this;
     }
   }
@@ -35,7 +35,7 @@ namespace Buffers
 
     public OpenOptions AssignFrom(OpenOptions source)
     {
-      DiskHelper.iy(Identity(source), this);
+      DiskHelper.CopyFields(Identity(source), this);
       return this;
     }
   }
@@ -59,7 +59,7 @@ namespace Buffers
 
     public WriteProgressState AssignFrom(WriteProgressState source)
     {
-      DiskHelper.iy(Identity(source), this);
+      DiskHelper.CopyFields(Identity(source), this);
       return this;
     }
   }

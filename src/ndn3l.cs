@@ -160,7 +160,7 @@ public struct ULongSpan
       this.Offset = offset;
     }
 
-    public static ULongSpan FromI (ref Item item)
+    public static ULongSpan FromI (ref BytePtr item)
     {
       ULongSpan span = new ULongSpan (item.Source, item.Offset);
       return span;
@@ -259,17 +259,17 @@ public struct ULongSpan
     }
 
     /// <summary>
-    /// The box is passed through DiskHelper.Register, and its result is cast back to the box type.
+    /// The box is passed through DiskHelper.PassThrough, and its result is cast back to the box type.
     /// </summary>
     public static ULongSpan.ULongSpanBox ToBox (ref ULongSpan span)
     {
-      ULongSpan.ULongSpanBox box = (ULongSpan.ULongSpanBox)DiskTools.DiskHelper.Register (new ULongSpan.ULongSpanBox (span.Source, span.Offset));
+      ULongSpan.ULongSpanBox box = (ULongSpan.ULongSpanBox)DiskTools.DiskHelper.PassThrough (new ULongSpan.ULongSpanBox (span.Source, span.Offset));
       return box;
     }
 
-    public static Item ToI (ref ULongSpan span)
+    public static BytePtr ToI (ref ULongSpan span)
     {
-      Item item = new Item (span.Source, span.Offset);
+      BytePtr item = new BytePtr (span.Source, span.Offset);
       return item;
     }
 
@@ -315,7 +315,7 @@ public struct MutableULongSpan
       this.Offset = offset;
     }
 
-    public static MutableULongSpan FromL (ref DataBlock block)
+    public static MutableULongSpan FromL (ref MutableBytePtr block)
     {
       MutableULongSpan span = new MutableULongSpan (block.Sink, block.Offset);
       return span;
@@ -408,7 +408,7 @@ public struct MutableULongSpan
 
     public static MutableULongSpan.MutableULongSpanBox ToBox (ref MutableULongSpan span)
     {
-      MutableULongSpan.MutableULongSpanBox box = (MutableULongSpan.MutableULongSpanBox)DiskTools.DiskHelper.Register (new MutableULongSpan.MutableULongSpanBox (span.Sink, span.Offset));
+      MutableULongSpan.MutableULongSpanBox box = (MutableULongSpan.MutableULongSpanBox)DiskTools.DiskHelper.PassThrough (new MutableULongSpan.MutableULongSpanBox (span.Sink, span.Offset));
       return box;
     }
 
@@ -440,9 +440,9 @@ public struct MutableULongSpan
         span.Sink.WriteByte (unchecked(span.Offset + index), value);
     }
 
-    public static DataBlock ToL (ref MutableULongSpan span)
+    public static MutableBytePtr ToL (ref MutableULongSpan span)
     {
-      DataBlock block = new DataBlock (span.Sink, span.Offset);
+      MutableBytePtr block = new MutableBytePtr (span.Sink, span.Offset);
       return block;
     }
 
@@ -486,16 +486,16 @@ public struct UIntSpan
     }
 
     /// <summary>
-    /// DataBlock.Sink is stored as the ByteSource, so the view can read only, even though the block
+    /// MutableBytePtr.Sink is stored as the ByteSource, so the view can read only, even though the block
     /// can be written.
     /// </summary>
-    public static UIntSpan FromL (ref DataBlock block)
+    public static UIntSpan FromL (ref MutableBytePtr block)
     {
       UIntSpan span = new UIntSpan (block.Sink, block.Offset);
       return span;
     }
 
-    public static UIntSpan FromI (ref Item item)
+    public static UIntSpan FromI (ref BytePtr item)
     {
       UIntSpan span = new UIntSpan (item.Source, item.Offset);
       return span;
@@ -571,13 +571,13 @@ public struct UIntSpan
 
     public static UIntSpan.UIntSpanBox ToBox (ref UIntSpan span)
     {
-      UIntSpan.UIntSpanBox box = (UIntSpan.UIntSpanBox)DiskTools.DiskHelper.Register (new UIntSpan.UIntSpanBox (span.Source, span.Offset));
+      UIntSpan.UIntSpanBox box = (UIntSpan.UIntSpanBox)DiskTools.DiskHelper.PassThrough (new UIntSpan.UIntSpanBox (span.Source, span.Offset));
       return box;
     }
 
-    public static Item ToI (ref UIntSpan span)
+    public static BytePtr ToI (ref UIntSpan span)
     {
-      Item item = new Item (span.Source, span.Offset);
+      BytePtr item = new BytePtr (span.Source, span.Offset);
       return item;
     }
 
@@ -621,7 +621,7 @@ public struct MutableUIntSpan
       this.Offset = offset;
     }
 
-    public static MutableUIntSpan FromL (ref DataBlock block)
+    public static MutableUIntSpan FromL (ref MutableBytePtr block)
     {
       MutableUIntSpan span = new MutableUIntSpan (block.Sink, block.Offset);
       return span;
@@ -713,7 +713,7 @@ public struct MutableUIntSpan
 
     public static MutableUIntSpan.MutableUIntSpanBox ToBox (ref MutableUIntSpan span)
     {
-      MutableUIntSpan.MutableUIntSpanBox box = (MutableUIntSpan.MutableUIntSpanBox)DiskTools.DiskHelper.Register (new MutableUIntSpan.MutableUIntSpanBox (span.Sink, span.Offset));
+      MutableUIntSpan.MutableUIntSpanBox box = (MutableUIntSpan.MutableUIntSpanBox)DiskTools.DiskHelper.PassThrough (new MutableUIntSpan.MutableUIntSpanBox (span.Sink, span.Offset));
       return box;
     }
 
@@ -743,15 +743,15 @@ public struct MutableUIntSpan
         span.Sink.WriteByte (unchecked(span.Offset + index), value);
     }
 
-    public static DataBlock ToL (ref MutableUIntSpan span)
+    public static MutableBytePtr ToL (ref MutableUIntSpan span)
     {
-      DataBlock block = new DataBlock (span.Sink, span.Offset);
+      MutableBytePtr block = new MutableBytePtr (span.Sink, span.Offset);
       return block;
     }
 
-    public static Item ToI (ref MutableUIntSpan span)
+    public static BytePtr ToI (ref MutableUIntSpan span)
     {
-      Item item = new Item (span.Sink, span.Offset);
+      BytePtr item = new BytePtr (span.Sink, span.Offset);
       return item;
     }
 
@@ -809,7 +809,7 @@ public struct UShortSpan
       return span;
     }
 
-    public static UShortSpan FromI (ref Item item)
+    public static UShortSpan FromI (ref BytePtr item)
     {
       UShortSpan span = new UShortSpan (item.Source, item.Offset);
       return span;
@@ -894,13 +894,13 @@ public struct UShortSpan
 
     public static UShortSpan.UShortSpanBox ToBox (ref UShortSpan span)
     {
-      UShortSpan.UShortSpanBox box = (UShortSpan.UShortSpanBox)DiskTools.DiskHelper.Register (new UShortSpan.UShortSpanBox (span.Source, span.Offset));
+      UShortSpan.UShortSpanBox box = (UShortSpan.UShortSpanBox)DiskTools.DiskHelper.PassThrough (new UShortSpan.UShortSpanBox (span.Source, span.Offset));
       return box;
     }
 
-    public static Item ToI (ref UShortSpan span)
+    public static BytePtr ToI (ref UShortSpan span)
     {
-      Item item = new Item (span.Source, span.Offset);
+      BytePtr item = new BytePtr (span.Source, span.Offset);
       return item;
     }
 
@@ -944,7 +944,7 @@ public struct MutableUShortSpan
       this.Offset = offset;
     }
 
-    public static MutableUShortSpan FromL (ref DataBlock block)
+    public static MutableUShortSpan FromL (ref MutableBytePtr block)
     {
       MutableUShortSpan span = new MutableUShortSpan (block.Sink, block.Offset);
       return span;
@@ -1036,7 +1036,7 @@ public struct MutableUShortSpan
 
     public static MutableUShortSpan.MutableUShortSpanBox ToBox (ref MutableUShortSpan span)
     {
-      MutableUShortSpan.MutableUShortSpanBox box = (MutableUShortSpan.MutableUShortSpanBox)DiskTools.DiskHelper.Register (new MutableUShortSpan.MutableUShortSpanBox (span.Sink, span.Offset));
+      MutableUShortSpan.MutableUShortSpanBox box = (MutableUShortSpan.MutableUShortSpanBox)DiskTools.DiskHelper.PassThrough (new MutableUShortSpan.MutableUShortSpanBox (span.Sink, span.Offset));
       return box;
     }
 
@@ -1066,9 +1066,9 @@ public struct MutableUShortSpan
         span.Sink.WriteByte (unchecked(span.Offset + index), value);
     }
 
-    public static DataBlock ToL (ref MutableUShortSpan span)
+    public static MutableBytePtr ToL (ref MutableUShortSpan span)
     {
-      DataBlock block = new DataBlock (span.Sink, span.Offset);
+      MutableBytePtr block = new MutableBytePtr (span.Sink, span.Offset);
       return block;
     }
 

@@ -431,7 +431,7 @@ namespace DiskTools {
             }
         }
 
-        public static byte ShowOptionsDialog(Object owner, OptionsParams cmd) {
+        public static byte ShowOptionsDialog(Object owner, DiskOptions cmd) {
             using (OptionsDialog dlg = new OptionsDialog(cmd)) {
                 if (dlg.ShowDialog((System.Windows.Forms.IWin32Window)owner) != System.Windows.Forms.DialogResult.OK) {
                     return 0;
@@ -446,7 +446,7 @@ namespace DiskTools {
         /// while zero means stop.
         /// </summary>
         public static sbyte ReportProgress(Object p0, int x) {
-            ProgressParams cp = (ProgressParams)p0;
+            VMwareVmdkOfficial.ProgressState cp = (VMwareVmdkOfficial.ProgressState)p0;
             ProgressCallback d = (ProgressCallback)cp.Callback;
             byte b = d.Invoke((uint)x, 100, cp.State);
             sbyte ret = ((0 == b) ? (sbyte)0 : (sbyte)1);
@@ -454,12 +454,12 @@ namespace DiskTools {
         }
 
         /// <summary>
-        /// Unpacks PercentParams and forwards (current, total, state) to the caller's delegate
+        /// Unpacks CallbackPairD and forwards (current, total, state) to the caller's delegate
         /// through DynamicInvoke. That delegate must return a byte, or the unboxing cast throws.
         /// </summary>
         public static byte InvokePercentCallback(uint _p0, uint _p1, Object _params) {
             object[] objs;
-            PercentParams fp1 = (PercentParams)_params;
+            CallbackPairD fp1 = (CallbackPairD)_params;
             objs = new object[3];
             objs[0] = _p0;
             objs[1] = _p1;
@@ -476,9 +476,9 @@ namespace DiskTools {
         public static int CloneDisk(Object o0, Object o1, Object o2) {
             CloneContext p = (CloneContext)o0;
             int ret;
-            ProgressParams dlgparams;
+            VMwareVmdkOfficial.ProgressState dlgparams;
             ulong orErr;
-            PercentParams percentp;
+            CallbackPairD percentp;
             CreateParams dstConnectParams;
             dstConnectParams = default(CreateParams);
             // Setting indices choose entries from fixed tables. An index outside a table throws
@@ -489,10 +489,10 @@ namespace DiskTools {
             // The destination gets the same capacity as the source, so the clone is never smaller
             // than the original.
             dstConnectParams.Capacity = p.SourceInfo.Capacity;
-            percentp = new PercentParams();
+            percentp = new CallbackPairD();
             percentp.Callback = (Delegate)o1;
             percentp.State = o2;
-            dlgparams = new ProgressParams();
+            dlgparams = new VMwareVmdkOfficial.ProgressState();
             dlgparams.Callback = new ProgressCallback(InvokePercentCallback);
             dlgparams.State = percentp;
             // Reports 0% first so a cancel made before the copy starts skips the whole library
@@ -528,7 +528,7 @@ namespace DiskTools {
         /// <summary>
         /// Modal clone settings dialog. Returns 1 only for OK.
         /// </summary>
-        public static byte ShowCloneDialog(Object owner, CloneSettings cmd) {
+        public static byte ShowCloneDialog(Object owner, CloneRequest cmd) {
             using (CloneDialog dlg = new CloneDialog(cmd)) {
                 if (dlg.ShowDialog((System.Windows.Forms.IWin32Window)owner) != System.Windows.Forms.DialogResult.OK) {
                     return 0;
@@ -608,13 +608,13 @@ namespace DiskTools {
 
         /// <summary>
         /// Returns 1 when the options dialog is cancelled and 0 when it is confirmed. parent
-        /// carries the OptionsParams, and sharedmem is the window owner.
+        /// carries the DiskOptions, and sharedmem is the window owner.
         /// </summary>
         public static int ShowOptions(Object parent, string hostname, Object sharedmem) {
-            OptionsParams dlgparams;
+            DiskOptions dlgparams;
             int ret;
 
-            dlgparams = (OptionsParams)parent;
+            dlgparams = (DiskOptions)parent;
             if (0 == ShowOptionsDialog(sharedmem, dlgparams)) {
                 ret = 1;
             }
@@ -4329,9 +4329,9 @@ namespace DiskTools {
             } else if (code == 1) {
                 ret = Utf32ToEuc(ref ss, ref owq, endian);
             } else if (code == 3) {
-                ret = ConvertUtf16(ref ss, 1, ref owq, endian);
+                ret = ConvertUtf16Out(ref ss, 1, ref owq, endian);
             } else if (code == 4) {
-                ret = ConvertUtf16(ref ss, 0, ref owq, endian);
+                ret = ConvertUtf16Out(ref ss, 0, ref owq, endian);
             } else if (code == 5) {
                 ret = ConvertUtf32Out(ref ss, 1, ref owq, endian);
             } else if (code == 6) {
