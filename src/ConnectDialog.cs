@@ -32,7 +32,7 @@ namespace Buffers
       try
       {
         Text = ResourceText.GetText("CdTitle");
-        int bottom = get_filespec != 0 ? 25 : 23;
+        int bottom = get_filespec != 0 ? 26 : 24;
         this.Size = new System.Drawing.Size(RangeForm.ScaleWidth(42), RangeForm.ScaleHeight(bottom + 6));
         this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
         this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;

@@ -24,7 +24,6 @@ namespace Buffers
     private static readonly String[] AdapterNames = { "ide", "buslogic", "lsilogic" };
     private static readonly Dictionary<UInt64, String> Messages = new Dictionary<UInt64, String>
     {
-      { 0, "The operation completed successfully." },
       { Fail, "The operation failed." },
       { FileNotFound, "The disk file could not be found." },
       { NotSupported, "This operation is not supported on this connection." },
