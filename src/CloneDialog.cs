@@ -102,7 +102,7 @@ namespace Buffers
 
       options.DiskType = 0u;
       options.HwVersion = 0u;
-      // Maps the source disk's ack value to the abf index used by the create tables. Unknown
+      // Maps the source disk's ack value to the AdapterType index used by the create tables. Unknown
       // values fall back to 0.
       switch (request.acs.ack)
       {

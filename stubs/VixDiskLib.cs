@@ -412,7 +412,7 @@ namespace Buffers
               {
                 int size = (int)Math.Min((UInt64)chunk.Length, (total - done) * SectorSize);
                 Array.Clear(chunk, 0, size);
-                int read = input.Read(chunk, 0, size);
+                input.Read(chunk, 0, size);
                 output.Write(chunk, 0, size);
                 done += (UInt64)size / SectorSize;
                 cancelled = progress(data, (int)(done * 100 / total)) == 0;

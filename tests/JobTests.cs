@@ -45,6 +45,29 @@ namespace PluginTests
     }
 
     [Fact]
+    public void OpensThroughAServerOnlyWithCredentials()
+    {
+      string path = Disk("remote", 4);
+      ConnectSettings saved = new ConnectSettings();
+      saved.CopyFrom(VMwareVmdkOfficial.SyncLock);
+      try
+      {
+        // The connect dialog opens with the settings used last.
+        VMwareVmdkOfficial.SyncLock.CopyFrom(new ConnectSettings { IsLocal = 0, ServerName = "vcenter", UserName = "admin", Password = "secret" });
+        VMwareVmdkOfficial.CloseSession(Host.Open(path, 1));
+        VMwareVmdkOfficial.SyncLock.UserName = "";
+        object session = VMwareVmdkOfficial.CreateContext();
+        using (new DialogDriver(Host.Accept))
+          Assert.Equal(-215, VMwareVmdkOfficial.OpenDisk(session, path, 1, Host.OpenContext()));
+        Assert.Equal("Cannot connect to the host.", Host.LastErrorText(null));
+      }
+      finally
+      {
+        VMwareVmdkOfficial.SyncLock.CopyFrom(saved);
+      }
+    }
+
+    [Fact]
     public void ReadsAndWritesBytesAcrossASectorBoundary()
     {
       string path = Disk("rw", 8, b => { for (int i = 0; i < b.Length; i++) b[i] = (byte)i; });
