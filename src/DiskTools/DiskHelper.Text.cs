@@ -536,24 +536,12 @@ namespace DiskTools {
         /// or 0xFFFFFFFF when the text cannot be converted or does not fit.
         /// </summary>
         public static uint ConvertText(ref TextSpan src, uint srcCode, ref TextBuilder dst, uint dstCode) {
-            uint ret;
-            try {
-                ret = ConvertEncoding(ref src, EncodingTables.Encodings[srcCode], ref dst, EncodingTables.Encodings[dstCode]);
-            }
-            catch {
-                ret = 0xFFFFFFFF;
-            }
+            uint ret = ConvertCaught(ref src, EncodingTables.Encodings[srcCode], ref dst, EncodingTables.Encodings[dstCode]);
             return ret;
         }
 
         public static uint ConvertEncoding(ref TextSpan ss, string srcName, ref TextBuilder owq, string dstName) {
-            uint ret;
-            try {
-                ret = ConvertEncoding(ref ss, GetEncoding(srcName), ref owq, GetEncoding(dstName));
-            }
-            catch {
-                ret = 0xFFFFFFFF;
-            }
+            uint ret = ConvertCaught(ref ss, GetEncoding(srcName), ref owq, GetEncoding(dstName));
             return ret;
         }
 
