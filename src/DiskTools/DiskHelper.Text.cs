@@ -1,6 +1,7 @@
 namespace DiskTools {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Text;
     using Buffers;
 
@@ -550,11 +551,9 @@ namespace DiskTools {
         /// 0xFFFFFFFF when they do not fit. Text the encodings reject throws.
         /// </summary>
         public static uint ConvertEncoding(ref TextSpan ss, Encoding src, ref TextBuilder owq, Encoding dst) {
-            byte[] input = new byte[ss.Length];
-            for (int i = 0; i < input.Length; i++) {
-                input[i] = ss.Data.Source.ReadByte(ss.Data.Offset + i);
-            }
-            byte[] output = dst.GetBytes(src.GetString(input));
+            MemoryStream input = new MemoryStream();
+            ss.Data.WriteTo(input, (int)ss.Length);
+            byte[] output = dst.GetBytes(src.GetString(input.ToArray()));
             uint ret = AppendBytes(ref owq, output);
             return ret;
         }

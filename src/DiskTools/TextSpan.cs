@@ -1,5 +1,6 @@
 namespace DiskTools {
     using System;
+    using System.IO;
     using System.Text;
     using Buffers;
 
@@ -33,11 +34,9 @@ namespace DiskTools {
         /// Decodes the Length bytes at Data from the encoding code.
         /// </summary>
         public string ToText(uint code) {
-            byte[] bytes = new byte[Length];
-            for (int i = 0; i < bytes.Length; i++) {
-                bytes[i] = Data.Source.ReadByte(Data.Offset + i);
-            }
-            return EncodingTables.Encodings[code].GetString(bytes);
+            MemoryStream bytes = new MemoryStream();
+            Data.WriteTo(bytes, (int)Length);
+            return EncodingTables.Encodings[code].GetString(bytes.ToArray());
         }
     }
 
