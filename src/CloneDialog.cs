@@ -123,7 +123,10 @@ namespace Buffers
       // Lets the user adjust the options. A nonzero result ends the clone without any message.
       result = DiskHelper.ShowOptions(options, null, this);
       if (result != 0)
+      {
+        Module.VixDiskLib_Disconnect(connection);
         return;
+      }
 
       args.Settings = options;
       args.SourcePath = request.acq;

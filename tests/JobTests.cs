@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Buffers;
@@ -161,6 +162,12 @@ namespace PluginTests
       Assert.Equal(3u, options.DiskType);
     }
 
+    // The connections and disks the VDDK stand-in holds open.
+    private static int OpenHandles()
+    {
+      return ((System.Collections.IDictionary)typeof(Buffers.Module).GetField("Handles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count;
+    }
+
     [Fact]
     public void ClonesThroughTheCloneDialog()
     {
@@ -169,11 +176,19 @@ namespace PluginTests
       int percent = -1;
       Func<object, object, Delegate, object, int> host = (state, owner, clone, cloneArgs) =>
         (int)clone.DynamicInvoke(cloneArgs, new Func<uint, uint, object, byte>((current, total, s) => { percent = (int)current; return 1; }), null);
-      int result;
+      int result, before = 0, leaked = -1;
+      // The first Clone is cancelled in the options dialog: the connection it opened is closed.
       using (new DialogDriver(
         Host.Accept,
         form => {
           Host.Find<TextBox>(form, b => true).Text = target;
+          before = OpenHandles();
+          Host.Button(form, "UdCloneButton").PerformClick();
+        },
+        Host.Accept,
+        form => ((Button)form.CancelButton).PerformClick(),
+        form => {
+          leaked = OpenHandles() - before;
           Host.Button(form, "UdCloneButton").PerformClick();
         },
         Host.Accept,
@@ -182,6 +197,7 @@ namespace PluginTests
         form => Host.Button(form, "UdCloseButton").PerformClick()))
         result = VMwareVmdkOfficial.QueryDisk(host, null, sourcePath, null);
       Assert.Equal(0, result);
+      Assert.Equal(0, leaked);
       Assert.Equal(100, percent);
       Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "original-flat.vmdk")), File.ReadAllBytes(Path.Combine(folder, "clone-flat.vmdk")));
       Assert.Contains("ddb.adapterType = \"lsilogic\"", File.ReadAllText(target));
