@@ -70,6 +70,7 @@ namespace Buffers
       {
         destinationTextBox.Text = dialog.FileName;
       }
+      dialog.Dispose();
     }
 
     private void CloneClick(Object sender, EventArgs e)

@@ -121,7 +121,7 @@ public abstract class ByteSink : ByteSource
             return index;
           this.WriteByte ((int)(offset + index), (byte)value);
         }
-      return count;
+      return index;
     }
 
     public abstract void WriteByte (

@@ -2144,6 +2144,8 @@ namespace DiskTools {
         public static int CompareConvertedChar(BytePtr ap, uint lap, uint time, BytePtr ct, uint lct, uint timect, byte ignoreCase, uint code) {
             MutableBytePtr ct0, ap0;
             int ret;
+            BytePtr apInput = ap;
+            uint lapInput = lap;
             ap0 = new MutableBytePtr(16);
             ct0 = new MutableBytePtr(16);
             if (code != time) {
@@ -2165,7 +2167,7 @@ namespace DiskTools {
                 p1.Data = ct;
                 p1.Length = lct;
                 if (ConvertText(ref p1, timect, ref pp, code) == 0xFFFFFFFF) {
-                    return CompareBytes(ap, lap, ct, lct);
+                    return CompareBytes(apInput, lapInput, ct, lct);
                 }
                 ct = MutableBytePtr.AsReadOnly(ref ct0);
                 lct = pp.Length;
