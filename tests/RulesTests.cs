@@ -113,6 +113,12 @@ namespace PluginTests
       Assert.False(ArrayCursor.IsEqual(new ArrayCursor(slots, 0), new ArrayCursor(slots, 1)));
       Assert.True(ArrayCursor.IsEqual(new ArrayCursor(slots, 1), new ArrayCursor(slots, 1)));
       Assert.True(ArrayCursor.IsEqual(default(ArrayCursor), null));
+      BytePtr[] items = new BytePtr[2];
+      Assert.True(ItemCursor.IsEqual(new ItemCursor(items, 1), new ItemCursor(items, 1)));
+      Assert.True(SourceSlice.AreEqual(new SourceSlice(buffer, 1, 1), new SourceSlice(buffer, 1, 1)));
+      Assert.True(SourceCursor.AreEqual(new SourceCursor(buffer, 1, 1), new SourceCursor(buffer, 1, 1)));
+      Cursor[] cells = new Cursor[2];
+      Assert.True(CellBuffer.AreEqual(new CellBuffer(cells, 1), new CellBuffer(cells, 1)));
     }
   }
 }
