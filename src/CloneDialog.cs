@@ -35,12 +35,12 @@ namespace Buffers
         topDivider = DialogLayout.CreateDivider(RangeForm.ScaleWidth(1), RangeForm.ScaleHeight(4), RangeForm.ScaleWidth(39));
         destinationLabel = DialogLayout.CreateLabel(1, 5, 10, 2, "UdDestFullPathLabel", 1);
         destinationTextBox = DialogLayout.CreateTextBox(1, 7, 34, 2, 2);
-        destinationButton = DialogLayout.amx(35, 7, 5, 2, "UdDestFullPathButton", 3);
+        destinationButton = DialogLayout.CreateButton(35, 7, 5, 2, "UdDestFullPathButton", 3);
         destinationButton.Click += new System.EventHandler(BrowseClick);
-        cloneButton = DialogLayout.amx(26, 10, 14, 2, "UdCloneButton", 4);
+        cloneButton = DialogLayout.CreateButton(26, 10, 14, 2, "UdCloneButton", 4);
         cloneButton.Click += new System.EventHandler(CloneClick);
         bottomDivider = DialogLayout.CreateDivider(RangeForm.ScaleWidth(1), RangeForm.ScaleHeight(13), RangeForm.ScaleWidth(39));
-        closeButton = DialogLayout.amx(33, 15, 7, 2, "UdCloseButton", 5);
+        closeButton = DialogLayout.CreateButton(33, 15, 7, 2, "UdCloseButton", 5);
         closeButton.Click += new System.EventHandler(CloseClick);
         this.Controls.Add(this.sourcePathLabel);
         this.Controls.Add(topDivider);
@@ -52,7 +52,7 @@ namespace Buffers
         this.Controls.Add(closeButton);
         // Enter closes the dialog instead of starting a clone.
         this.AcceptButton = closeButton;
-        sourcePathLabel.Text = request.acq;
+        sourcePathLabel.Text = request.Path;
         initialized = true;
       }
       finally
@@ -103,9 +103,9 @@ namespace Buffers
 
       options.DiskType = 0u;
       options.HwVersion = 0u;
-      // Maps the source disk's ack value to the AdapterType index used by the create tables. Unknown
-      // values fall back to 0.
-      switch (request.acs.ack)
+      // Maps the source disk's adapter type to the AdapterType index used by the create tables.
+      // Unknown values fall back to 0.
+      switch (request.Info.AdapterType)
       {
         case 1:
           options.AdapterType = 0u;
@@ -130,13 +130,13 @@ namespace Buffers
       }
 
       args.Settings = options;
-      args.SourcePath = request.acq;
-      args.SourceConnection = request.acr;
-      args.SourceInfo = request.acs;
+      args.SourcePath = request.Path;
+      args.SourceConnection = request.Connection;
+      args.SourceInfo = request.Info;
       args.DestPath = destinationTextBox.Text;
       args.DestConnection = connection;
       args.ErrorCode = 0ul;
-      result = request.aco.Invoke(request.acp, this, new CloneCallback(DiskHelper.CloneDisk), args);
+      result = request.Callback.Invoke(request.State, this, new CloneCallback(DiskHelper.CloneDisk), args);
       // The dialog created this connection, so it always disconnects after the clone call,
       // whatever the result.
       Module.VixDiskLib_Disconnect(connection);

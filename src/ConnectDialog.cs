@@ -71,9 +71,9 @@ namespace Buffers
           this.Controls.Add(vmSpecTextBox);
         }
         this.Controls.Add(DialogLayout.CreateDivider(RangeForm.ScaleWidth(1), RangeForm.ScaleHeight(bottom), RangeForm.ScaleWidth(39)));
-        System.Windows.Forms.Button okButton = DialogLayout.amx(24, bottom + 1, 7, 2, "ComOk", 21);
+        System.Windows.Forms.Button okButton = DialogLayout.CreateButton(24, bottom + 1, 7, 2, "ComOk", 21);
         okButton.Click += new System.EventHandler(OkClick);
-        System.Windows.Forms.Button cancelButton = DialogLayout.amx(33, bottom + 1, 7, 2, "ComCancel", 22);
+        System.Windows.Forms.Button cancelButton = DialogLayout.CreateButton(33, bottom + 1, 7, 2, "ComCancel", 22);
         cancelButton.DialogResult = DialogResult.Cancel;
         this.Controls.Add(localRadio);
         this.Controls.Add(remoteRadio);

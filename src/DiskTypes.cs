@@ -11,36 +11,36 @@ namespace Buffers
   public struct InfoGeometry
   {
     public UInt32 Cylinders;
-    public UInt32 ann;
-    public UInt32 ano;
+    public UInt32 Heads;
+    public UInt32 Sectors;
   }
 
   /// <summary>
   /// Managed copy of VDDK's disk info block, in its native layout so that Marshal.PtrToStructure
-  /// can fill it: aci is the physical geometry and ack the adapter type (1 IDE, 2 BusLogic, 3 LSI
-  /// Logic).
+  /// can fill it: PhysGeometry is the physical geometry and AdapterType the adapter type (1 IDE,
+  /// 2 BusLogic, 3 LSI Logic).
   /// </summary>
   [StructLayout(LayoutKind.Sequential)]
   public class DiskInfo
   {
     public InfoGeometry BiosGeometry;
-    public InfoGeometry aci;
+    public InfoGeometry PhysGeometry;
     public UInt64 Capacity;
-    public Int32 ack;
+    public Int32 AdapterType;
     public Int32 NumLinks;
     public IntPtr ParentFileNameHint;
     public IntPtr Uuid;
   }
 
   /// <summary>
-  /// Total sectors, heads (Extra1), sectors per track (Extra2) and sector size, in the order of the
-  /// host's uint[4] geometry.
+  /// Total sectors, heads, sectors per track and sector size, in the order of the host's uint[4]
+  /// geometry.
   /// </summary>
   public struct DiskGeometry
   {
     public UInt32 TotalSectors;
-    public UInt32 Extra1;
-    public UInt32 Extra2;
+    public UInt32 Heads;
+    public UInt32 SectorsPerTrack;
     public UInt32 SectorSize;
   }
 
@@ -78,7 +78,7 @@ namespace Buffers
     public UInt32 AdapterType;
     public UInt32 HwVersion;
 
-    public void abi(DiskOptions source)
+    public void CopyFrom(DiskOptions source)
     {
       DiskHelper.CopyFields(source, this);
     }
@@ -89,14 +89,14 @@ namespace Buffers
   /// </summary>
   public class CloneRequest
   {
-    public QueryCallback aco;
-    public Object acp;
-    public String acq;
-    public IntPtr acr;
-    public DiskInfo acs;
-    public Int32 act;
+    public QueryCallback Callback;
+    public Object State;
+    public String Path;
+    public IntPtr Connection;
+    public DiskInfo Info;
+    public Int32 Result;
 
-    public void acv(CloneRequest source)
+    public void CopyFrom(CloneRequest source)
     {
       DiskHelper.CopyFields(source, this);
     }

@@ -231,7 +231,7 @@ namespace Buffers
 		}
 
 		// ボタン。
-		public static Button amx(int x, int y, int cx, int cy, string st, int ti)
+		public static Button CreateButton(int x, int y, int cx, int cy, string st, int ti)
 		{
 			Button c = new Button();
 

@@ -135,7 +135,7 @@ namespace Buffers
             {
                 // The stored instance is kept and its contents are overwritten from value, so
                 // other holders of that element see the change.
-                this.Items[ this.Offset + index ].abi( value );
+                this.Items[ this.Offset + index ].CopyFrom( value );
             }
         }
     }

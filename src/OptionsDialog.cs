@@ -33,9 +33,9 @@ namespace Buffers
         int[] hwVersions = Array.ConvertAll(CloneTables.HwVersions, v => (int)v);
         hwVersionComboBox = AddList(5, "OdHwVersionLabel", "OdHwVersion", hwVersions, options.HwVersion, 4);
         this.Controls.Add(DialogLayout.CreateDivider(RangeForm.ScaleWidth(1), RangeForm.ScaleHeight(8), RangeForm.ScaleWidth(29)));
-        System.Windows.Forms.Button okButton = DialogLayout.amx(14, 9, 7, 2, "ComOk", 6);
+        System.Windows.Forms.Button okButton = DialogLayout.CreateButton(14, 9, 7, 2, "ComOk", 6);
         okButton.Click += new System.EventHandler(OkClick);
-        System.Windows.Forms.Button cancelButton = DialogLayout.amx(23, 9, 7, 2, "ComCancel", 7);
+        System.Windows.Forms.Button cancelButton = DialogLayout.CreateButton(23, 9, 7, 2, "ComCancel", 7);
         cancelButton.DialogResult = DialogResult.Cancel;
         this.Controls.Add(okButton);
         this.Controls.Add(cancelButton);

@@ -150,8 +150,8 @@ public static Int32 OpenDisk(Object session, String path, Byte readOnly, Object 
 public static void FillGeometry(Object session, ref DiskGeometry geometry) {
   DiskSession disk = (DiskSession)session;
   geometry.TotalSectors = (UInt32)disk.Info.Capacity;
-  geometry.Extra1 = disk.Info.aci.ann;
-  geometry.Extra2 = disk.Info.aci.ano;
+  geometry.Heads = disk.Info.PhysGeometry.Heads;
+  geometry.SectorsPerTrack = disk.Info.PhysGeometry.Sectors;
   // The sector size is always fixed at 512 bytes here. ValidateGeometry accepts only this value.
   geometry.SectorSize = 512u;
 }
@@ -160,8 +160,8 @@ public static void GetGeometry(Object session, UInt32[] values) {
   DiskGeometry geometry = default(DiskGeometry);
   FillGeometry(session, ref geometry);
   values[0] = geometry.TotalSectors;
-  values[1] = geometry.Extra1;
-  values[2] = geometry.Extra2;
+  values[1] = geometry.Heads;
+  values[2] = geometry.SectorsPerTrack;
   values[3] = geometry.SectorSize;
 }
 
@@ -390,17 +390,17 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
             // Heads and sectors are written only when the library chose values that differ from
             // the source. For example, 2,097,152 sectors with 16 heads and 63 sectors gives 2080
             // cylinders.
-            if (info.aci.ann != geometry.Extra1 || info.aci.ano != geometry.Extra2) {
-              cylinders = geometry.TotalSectors / (geometry.Extra1 * geometry.Extra2);
+            if (info.PhysGeometry.Heads != geometry.Heads || info.PhysGeometry.Sectors != geometry.SectorsPerTrack) {
+              cylinders = geometry.TotalSectors / (geometry.Heads * geometry.SectorsPerTrack);
               // For disk type 1, cylinders are capped at 16383.
               if (cylinders > 0x3fff && CloneTables.DiskTypes[(int)options.DiskType] == 1) cylinders = 0x3fff;
               error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.cylinders", cylinders.ToString());
               if (0ul == error) {
-                UInt32 heads = geometry.Extra1;
+                UInt32 heads = geometry.Heads;
                 error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.heads", heads.ToString());
               }
               if (0ul == error) {
-                UInt32 sectors = geometry.Extra2;
+                UInt32 sectors = geometry.SectorsPerTrack;
                 error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.sectors", sectors.ToString());
               }
               if (0ul != error) {
@@ -556,13 +556,13 @@ public static Int32 QueryDiskInfo(QueryCallback callback, Object callbackState, 
           Marshal.PtrToStructure(infoHandle, info);
           Module.VixDiskLib_Close(diskHandle);
           diskHandle = IntPtr.Zero;
-          request.aco = callback;
-          request.acp = callbackState;
-          request.acq = path;
-          request.acr = connection;
-          request.acs = info;
+          request.Callback = callback;
+          request.State = callbackState;
+          request.Path = path;
+          request.Connection = connection;
+          request.Info = info;
           if (DiskHelper.ShowCloneDialog(owner, request) != 0) {
-            result = request.act;
+            result = request.Result;
           } else {
             // Returns 1 when the owner's dialog step does not complete.
             result = 1;

@@ -233,12 +233,12 @@ namespace Buffers
         return DiskInvalid;
       Descriptor descriptor = open.Descriptor;
       DiskInfo value = new DiskInfo();
-      value.aci.Cylinders = descriptor.GetNumber("geometry.cylinders");
-      value.aci.ann = descriptor.GetNumber("geometry.heads");
-      value.aci.ano = descriptor.GetNumber("geometry.sectors");
-      value.BiosGeometry = value.aci;
+      value.PhysGeometry.Cylinders = descriptor.GetNumber("geometry.cylinders");
+      value.PhysGeometry.Heads = descriptor.GetNumber("geometry.heads");
+      value.PhysGeometry.Sectors = descriptor.GetNumber("geometry.sectors");
+      value.BiosGeometry = value.PhysGeometry;
       value.Capacity = descriptor.Capacity;
-      value.ack = Array.IndexOf(AdapterNames, descriptor.Get("adapterType")) + 1;
+      value.AdapterType = Array.IndexOf(AdapterNames, descriptor.Get("adapterType")) + 1;
       value.NumLinks = 1;
       info = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(DiskInfo)));
       Marshal.StructureToPtr(value, info, false);

@@ -785,21 +785,22 @@ namespace DiskTools {
 
         /// <summary>
         /// The four geometry fields travel in a uint[] so the callback can overwrite them in place.
-        /// They are copied back in the same order: total sectors, Extra1, Extra2, sector size.
+        /// They are copied back in the same order: total sectors, heads, sectors per track, sector
+        /// size.
         /// </summary>
         public static void QueryGeometry(OpenOptions ctx, ref DiskGeometry v) {
             uint[] args = new uint[4];
             args[0] = v.TotalSectors;
-            args[1] = v.Extra1;
-            args[2] = v.Extra2;
+            args[1] = v.Heads;
+            args[2] = v.SectorsPerTrack;
             args[3] = v.SectorSize;
             object[] objs = new object[2];
             objs[0] = ctx.State;
             objs[1] = args;
             ctx.ProgressCallback.DynamicInvoke(objs);
             v.TotalSectors = args[0];
-            v.Extra1 = args[1];
-            v.Extra2 = args[2];
+            v.Heads = args[1];
+            v.SectorsPerTrack = args[2];
             v.SectorSize = args[3];
         }
 
