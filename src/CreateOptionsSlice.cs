@@ -5,7 +5,7 @@ namespace Buffers
     /// <summary>
     ///   CreateOptions の配列と offset の組
     /// </summary>
-    public struct AkSlice
+    public struct CreateOptionsSlice
     {
 
         /// <summary>実体の配列</summary>
@@ -16,7 +16,7 @@ namespace Buffers
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public AkSlice(CreateOptions[] a, int o)
+        public CreateOptionsSlice(CreateOptions[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -28,7 +28,7 @@ namespace Buffers
         /// <summary>
         ///   指定要素数の配列を作る。配列の要素はインスタンスができてる。
         /// </summary>
-        public AkSlice(uint l)
+        public CreateOptionsSlice(uint l)
         {
 
             // Any failure, in allocation or in an element constructor, leaves Items null instead
@@ -53,15 +53,15 @@ namespace Buffers
         /// <summary>
         ///   ボックス化された値からコピーを作る。null なら既定値。
         /// </summary>
-        public static AkSlice FromObject( ValueType value )
+        public static CreateOptionsSlice FromObject( ValueType value )
         {
             if ( value == null )
             {
-                return new AkSlice();
+                return new CreateOptionsSlice();
             }
             // Unboxing copies the struct; the new value still shares the same array.
-            AkSlice other = ( AkSlice )value;
-            return new AkSlice( other.Items, other.Offset );
+            CreateOptionsSlice other = ( CreateOptionsSlice )value;
+            return new CreateOptionsSlice( other.Items, other.Offset );
         }
 
         /// <summary>
@@ -76,21 +76,21 @@ namespace Buffers
             }
             if ( a == null )
             {
-                return ( ( AkSlice )b ).Items == null;
+                return ( ( CreateOptionsSlice )b ).Items == null;
             }
             if ( b == null )
             {
-                return ( ( AkSlice )a ).Items == null;
+                return ( ( CreateOptionsSlice )a ).Items == null;
             }
-            AkSlice left = ( AkSlice )a;
-            AkSlice right = ( AkSlice )b;
+            CreateOptionsSlice left = ( CreateOptionsSlice )a;
+            CreateOptionsSlice right = ( CreateOptionsSlice )b;
             return IsEqual( ref left, ref right );
         }
 
         /// <summary>
         ///   同じ配列の同じ位置を指しているか
         /// </summary>
-        public static bool IsEqual( ref AkSlice a, ref AkSlice b )
+        public static bool IsEqual( ref CreateOptionsSlice a, ref CreateOptionsSlice b )
         {
             // Reference identity of the array plus equal offset, not element contents.
             return a.Items == b.Items && a.Offset == b.Offset;
@@ -107,7 +107,7 @@ namespace Buffers
         /// <summary>
         ///   IsEqual の否定
         /// </summary>
-        public static bool IsNotEqual( ref AkSlice a, ref AkSlice b )
+        public static bool IsNotEqual( ref CreateOptionsSlice a, ref CreateOptionsSlice b )
         {
             return !IsEqual( ref a, ref b );
         }
@@ -115,10 +115,10 @@ namespace Buffers
         /// <summary>
         ///   指定数だけ進めた位置
         /// </summary>
-        public static AkSlice Skip( ref AkSlice slice, int count )
+        public static CreateOptionsSlice Skip( ref CreateOptionsSlice slice, int count )
         {
             // No range check; an out-of-range offset fails only on access.
-            return new AkSlice( slice.Items, slice.Offset + count );
+            return new CreateOptionsSlice( slice.Items, slice.Offset + count );
         }
 
         /// <summary>

@@ -3,20 +3,20 @@ using System;
 namespace Buffers
 {
     /// <summary>
-    ///   ConnectSettings の配列と offset の組
+    ///   CloneRequest の配列と offset の組
     /// </summary>
-    public struct GSlice
+    public struct CloneRequestSlice
     {
 
         /// <summary>実体の配列</summary>
-        public ConnectSettings[] Items;
+        public CloneRequest[] Items;
         /// <summary>offset</summary>
         public int Offset;
 
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public GSlice(ConnectSettings[] a, int o)
+        public CloneRequestSlice(CloneRequest[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -28,19 +28,19 @@ namespace Buffers
         /// <summary>
         ///   指定要素数の配列を作る。配列の要素はインスタンスができてる。
         /// </summary>
-        public GSlice(uint l)
+        public CloneRequestSlice(uint l)
         {
 
             // Any failure, in allocation or in an element constructor, leaves Items null instead
             // of a partly filled array.
             try
             {
-                this.Items = new ConnectSettings[ l ];
+                this.Items = new CloneRequest[ l ];
                 for ( uint i = 0; i < l; ++i )
                 {
                     // Every slot gets its own instance, so the indexer setter always has an
                     // element to write into.
-                    this.Items[ i ] = new ConnectSettings();
+                    this.Items[ i ] = new CloneRequest();
                 }
             }
             catch ( Exception )
@@ -53,15 +53,15 @@ namespace Buffers
         /// <summary>
         ///   ボックス化された値からコピーを作る。null なら既定値。
         /// </summary>
-        public static GSlice FromObject( ValueType value )
+        public static CloneRequestSlice FromObject( ValueType value )
         {
             if ( value == null )
             {
-                return new GSlice();
+                return new CloneRequestSlice();
             }
             // Unboxing copies the struct; the new value still shares the same array.
-            GSlice other = ( GSlice )value;
-            return new GSlice( other.Items, other.Offset );
+            CloneRequestSlice other = ( CloneRequestSlice )value;
+            return new CloneRequestSlice( other.Items, other.Offset );
         }
 
         /// <summary>
@@ -76,21 +76,21 @@ namespace Buffers
             }
             if ( a == null )
             {
-                return ( ( GSlice )b ).Items == null;
+                return ( ( CloneRequestSlice )b ).Items == null;
             }
             if ( b == null )
             {
-                return ( ( GSlice )a ).Items == null;
+                return ( ( CloneRequestSlice )a ).Items == null;
             }
-            GSlice left = ( GSlice )a;
-            GSlice right = ( GSlice )b;
+            CloneRequestSlice left = ( CloneRequestSlice )a;
+            CloneRequestSlice right = ( CloneRequestSlice )b;
             return IsEqual( ref left, ref right );
         }
 
         /// <summary>
         ///   同じ配列の同じ位置を指しているか
         /// </summary>
-        public static bool IsEqual( ref GSlice a, ref GSlice b )
+        public static bool IsEqual( ref CloneRequestSlice a, ref CloneRequestSlice b )
         {
             // Reference identity of the array plus equal offset, not element contents.
             return a.Items == b.Items && a.Offset == b.Offset;
@@ -107,7 +107,7 @@ namespace Buffers
         /// <summary>
         ///   IsEqual の否定
         /// </summary>
-        public static bool IsNotEqual( ref GSlice a, ref GSlice b )
+        public static bool IsNotEqual( ref CloneRequestSlice a, ref CloneRequestSlice b )
         {
             return !IsEqual( ref a, ref b );
         }
@@ -115,16 +115,16 @@ namespace Buffers
         /// <summary>
         ///   指定数だけ進めた位置
         /// </summary>
-        public static GSlice Skip( ref GSlice slice, int count )
+        public static CloneRequestSlice Skip( ref CloneRequestSlice slice, int count )
         {
             // No range check; an out-of-range offset fails only on access.
-            return new GSlice( slice.Items, slice.Offset + count );
+            return new CloneRequestSlice( slice.Items, slice.Offset + count );
         }
 
         /// <summary>
         ///   offset からの位置の要素。設定は要素の内容を書き換える。
         /// </summary>
-        public ConnectSettings this[ int index ]
+        public CloneRequest this[ int index ]
         {
             get
             {

@@ -3,20 +3,20 @@ using System;
 namespace Buffers
 {
     /// <summary>
-    ///   OpenOptions の配列と offset の組
+    ///   DiskOptions の配列と offset の組
     /// </summary>
-    public struct AlSlice
+    public struct DiskOptionsSlice
     {
 
         /// <summary>実体の配列</summary>
-        public OpenOptions[] Items;
+        public DiskOptions[] Items;
         /// <summary>offset</summary>
         public int Offset;
 
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public AlSlice(OpenOptions[] a, int o)
+        public DiskOptionsSlice(DiskOptions[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -28,19 +28,19 @@ namespace Buffers
         /// <summary>
         ///   指定要素数の配列を作る。配列の要素はインスタンスができてる。
         /// </summary>
-        public AlSlice(uint l)
+        public DiskOptionsSlice(uint l)
         {
 
             // Any failure, in allocation or in an element constructor, leaves Items null instead
             // of a partly filled array.
             try
             {
-                this.Items = new OpenOptions[ l ];
+                this.Items = new DiskOptions[ l ];
                 for ( uint i = 0; i < l; ++i )
                 {
                     // Every slot gets its own instance, so the indexer setter always has an
                     // element to write into.
-                    this.Items[ i ] = new OpenOptions();
+                    this.Items[ i ] = new DiskOptions();
                 }
             }
             catch ( Exception )
@@ -53,15 +53,15 @@ namespace Buffers
         /// <summary>
         ///   ボックス化された値からコピーを作る。null なら既定値。
         /// </summary>
-        public static AlSlice FromObject( ValueType value )
+        public static DiskOptionsSlice FromObject( ValueType value )
         {
             if ( value == null )
             {
-                return new AlSlice();
+                return new DiskOptionsSlice();
             }
             // Unboxing copies the struct; the new value still shares the same array.
-            AlSlice other = ( AlSlice )value;
-            return new AlSlice( other.Items, other.Offset );
+            DiskOptionsSlice other = ( DiskOptionsSlice )value;
+            return new DiskOptionsSlice( other.Items, other.Offset );
         }
 
         /// <summary>
@@ -76,21 +76,21 @@ namespace Buffers
             }
             if ( a == null )
             {
-                return ( ( AlSlice )b ).Items == null;
+                return ( ( DiskOptionsSlice )b ).Items == null;
             }
             if ( b == null )
             {
-                return ( ( AlSlice )a ).Items == null;
+                return ( ( DiskOptionsSlice )a ).Items == null;
             }
-            AlSlice left = ( AlSlice )a;
-            AlSlice right = ( AlSlice )b;
+            DiskOptionsSlice left = ( DiskOptionsSlice )a;
+            DiskOptionsSlice right = ( DiskOptionsSlice )b;
             return IsEqual( ref left, ref right );
         }
 
         /// <summary>
         ///   同じ配列の同じ位置を指しているか
         /// </summary>
-        public static bool IsEqual( ref AlSlice a, ref AlSlice b )
+        public static bool IsEqual( ref DiskOptionsSlice a, ref DiskOptionsSlice b )
         {
             // Reference identity of the array plus equal offset, not element contents.
             return a.Items == b.Items && a.Offset == b.Offset;
@@ -107,15 +107,24 @@ namespace Buffers
         /// <summary>
         ///   IsEqual の否定
         /// </summary>
-        public static bool IsNotEqual( ref AlSlice a, ref AlSlice b )
+        public static bool IsNotEqual( ref DiskOptionsSlice a, ref DiskOptionsSlice b )
         {
             return !IsEqual( ref a, ref b );
         }
 
         /// <summary>
+        ///   指定数だけ進めた位置
+        /// </summary>
+        public static DiskOptionsSlice Skip( ref DiskOptionsSlice slice, int count )
+        {
+            // No range check; an out-of-range offset fails only on access.
+            return new DiskOptionsSlice( slice.Items, slice.Offset + count );
+        }
+
+        /// <summary>
         ///   offset からの位置の要素。設定は要素の内容を書き換える。
         /// </summary>
-        public OpenOptions this[ int index ]
+        public DiskOptions this[ int index ]
         {
             get
             {
@@ -124,9 +133,9 @@ namespace Buffers
             }
             set
             {
-                // The stored instance is kept and its contents are copied from value, so other
-                // holders of that element see the change.
-                this.Items[ this.Offset + index ].AssignFrom( value );
+                // The stored instance is kept and its contents are overwritten from value, so
+                // other holders of that element see the change.
+                this.Items[ this.Offset + index ].CopyFrom( value );
             }
         }
     }

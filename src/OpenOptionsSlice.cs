@@ -3,20 +3,20 @@ using System;
 namespace Buffers
 {
     /// <summary>
-    ///   DiskOptions の配列と offset の組
+    ///   OpenOptions の配列と offset の組
     /// </summary>
-    public struct MSlice
+    public struct OpenOptionsSlice
     {
 
         /// <summary>実体の配列</summary>
-        public DiskOptions[] Items;
+        public OpenOptions[] Items;
         /// <summary>offset</summary>
         public int Offset;
 
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public MSlice(DiskOptions[] a, int o)
+        public OpenOptionsSlice(OpenOptions[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -28,19 +28,19 @@ namespace Buffers
         /// <summary>
         ///   指定要素数の配列を作る。配列の要素はインスタンスができてる。
         /// </summary>
-        public MSlice(uint l)
+        public OpenOptionsSlice(uint l)
         {
 
             // Any failure, in allocation or in an element constructor, leaves Items null instead
             // of a partly filled array.
             try
             {
-                this.Items = new DiskOptions[ l ];
+                this.Items = new OpenOptions[ l ];
                 for ( uint i = 0; i < l; ++i )
                 {
                     // Every slot gets its own instance, so the indexer setter always has an
                     // element to write into.
-                    this.Items[ i ] = new DiskOptions();
+                    this.Items[ i ] = new OpenOptions();
                 }
             }
             catch ( Exception )
@@ -53,15 +53,15 @@ namespace Buffers
         /// <summary>
         ///   ボックス化された値からコピーを作る。null なら既定値。
         /// </summary>
-        public static MSlice FromObject( ValueType value )
+        public static OpenOptionsSlice FromObject( ValueType value )
         {
             if ( value == null )
             {
-                return new MSlice();
+                return new OpenOptionsSlice();
             }
             // Unboxing copies the struct; the new value still shares the same array.
-            MSlice other = ( MSlice )value;
-            return new MSlice( other.Items, other.Offset );
+            OpenOptionsSlice other = ( OpenOptionsSlice )value;
+            return new OpenOptionsSlice( other.Items, other.Offset );
         }
 
         /// <summary>
@@ -76,21 +76,21 @@ namespace Buffers
             }
             if ( a == null )
             {
-                return ( ( MSlice )b ).Items == null;
+                return ( ( OpenOptionsSlice )b ).Items == null;
             }
             if ( b == null )
             {
-                return ( ( MSlice )a ).Items == null;
+                return ( ( OpenOptionsSlice )a ).Items == null;
             }
-            MSlice left = ( MSlice )a;
-            MSlice right = ( MSlice )b;
+            OpenOptionsSlice left = ( OpenOptionsSlice )a;
+            OpenOptionsSlice right = ( OpenOptionsSlice )b;
             return IsEqual( ref left, ref right );
         }
 
         /// <summary>
         ///   同じ配列の同じ位置を指しているか
         /// </summary>
-        public static bool IsEqual( ref MSlice a, ref MSlice b )
+        public static bool IsEqual( ref OpenOptionsSlice a, ref OpenOptionsSlice b )
         {
             // Reference identity of the array plus equal offset, not element contents.
             return a.Items == b.Items && a.Offset == b.Offset;
@@ -107,24 +107,15 @@ namespace Buffers
         /// <summary>
         ///   IsEqual の否定
         /// </summary>
-        public static bool IsNotEqual( ref MSlice a, ref MSlice b )
+        public static bool IsNotEqual( ref OpenOptionsSlice a, ref OpenOptionsSlice b )
         {
             return !IsEqual( ref a, ref b );
         }
 
         /// <summary>
-        ///   指定数だけ進めた位置
-        /// </summary>
-        public static MSlice Skip( ref MSlice slice, int count )
-        {
-            // No range check; an out-of-range offset fails only on access.
-            return new MSlice( slice.Items, slice.Offset + count );
-        }
-
-        /// <summary>
         ///   offset からの位置の要素。設定は要素の内容を書き換える。
         /// </summary>
-        public DiskOptions this[ int index ]
+        public OpenOptions this[ int index ]
         {
             get
             {
@@ -133,9 +124,9 @@ namespace Buffers
             }
             set
             {
-                // The stored instance is kept and its contents are overwritten from value, so
-                // other holders of that element see the change.
-                this.Items[ this.Offset + index ].CopyFrom( value );
+                // The stored instance is kept and its contents are copied from value, so other
+                // holders of that element see the change.
+                this.Items[ this.Offset + index ].AssignFrom( value );
             }
         }
     }

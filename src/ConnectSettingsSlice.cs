@@ -3,20 +3,20 @@ using System;
 namespace Buffers
 {
     /// <summary>
-    ///   CloneRequest の配列と offset の組
+    ///   ConnectSettings の配列と offset の組
     /// </summary>
-    public struct TSlice
+    public struct ConnectSettingsSlice
     {
 
         /// <summary>実体の配列</summary>
-        public CloneRequest[] Items;
+        public ConnectSettings[] Items;
         /// <summary>offset</summary>
         public int Offset;
 
         /// <summary>
         ///   コンストラクタ
         /// </summary>
-        public TSlice(CloneRequest[] a, int o)
+        public ConnectSettingsSlice(ConnectSettings[] a, int o)
         {
             // The array is shared, not copied, so element changes are seen through every slice
             // over it.
@@ -28,19 +28,19 @@ namespace Buffers
         /// <summary>
         ///   指定要素数の配列を作る。配列の要素はインスタンスができてる。
         /// </summary>
-        public TSlice(uint l)
+        public ConnectSettingsSlice(uint l)
         {
 
             // Any failure, in allocation or in an element constructor, leaves Items null instead
             // of a partly filled array.
             try
             {
-                this.Items = new CloneRequest[ l ];
+                this.Items = new ConnectSettings[ l ];
                 for ( uint i = 0; i < l; ++i )
                 {
                     // Every slot gets its own instance, so the indexer setter always has an
                     // element to write into.
-                    this.Items[ i ] = new CloneRequest();
+                    this.Items[ i ] = new ConnectSettings();
                 }
             }
             catch ( Exception )
@@ -53,15 +53,15 @@ namespace Buffers
         /// <summary>
         ///   ボックス化された値からコピーを作る。null なら既定値。
         /// </summary>
-        public static TSlice FromObject( ValueType value )
+        public static ConnectSettingsSlice FromObject( ValueType value )
         {
             if ( value == null )
             {
-                return new TSlice();
+                return new ConnectSettingsSlice();
             }
             // Unboxing copies the struct; the new value still shares the same array.
-            TSlice other = ( TSlice )value;
-            return new TSlice( other.Items, other.Offset );
+            ConnectSettingsSlice other = ( ConnectSettingsSlice )value;
+            return new ConnectSettingsSlice( other.Items, other.Offset );
         }
 
         /// <summary>
@@ -76,21 +76,21 @@ namespace Buffers
             }
             if ( a == null )
             {
-                return ( ( TSlice )b ).Items == null;
+                return ( ( ConnectSettingsSlice )b ).Items == null;
             }
             if ( b == null )
             {
-                return ( ( TSlice )a ).Items == null;
+                return ( ( ConnectSettingsSlice )a ).Items == null;
             }
-            TSlice left = ( TSlice )a;
-            TSlice right = ( TSlice )b;
+            ConnectSettingsSlice left = ( ConnectSettingsSlice )a;
+            ConnectSettingsSlice right = ( ConnectSettingsSlice )b;
             return IsEqual( ref left, ref right );
         }
 
         /// <summary>
         ///   同じ配列の同じ位置を指しているか
         /// </summary>
-        public static bool IsEqual( ref TSlice a, ref TSlice b )
+        public static bool IsEqual( ref ConnectSettingsSlice a, ref ConnectSettingsSlice b )
         {
             // Reference identity of the array plus equal offset, not element contents.
             return a.Items == b.Items && a.Offset == b.Offset;
@@ -107,7 +107,7 @@ namespace Buffers
         /// <summary>
         ///   IsEqual の否定
         /// </summary>
-        public static bool IsNotEqual( ref TSlice a, ref TSlice b )
+        public static bool IsNotEqual( ref ConnectSettingsSlice a, ref ConnectSettingsSlice b )
         {
             return !IsEqual( ref a, ref b );
         }
@@ -115,16 +115,16 @@ namespace Buffers
         /// <summary>
         ///   指定数だけ進めた位置
         /// </summary>
-        public static TSlice Skip( ref TSlice slice, int count )
+        public static ConnectSettingsSlice Skip( ref ConnectSettingsSlice slice, int count )
         {
             // No range check; an out-of-range offset fails only on access.
-            return new TSlice( slice.Items, slice.Offset + count );
+            return new ConnectSettingsSlice( slice.Items, slice.Offset + count );
         }
 
         /// <summary>
         ///   offset からの位置の要素。設定は要素の内容を書き換える。
         /// </summary>
-        public CloneRequest this[ int index ]
+        public ConnectSettings this[ int index ]
         {
             get
             {
