@@ -19,7 +19,7 @@ public int Offset;
 public ArrayCursor(Slot[] items)
 {
 	Items = items;
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 public ArrayCursor(Slot[] items, int offset)
@@ -44,7 +44,7 @@ public ArrayCursor(uint count)
 {
 		Items = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -53,14 +53,14 @@ public static ArrayCursor FromValue(ValueType value)
 	ArrayCursor result;
 	// A null box yields the default cursor, with null Items and offset 0. Otherwise the box must
 	// hold an ArrayCursor, or the cast throws.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(ArrayCursor))) : (result=new ArrayCursor(((ArrayCursor)value).Items,((ArrayCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(ArrayCursor))) : (result=new ArrayCursor(((ArrayCursor)value).Items,((ArrayCursor)value).Offset)));
 }
 
 [SpecialName()]
 public static ref Slot FirstItemRef(ref ArrayCursor cursor)
 {
 	// Element 0 of the array, whatever the offset is. Throws on a null or empty array.
-	return ref cursor.Items[(int)(0U)];
+	return ref cursor.Items[0];
 }
 
 [SpecialName()]
@@ -69,7 +69,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal. If only one side is null, the result is true only when the other side's
 	// Items is null, so a null box equals a default cursor.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((ArrayCursor)left).Items,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((ArrayCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ArrayCursor)left).Items,(object)((ArrayCursor)right).Items) && ((ArrayCursor)left).Offset == ((ArrayCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((ArrayCursor)left).Items,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((ArrayCursor)right).Items,null) : (ReferenceEquals(((ArrayCursor)left).Items,((ArrayCursor)right).Items) && ((ArrayCursor)left).Offset == ((ArrayCursor)right).Offset))));
 }
 
 [SpecialName()]
@@ -78,21 +78,21 @@ public static bool IsEqual(ref ArrayCursor left, ref ArrayCursor right)
 {
 	// Identity of the array plus the offset. Cursors over equal contents in different arrays are
 	// not equal.
-	return ( ReferenceEquals((object)left.Items,(object)right.Items) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Items,right.Items) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref ArrayCursor left, ref ArrayCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]
@@ -118,7 +118,7 @@ public static ArrayCursor Next(ArrayCursor cursor)
 {
 	// Takes the cursor by value, so the caller's copy is unchanged. Only the returned cursor
 	// moves.
-	cursor.Offset = cursor.Offset + (int)(1U);
+	cursor.Offset = cursor.Offset + 1;
 	return cursor;
 }
 

@@ -28,7 +28,7 @@ public BlockCursor(uint count)
 	try
 {
 		Slots = new ValueSlot[(int)count];
-for (uint index = (uint)(0U);index < count;++index)
+for (uint index = 0;index < count;++index)
 {
 			Slots[(int)index] = new ValueSlot();
 }
@@ -37,7 +37,7 @@ for (uint index = (uint)(0U);index < count;++index)
 {
 		Slots = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -46,7 +46,7 @@ public static BlockCursor FromValue(ValueType value)
 	BlockCursor result;
 	// A null box yields default(BlockCursor). Any other box must hold a BlockCursor, or the cast
 	// throws.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(BlockCursor))) : (result=new BlockCursor(((BlockCursor)value).Slots,((BlockCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(BlockCursor))) : (result=new BlockCursor(((BlockCursor)value).Slots,((BlockCursor)value).Offset)));
 }
 
 [SpecialName()]
@@ -55,28 +55,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Slots. Otherwise the array
 	// identity and the offset must both match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((BlockCursor)left).Slots,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((BlockCursor)right).Slots,(object)null) : ((ReferenceEquals((object)((BlockCursor)left).Slots,(object)((BlockCursor)right).Slots) && ((BlockCursor)left).Offset == ((BlockCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((BlockCursor)left).Slots,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((BlockCursor)right).Slots,null) : (ReferenceEquals(((BlockCursor)left).Slots,((BlockCursor)right).Slots) && ((BlockCursor)left).Offset == ((BlockCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref BlockCursor left, ref BlockCursor right)
 {
-	return ( ReferenceEquals((object)left.Slots,(object)right.Slots) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Slots,right.Slots) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref BlockCursor left, ref BlockCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]

@@ -84,7 +84,7 @@ namespace Buffers
     /// </summary>
     public override void Compare(int index, ByteSource source, int sourceIndex, int count)
     {
-      IByteSource other = (Object)source as IByteSource;
+      IByteSource other = source as IByteSource;
       if (other == null)
       {
         base.Compare(index, source, sourceIndex, count);

@@ -23,7 +23,7 @@ public struct BytePtr
       if (object.ReferenceEquals (boxed, null))
         ptr = default (BytePtr);
       else
-        ptr = new BytePtr (((BytePtr)(object)boxed).Source, ((BytePtr)(object)boxed).Offset);
+        ptr = new BytePtr (((BytePtr)boxed).Source, ((BytePtr)boxed).Offset);
       return ptr;
     }
 
@@ -34,18 +34,18 @@ public struct BytePtr
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((BytePtr)(object)left).Source, null);
+          result = object.ReferenceEquals (((BytePtr)left).Source, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((BytePtr)(object)right).Source, null);
+            result = object.ReferenceEquals (((BytePtr)right).Source, null);
           else
-            result = ((object.ReferenceEquals (((BytePtr)(object)left).Source, ((BytePtr)(object)right).Source) && ((BytePtr)(object)left).Offset == ((BytePtr)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((BytePtr)left).Source, ((BytePtr)right).Source) && ((BytePtr)left).Offset == ((BytePtr)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref BytePtr left, ref BytePtr right)
     {
-      bool result = (object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset;
       return result;
     }
 
@@ -163,7 +163,7 @@ public struct MutableBytePtr
       if (object.ReferenceEquals (boxed, null))
         ptr = default (MutableBytePtr);
       else
-        ptr = new MutableBytePtr (((MutableBytePtr)(object)boxed).Sink, ((MutableBytePtr)(object)boxed).Offset);
+        ptr = new MutableBytePtr (((MutableBytePtr)boxed).Sink, ((MutableBytePtr)boxed).Offset);
       return ptr;
     }
 
@@ -174,18 +174,18 @@ public struct MutableBytePtr
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((MutableBytePtr)(object)left).Sink, null);
+          result = object.ReferenceEquals (((MutableBytePtr)left).Sink, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((MutableBytePtr)(object)right).Sink, null);
+            result = object.ReferenceEquals (((MutableBytePtr)right).Sink, null);
           else
-            result = ((object.ReferenceEquals (((MutableBytePtr)(object)left).Sink, ((MutableBytePtr)(object)right).Sink) && ((MutableBytePtr)(object)left).Offset == ((MutableBytePtr)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((MutableBytePtr)left).Sink, ((MutableBytePtr)right).Sink) && ((MutableBytePtr)left).Offset == ((MutableBytePtr)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref MutableBytePtr left, ref MutableBytePtr right)
     {
-      bool result = (object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset;
       return result;
     }
 

@@ -18,7 +18,7 @@ public int Offset;
 public EntryCursor(Entry[] entries)
 {
 	Entries = entries;
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 public EntryCursor(Entry[] entries, int offset)
@@ -40,7 +40,7 @@ public EntryCursor(uint count)
 {
 		Entries = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -48,14 +48,14 @@ public static EntryCursor FromValue(ValueType value)
 {
 	EntryCursor result;
 	// A null box gives default(EntryCursor). Any other box must hold an EntryCursor.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(EntryCursor))) : (result=new EntryCursor(((EntryCursor)value).Entries,((EntryCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(EntryCursor))) : (result=new EntryCursor(((EntryCursor)value).Entries,((EntryCursor)value).Offset)));
 }
 
 [SpecialName()]
 public static ref Entry FirstEntryRef(ref EntryCursor cursor)
 {
 	// Returns element 0, whatever Offset is. Throws on a null or empty array.
-	return ref cursor.Entries[(int)(0U)];
+	return ref cursor.Entries[0];
 }
 
 [SpecialName()]
@@ -64,28 +64,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Entries is null. Otherwise same array instance and same
 	// offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((EntryCursor)left).Entries,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((EntryCursor)right).Entries,(object)null) : ((ReferenceEquals((object)((EntryCursor)left).Entries,(object)((EntryCursor)right).Entries) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((EntryCursor)left).Entries,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((EntryCursor)right).Entries,null) : (ReferenceEquals(((EntryCursor)left).Entries,((EntryCursor)right).Entries) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref EntryCursor left, ref EntryCursor right)
 {
-	return ( ReferenceEquals((object)left.Entries,(object)right.Entries) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Entries,right.Entries) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref EntryCursor left, ref EntryCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]
@@ -110,7 +110,7 @@ public int GetOffset()
 public static EntryCursor Next(EntryCursor cursor)
 {
 	// Only the returned copy advances.
-	cursor.Offset = cursor.Offset + (int)(1U);
+	cursor.Offset = cursor.Offset + 1;
 	return cursor;
 }
 

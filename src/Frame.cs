@@ -46,7 +46,7 @@ public Frame()
 {
 	Header=default(FrameHeader);
 	Storage=default(MutableBytePtr);
-	Length=(uint)(0U);
+	Length=0;
 	Tag=null;
 	// Context is readonly, so each frame keeps this one cursor for its lifetime.
 	Context=new Cursor();

@@ -30,7 +30,7 @@ public FrameCursor(uint count)
 	try
 {
 		Frames = new Frame[(int)count];
-for (uint index = (uint)(0U);index < count;++index)
+for (uint index = 0;index < count;++index)
 {
 			Frames[(int)index] = new Frame();
 }
@@ -39,7 +39,7 @@ for (uint index = (uint)(0U);index < count;++index)
 {
 		Frames = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -47,7 +47,7 @@ public static FrameCursor FromValue(ValueType value)
 {
 	FrameCursor result;
 	// A null box gives a default cursor with null Frames. Any other box must hold a FrameCursor.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(FrameCursor))) : (result=new FrameCursor(((FrameCursor)value).Frames,((FrameCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(FrameCursor))) : (result=new FrameCursor(((FrameCursor)value).Frames,((FrameCursor)value).Offset)));
 }
 
 [SpecialName()]
@@ -56,7 +56,7 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box counts as equal to a cursor whose Frames is null. Otherwise both the array
 	// identity and the offset must match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((FrameCursor)left).Frames,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((FrameCursor)right).Frames,(object)null) : ((ReferenceEquals((object)((FrameCursor)left).Frames,(object)((FrameCursor)right).Frames) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((FrameCursor)left).Frames,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((FrameCursor)right).Frames,null) : (ReferenceEquals(((FrameCursor)left).Frames,((FrameCursor)right).Frames) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset))));
 }
 
 [SpecialName()]
@@ -64,21 +64,21 @@ public static bool IsEqual(ValueType left, ValueType right)
 public static bool IsEqual(ref FrameCursor left, ref FrameCursor right)
 {
 	// The arrays must be the same instance, not just hold the same contents.
-	return ( ReferenceEquals((object)left.Frames,(object)right.Frames) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Frames,right.Frames) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref FrameCursor left, ref FrameCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [IndexerName("FrameAt")]

@@ -18,7 +18,7 @@ public int Offset;
 public ItemCursor(BytePtr[] items)
 {
 	Items = items;
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 public ItemCursor(BytePtr[] items, int offset)
@@ -41,7 +41,7 @@ public ItemCursor(uint count)
 {
 		Items = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -49,14 +49,14 @@ public static ItemCursor FromValue(ValueType value)
 {
 	ItemCursor result;
 	// A null box gives default(ItemCursor). Any other box must hold an ItemCursor.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(ItemCursor))) : (result=new ItemCursor(((ItemCursor)value).Items,((ItemCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(ItemCursor))) : (result=new ItemCursor(((ItemCursor)value).Items,((ItemCursor)value).Offset)));
 }
 
 [SpecialName()]
 public static ref BytePtr FirstItemRef(ref ItemCursor cursor)
 {
 	// Always element 0, whatever Offset is. Throws on a null or empty array.
-	return ref cursor.Items[(int)(0U)];
+	return ref cursor.Items[0];
 }
 
 [SpecialName()]
@@ -65,28 +65,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Items. Otherwise same array
 	// and same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((ItemCursor)left).Items,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((ItemCursor)right).Items,(object)null) : ((ReferenceEquals((object)((ItemCursor)left).Items,(object)((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((ItemCursor)left).Items,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((ItemCursor)right).Items,null) : (ReferenceEquals(((ItemCursor)left).Items,((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref ItemCursor left, ref ItemCursor right)
 {
-	return ( ReferenceEquals((object)left.Items,(object)right.Items) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Items,right.Items) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref ItemCursor left, ref ItemCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]
@@ -111,7 +111,7 @@ public int GetOffset()
 public static ItemCursor Next(ItemCursor cursor)
 {
 	// Changes only the local copy. Use the return value.
-	cursor.Offset = cursor.Offset + (int)(1U);
+	cursor.Offset = cursor.Offset + 1;
 	return cursor;
 }
 

@@ -28,7 +28,7 @@ public NodeCursor(uint count)
 	try
 {
 		Nodes = new WriteProgressState[(int)count];
-for (uint index = (uint)(0U);index < count;++index)
+for (uint index = 0;index < count;++index)
 {
 			Nodes[(int)index] = new WriteProgressState();
 }
@@ -37,7 +37,7 @@ for (uint index = (uint)(0U);index < count;++index)
 {
 		Nodes = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -45,7 +45,7 @@ public static NodeCursor FromValue(ValueType value)
 {
 	NodeCursor result;
 	// A null box yields default(NodeCursor). Any other box must hold a NodeCursor.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(NodeCursor))) : (result=new NodeCursor(((NodeCursor)value).Nodes,((NodeCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(NodeCursor))) : (result=new NodeCursor(((NodeCursor)value).Nodes,((NodeCursor)value).Offset)));
 }
 
 [SpecialName()]
@@ -54,28 +54,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Nodes is null. Otherwise the array identity and the offset
 	// must both match.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((NodeCursor)left).Nodes,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((NodeCursor)right).Nodes,(object)null) : ((ReferenceEquals((object)((NodeCursor)left).Nodes,(object)((NodeCursor)right).Nodes) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((NodeCursor)left).Nodes,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((NodeCursor)right).Nodes,null) : (ReferenceEquals(((NodeCursor)left).Nodes,((NodeCursor)right).Nodes) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref NodeCursor left, ref NodeCursor right)
 {
-	return ( ReferenceEquals((object)left.Nodes,(object)right.Nodes) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Nodes,right.Nodes) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref NodeCursor left, ref NodeCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]

@@ -18,7 +18,7 @@ public int Offset;
 public RecordCursor(Record[] records)
 {
 	Records = records;
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 public RecordCursor(Record[] records, int offset)
@@ -41,7 +41,7 @@ public RecordCursor(uint count)
 {
 		Records = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -49,14 +49,14 @@ public static RecordCursor FromValue(ValueType value)
 {
 	RecordCursor result;
 	// A null box yields default(RecordCursor), with null Records and offset 0.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(RecordCursor))) : (result=new RecordCursor(((RecordCursor)value).Records,((RecordCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(RecordCursor))) : (result=new RecordCursor(((RecordCursor)value).Records,((RecordCursor)value).Offset)));
 }
 
 [SpecialName()]
 public static ref Record FirstRecordRef(ref RecordCursor cursor)
 {
 	// Ignores Offset and always returns element 0.
-	return ref cursor.Records[(int)(0U)];
+	return ref cursor.Records[0];
 }
 
 [SpecialName()]
@@ -65,28 +65,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// A null box equals a cursor whose Records is null. Two non-null cursors need the same array
 	// instance and the same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((RecordCursor)left).Records,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((RecordCursor)right).Records,(object)null) : ((ReferenceEquals((object)((RecordCursor)left).Records,(object)((RecordCursor)right).Records) && ((RecordCursor)left).Offset == ((RecordCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((RecordCursor)left).Records,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((RecordCursor)right).Records,null) : (ReferenceEquals(((RecordCursor)left).Records,((RecordCursor)right).Records) && ((RecordCursor)left).Offset == ((RecordCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref RecordCursor left, ref RecordCursor right)
 {
-	return ( ReferenceEquals((object)left.Records,(object)right.Records) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Records,right.Records) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref RecordCursor left, ref RecordCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]
@@ -111,7 +111,7 @@ public int GetOffset()
 public static RecordCursor Next(RecordCursor cursor)
 {
 	// The argument is a copy, so the caller's cursor stays where it was.
-	cursor.Offset = cursor.Offset + (int)(1U);
+	cursor.Offset = cursor.Offset + 1;
 	return cursor;
 }
 

@@ -176,7 +176,7 @@ public struct ULongSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (ULongSpan);
       else
-        span = new ULongSpan (((ULongSpan)(object)boxed).Source, ((ULongSpan)(object)boxed).Offset);
+        span = new ULongSpan (((ULongSpan)boxed).Source, ((ULongSpan)boxed).Offset);
       return span;
     }
 
@@ -191,18 +191,18 @@ public struct ULongSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((ULongSpan)(object)left).Source, null);
+          result = object.ReferenceEquals (((ULongSpan)left).Source, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((ULongSpan)(object)right).Source, null);
+            result = object.ReferenceEquals (((ULongSpan)right).Source, null);
           else
-            result = ((object.ReferenceEquals (((ULongSpan)(object)left).Source, ((ULongSpan)(object)right).Source) && ((ULongSpan)(object)left).Offset == ((ULongSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((ULongSpan)left).Source, ((ULongSpan)right).Source) && ((ULongSpan)left).Offset == ((ULongSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref ULongSpan left, ref ULongSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset;
       return result;
     }
 
@@ -337,7 +337,7 @@ public struct MutableULongSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (MutableULongSpan);
       else
-        span = new MutableULongSpan (((MutableULongSpan)(object)boxed).Sink, ((MutableULongSpan)(object)boxed).Offset);
+        span = new MutableULongSpan (((MutableULongSpan)boxed).Sink, ((MutableULongSpan)boxed).Offset);
       return span;
     }
 
@@ -348,18 +348,18 @@ public struct MutableULongSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((MutableULongSpan)(object)left).Sink, null);
+          result = object.ReferenceEquals (((MutableULongSpan)left).Sink, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((MutableULongSpan)(object)right).Sink, null);
+            result = object.ReferenceEquals (((MutableULongSpan)right).Sink, null);
           else
-            result = ((object.ReferenceEquals (((MutableULongSpan)(object)left).Sink, ((MutableULongSpan)(object)right).Sink) && ((MutableULongSpan)(object)left).Offset == ((MutableULongSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((MutableULongSpan)left).Sink, ((MutableULongSpan)right).Sink) && ((MutableULongSpan)left).Offset == ((MutableULongSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref MutableULongSpan left, ref MutableULongSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset;
       return result;
     }
 
@@ -507,7 +507,7 @@ public struct UIntSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (UIntSpan);
       else
-        span = new UIntSpan (((UIntSpan)(object)boxed).Source, ((UIntSpan)(object)boxed).Offset);
+        span = new UIntSpan (((UIntSpan)boxed).Source, ((UIntSpan)boxed).Offset);
       return span;
     }
 
@@ -518,18 +518,18 @@ public struct UIntSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((UIntSpan)(object)left).Source, null);
+          result = object.ReferenceEquals (((UIntSpan)left).Source, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((UIntSpan)(object)right).Source, null);
+            result = object.ReferenceEquals (((UIntSpan)right).Source, null);
           else
-            result = ((object.ReferenceEquals (((UIntSpan)(object)left).Source, ((UIntSpan)(object)right).Source) && ((UIntSpan)(object)left).Offset == ((UIntSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((UIntSpan)left).Source, ((UIntSpan)right).Source) && ((UIntSpan)left).Offset == ((UIntSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref UIntSpan left, ref UIntSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset;
       return result;
     }
 
@@ -642,7 +642,7 @@ public struct MutableUIntSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (MutableUIntSpan);
       else
-        span = new MutableUIntSpan (((MutableUIntSpan)(object)boxed).Sink, ((MutableUIntSpan)(object)boxed).Offset);
+        span = new MutableUIntSpan (((MutableUIntSpan)boxed).Sink, ((MutableUIntSpan)boxed).Offset);
       return span;
     }
 
@@ -653,18 +653,18 @@ public struct MutableUIntSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((MutableUIntSpan)(object)left).Sink, null);
+          result = object.ReferenceEquals (((MutableUIntSpan)left).Sink, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((MutableUIntSpan)(object)right).Sink, null);
+            result = object.ReferenceEquals (((MutableUIntSpan)right).Sink, null);
           else
-            result = ((object.ReferenceEquals (((MutableUIntSpan)(object)left).Sink, ((MutableUIntSpan)(object)right).Sink) && ((MutableUIntSpan)(object)left).Offset == ((MutableUIntSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((MutableUIntSpan)left).Sink, ((MutableUIntSpan)right).Sink) && ((MutableUIntSpan)left).Offset == ((MutableUIntSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref MutableUIntSpan left, ref MutableUIntSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset;
       return result;
     }
 
@@ -821,7 +821,7 @@ public struct UShortSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (UShortSpan);
       else
-        span = new UShortSpan (((UShortSpan)(object)boxed).Source, ((UShortSpan)(object)boxed).Offset);
+        span = new UShortSpan (((UShortSpan)boxed).Source, ((UShortSpan)boxed).Offset);
       return span;
     }
 
@@ -832,18 +832,18 @@ public struct UShortSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((UShortSpan)(object)left).Source, null);
+          result = object.ReferenceEquals (((UShortSpan)left).Source, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((UShortSpan)(object)right).Source, null);
+            result = object.ReferenceEquals (((UShortSpan)right).Source, null);
           else
-            result = ((object.ReferenceEquals (((UShortSpan)(object)left).Source, ((UShortSpan)(object)right).Source) && ((UShortSpan)(object)left).Offset == ((UShortSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((UShortSpan)left).Source, ((UShortSpan)right).Source) && ((UShortSpan)left).Offset == ((UShortSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref UShortSpan left, ref UShortSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Source, right.Source) && left.Offset == right.Offset;
       return result;
     }
 
@@ -965,7 +965,7 @@ public struct MutableUShortSpan
       if (object.ReferenceEquals (boxed, null))
         span = default (MutableUShortSpan);
       else
-        span = new MutableUShortSpan (((MutableUShortSpan)(object)boxed).Sink, ((MutableUShortSpan)(object)boxed).Offset);
+        span = new MutableUShortSpan (((MutableUShortSpan)boxed).Sink, ((MutableUShortSpan)boxed).Offset);
       return span;
     }
 
@@ -976,18 +976,18 @@ public struct MutableUShortSpan
         result = true;
       else
         if (object.ReferenceEquals (right, null))
-          result = object.ReferenceEquals (((MutableUShortSpan)(object)left).Sink, null);
+          result = object.ReferenceEquals (((MutableUShortSpan)left).Sink, null);
         else
           if (object.ReferenceEquals (left, null))
-            result = object.ReferenceEquals (((MutableUShortSpan)(object)right).Sink, null);
+            result = object.ReferenceEquals (((MutableUShortSpan)right).Sink, null);
           else
-            result = ((object.ReferenceEquals (((MutableUShortSpan)(object)left).Sink, ((MutableUShortSpan)(object)right).Sink) && ((MutableUShortSpan)(object)left).Offset == ((MutableUShortSpan)(object)right).Offset) ? 1 : 0) != 0;
+            result = object.ReferenceEquals (((MutableUShortSpan)left).Sink, ((MutableUShortSpan)right).Sink) && ((MutableUShortSpan)left).Offset == ((MutableUShortSpan)right).Offset;
       return result;
     }
 
     public static bool IsEqual (ref MutableUShortSpan left, ref MutableUShortSpan right)
     {
-      bool result = (object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset ? 1 : 0) != 0;
+      bool result = object.ReferenceEquals (left.Sink, right.Sink) && left.Offset == right.Offset;
       return result;
     }
 

@@ -18,7 +18,7 @@ public int Offset;
 public TokenCursor(Token[] tokens)
 {
 	Tokens = tokens;
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 public TokenCursor(Token[] tokens, int offset)
@@ -41,7 +41,7 @@ public TokenCursor(uint count)
 {
 		Tokens = null;
 }
-	Offset = (int)(0U);
+	Offset = 0;
 }
 
 [SpecialName()]
@@ -49,14 +49,14 @@ public static TokenCursor FromValue(ValueType value)
 {
 	TokenCursor result;
 	// A null box gives default(TokenCursor). Any other box must hold a TokenCursor.
-	return ( ReferenceEquals((object)value,(object)null) ? (result=(default(TokenCursor))) : (result=new TokenCursor(((TokenCursor)value).Tokens,((TokenCursor)value).Offset)));
+	return ( ReferenceEquals(value,null) ? (result=(default(TokenCursor))) : (result=new TokenCursor(((TokenCursor)value).Tokens,((TokenCursor)value).Offset)));
 }
 
 [SpecialName()]
 public static ref Token FirstTokenRef(ref TokenCursor cursor)
 {
 	// Always element 0, whatever Offset is. Throws on a null or empty array.
-	return ref cursor.Tokens[(int)(0U)];
+	return ref cursor.Tokens[0];
 }
 
 [SpecialName()]
@@ -65,28 +65,28 @@ public static bool IsEqual(ValueType left, ValueType right)
 {
 	// Two nulls are equal, and a null box equals a cursor with null Tokens. Otherwise same array
 	// instance and same offset.
-	return ( (ReferenceEquals((object)left,(object)null) && ReferenceEquals((object)right,(object)null)) ? true : ( ReferenceEquals((object)right,(object)null) ? (ReferenceEquals((object)((TokenCursor)left).Tokens,(object)null)) : ( ReferenceEquals((object)left,(object)null) ? ReferenceEquals((object)((TokenCursor)right).Tokens,(object)null) : ((ReferenceEquals((object)((TokenCursor)left).Tokens,(object)((TokenCursor)right).Tokens) && ((TokenCursor)left).Offset == ((TokenCursor)right).Offset ? 1 : 0))!=0)));
+	return ( (ReferenceEquals(left,null) && ReferenceEquals(right,null)) ? true : ( ReferenceEquals(right,null) ? (ReferenceEquals(((TokenCursor)left).Tokens,null)) : ( ReferenceEquals(left,null) ? ReferenceEquals(((TokenCursor)right).Tokens,null) : (ReferenceEquals(((TokenCursor)left).Tokens,((TokenCursor)right).Tokens) && ((TokenCursor)left).Offset == ((TokenCursor)right).Offset))));
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsEqual(ref TokenCursor left, ref TokenCursor right)
 {
-	return ( ReferenceEquals((object)left.Tokens,(object)right.Tokens) && left.Offset == right.Offset ? 1 : 0)!=0;
+	return ReferenceEquals(left.Tokens,right.Tokens) && left.Offset == right.Offset;
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ValueType left, ValueType right)
 {
-	return ( IsEqual(left,right) ? false : true);
+	return !IsEqual(left,right);
 }
 
 [SpecialName()]
 [return: MarshalAs(UnmanagedType.U1)]
 public static bool IsNotEqual(ref TokenCursor left, ref TokenCursor right)
 {
-	return ( IsEqual(ref left,ref right) ? false : true);
+	return !IsEqual(ref left,ref right);
 }
 
 [SpecialName()]
@@ -111,7 +111,7 @@ public int GetOffset()
 public static TokenCursor Next(TokenCursor cursor)
 {
 	// Returns the moved copy. The caller's cursor does not change.
-	cursor.Offset = cursor.Offset + (int)(1U);
+	cursor.Offset = cursor.Offset + 1;
 	return cursor;
 }
 

@@ -170,16 +170,16 @@ public static void GetGeometry(Object session, UInt32[] values) {
 /// must hold sectorCount * 512 bytes from that offset.
 /// </summary>
 public static unsafe UInt64 ReadSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, MutableBytePtr block) {
-  ByteArrayBuffer buffer = (Object)block.Sink as ByteArrayBuffer;
-  byte[] bytes = (Object)buffer.GetBackingArray() as byte[];
+  ByteArrayBuffer buffer = block.Sink as ByteArrayBuffer;
+  byte[] bytes = buffer.GetBackingArray() as byte[];
   fixed (byte* pointer = &bytes[block.Offset]) {
     return Module.VixDiskLib_Read(handle, startSector, sectorCount, pointer);
   }
 }
 
 public static unsafe UInt64 WriteSectors(IntPtr handle, UInt64 startSector, UInt64 sectorCount, BytePtr block) {
-  ByteArrayBuffer buffer = (Object)block.Source as ByteArrayBuffer;
-  byte[] bytes = (Object)buffer.GetBackingArray() as byte[];
+  ByteArrayBuffer buffer = block.Source as ByteArrayBuffer;
+  byte[] bytes = buffer.GetBackingArray() as byte[];
   fixed (byte* pointer = &bytes[block.Offset]) {
     return Module.VixDiskLib_Write(handle, startSector, sectorCount, pointer);
   }

@@ -753,7 +753,7 @@ namespace DiskTools {
             objs[2] = numSectors;
             byte[] bytes = new byte[1];
             bytes[0] = byRetbuf;
-            objs[3] = ((object)(bytes));
+            objs[3] = bytes;
             objs[4] = PackPointer(buf);
             ret = (int)(ctx.Callback.DynamicInvoke(objs));
             byRetbuf = bytes[0];
@@ -1268,8 +1268,8 @@ namespace DiskTools {
         public static object[] PackPointer(BytePtr p) {
             object[] ret;
             byte[] b;
-            ByteArrayBuffer buffer = (object)p.Source as ByteArrayBuffer;
-            b = (object)buffer.GetBackingArray() as byte[];
+            ByteArrayBuffer buffer = p.Source as ByteArrayBuffer;
+            b = buffer.GetBackingArray() as byte[];
             ret = new object[2];
             ret[0] = b;
             ret[1] = p.Offset;
@@ -1290,8 +1290,8 @@ namespace DiskTools {
         public static object[] PackMutablePointer(MutableBytePtr p) {
             object[] ret;
             byte[] b;
-            ByteArrayBuffer buffer = (object)p.Sink as ByteArrayBuffer;
-            b = (object)buffer.GetBackingArray() as byte[];
+            ByteArrayBuffer buffer = p.Sink as ByteArrayBuffer;
+            b = buffer.GetBackingArray() as byte[];
             ret = new object[2];
             ret[0] = b;
             ret[1] = p.Offset;
@@ -1438,7 +1438,7 @@ namespace DiskTools {
                     for (uint i = 0; i < sa.RangeStart; i++) {
                         ndata.Items[ndata.Position + (int)i] = sa.Segment.Items[sa.Segment.Position + (int)i];
                     }
-                    Release((object)sa.Segment);
+                    Release(sa.Segment);
                     sa.Segment = ndata;
                     sa.RangeEnd = nsize;
                     ret = 1;
@@ -1449,7 +1449,7 @@ namespace DiskTools {
 
         public static void ClearCursor(Cursor sa) {
             if (ObjectSegment.IsNotEqual(sa.Segment, null)) {
-                Release((object)sa.Segment);
+                Release(sa.Segment);
             }
             ResetCursor(sa);
         }
