@@ -223,14 +223,12 @@ namespace Buffers
 
         public static ValueSlot Identity(ValueSlot slot)
         {
-            ValueSlot ret = slot;
-            return ret;
+            return slot;
         }
         public ValueSlot Attach(ValueSlot slot)
         {
             DiskHelper.CopyFields(Identity(slot), this);
-            ValueSlot ret = this;
-            return ret;
+            return this;
         }
     }
     internal class PackedRecord

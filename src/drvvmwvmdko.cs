@@ -16,19 +16,16 @@ public static UInt64 LastError = 0ul;
 public static readonly ConnectSettings SyncLock = new ConnectSettings();
 
 public static string GetProductName() {
-  string name = "VMware Virtual Disk Development Kit";
-  return name;
+  return "VMware Virtual Disk Development Kit";
 }
 
 public static UInt32 GetOpenFlags() {
-  UInt32 flags = 0;
-  return flags;
+  return 0;
 }
 
 public static UInt32 GetDefaultChunkSize() {
   // Returns 1280.
-  UInt32 size = 256 * 5;
-  return size;
+  return 256 * 5;
 }
 
 public static Object CreateContext() {
@@ -396,12 +393,10 @@ public static Int32 CreateDiskCore(String path, OpenOptions source, CreateOption
               if (cylinders > 0x3fff && CloneTables.DiskTypes[(int)options.DiskType] == 1) cylinders = 0x3fff;
               error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.cylinders", cylinders.ToString());
               if (0ul == error) {
-                UInt32 heads = geometry.Heads;
-                error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.heads", heads.ToString());
+                error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.heads", geometry.Heads.ToString());
               }
               if (0ul == error) {
-                UInt32 sectors = geometry.SectorsPerTrack;
-                error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.sectors", sectors.ToString());
+                error = Module.VixDiskLib_WriteMetadata(diskHandle, "geometry.sectors", geometry.SectorsPerTrack.ToString());
               }
               if (0ul != error) {
                 result = -215;

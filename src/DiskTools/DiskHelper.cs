@@ -236,33 +236,27 @@ namespace DiskTools {
         /// little-endian host. Only the big-endian helpers swap.
         /// </summary>
         public static ushort ToLittleEndian16(ushort v) {
-            ushort u = v;
-            return u;
+            return v;
         }
 
         public static ushort FromLittleEndian16(ushort v) {
-            ushort u = v;
-            return u;
+            return v;
         }
 
         public static uint ToLittleEndian32(uint v) {
-            uint u = v;
-            return u;
+            return v;
         }
 
         public static uint FromLittleEndian32(uint v) {
-            uint u = v;
-            return u;
+            return v;
         }
 
         public static ulong ToLittleEndian64(ulong v) {
-            ulong u = v;
-            return u;
+            return v;
         }
 
         public static ulong FromLittleEndian64(ulong v) {
-            ulong u = v;
-            return u;
+            return v;
         }
 
         /// <summary>
@@ -722,8 +716,7 @@ namespace DiskTools {
         /// Always returns -216, whatever is passed in.
         /// </summary>
         public static int AttachOptions(CreateOptions ctx, OpenOptions info) {
-            int ret = -216;
-            return ret;
+            return -216;
         }
 
         /// <summary>
@@ -1854,8 +1847,7 @@ namespace DiskTools {
         /// The UTF-32 character size is always 4, whatever the bytes are.
         /// </summary>
         public static uint GetUtf32CharSize(BytePtr ap, byte isBigEndian) {
-            uint ret = 4;
-            return ret;
+            return 4;
         }
 
         public static uint IndexOfChar(BytePtr ap, uint n, BytePtr ct, byte ignoreCase, BytePtr ct0) {
@@ -3771,8 +3763,7 @@ namespace DiskTools {
         }
 
         public static byte HaveSameUnixDrive(ref TextSpan sr2, ref TextSpan pu) {
-            byte ret = 1;
-            return ret;
+            return 1;
         }
 
         /// <summary>
@@ -3794,8 +3785,7 @@ namespace DiskTools {
         }
 
         public static byte HaveSameUnixDrive(ref TextSpan sr2, ref TextSpan pu, uint code) {
-            byte pur = 1;
-            return pur;
+            return 1;
         }
 
         public static byte IsValidPath(ref TextSpan sr2) {
