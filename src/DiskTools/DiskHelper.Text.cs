@@ -501,19 +501,19 @@ namespace DiskTools {
         }
     
         /// <summary>
-        /// Converts both paths into code in scratch, then writes p1 into output relative to p0
-        /// when both are absolute on the same drive, or as it is otherwise, terminated.
+        /// Converts both paths into code in scratch, then writes second into output relative to
+        /// first when both are absolute on the same drive, or as it is otherwise, terminated.
         /// </summary>
-        public static byte ProcessPathPair(ref TextSpan p0, uint code0, ref TextSpan p1, uint code1, ref TextBuilder scratch, ref TextBuilder output, uint code, uint pathStyle) {
+        public static byte ProcessPathPair(ref TextSpan first, uint firstCode, ref TextSpan second, uint secondCode, ref TextBuilder scratch, ref TextBuilder output, uint code, uint pathStyle) {
             byte ret;
             TextSpan from = default(TextSpan);
             TextSpan to = default(TextSpan);
             scratch.Length = 0;
-            if (0xFFFFFFFF == ConvertText(ref p0, code0, ref scratch, code)) {
+            if (0xFFFFFFFF == ConvertText(ref first, firstCode, ref scratch, code)) {
                 return 0;
             }
             uint split = scratch.Length;
-            if (0xFFFFFFFF == ConvertText(ref p1, code1, ref scratch, code)) {
+            if (0xFFFFFFFF == ConvertText(ref second, secondCode, ref scratch, code)) {
                 return 0;
             }
             BuilderToText(ref scratch, ref from);
@@ -541,28 +541,28 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint ConvertEncoding(ref TextSpan ss, string srcName, ref TextBuilder owq, string dstName) {
-            uint ret = ConvertCaught(ref ss, GetEncoding(srcName), ref owq, GetEncoding(dstName));
+        public static uint ConvertEncoding(ref TextSpan ss, string srcName, ref TextBuilder output, string dstName) {
+            uint ret = ConvertCaught(ref ss, GetEncoding(srcName), ref output, GetEncoding(dstName));
             return ret;
         }
 
         /// <summary>
-        /// Appends ss, decoded with src and encoded with dst, to owq. Returns the bytes written, or
-        /// 0xFFFFFFFF when they do not fit. Text the encodings reject throws.
+        /// Appends ss, decoded with src and encoded with dst, to output. Returns the bytes written,
+        /// or 0xFFFFFFFF when they do not fit. Text the encodings reject throws.
         /// </summary>
-        public static uint ConvertEncoding(ref TextSpan ss, Encoding src, ref TextBuilder owq, Encoding dst) {
+        public static uint ConvertEncoding(ref TextSpan ss, Encoding src, ref TextBuilder output, Encoding dst) {
             MemoryStream input = new MemoryStream();
             ss.Data.WriteTo(input, (int)ss.Length);
-            byte[] output = dst.GetBytes(src.GetString(input.ToArray()));
-            uint ret = AppendBytes(ref owq, output);
+            byte[] bytes = dst.GetBytes(src.GetString(input.ToArray()));
+            uint ret = AppendBytes(ref output, bytes);
             return ret;
         }
 
-        private static uint AppendBytes(ref TextBuilder owq, byte[] bytes) {
+        private static uint AppendBytes(ref TextBuilder output, byte[] bytes) {
             TextSpan text = default(TextSpan);
             text.Data = new BytePtr(new ByteArrayBuffer(bytes), 0);
             text.Length = (uint)bytes.Length;
-            uint ret = (0 != AppendText(ref owq, ref text)) ? text.Length : 0xFFFFFFFF;
+            uint ret = (0 != AppendText(ref output, ref text)) ? text.Length : 0xFFFFFFFF;
             return ret;
         }
 
@@ -574,10 +574,10 @@ namespace DiskTools {
             return EncodingTables.Encodings[(0 != isBE) ? 5 : 6];
         }
 
-        private static uint ConvertCaught(ref TextSpan ss, Encoding src, ref TextBuilder owq, Encoding dst) {
+        private static uint ConvertCaught(ref TextSpan ss, Encoding src, ref TextBuilder output, Encoding dst) {
             uint ret;
             try {
-                ret = ConvertEncoding(ref ss, src, ref owq, dst);
+                ret = ConvertEncoding(ref ss, src, ref output, dst);
             }
             catch {
                 ret = 0xFFFFFFFF;
@@ -585,44 +585,44 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint ConvertToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, string encName) {
-            uint ret = ConvertCaught(ref ss, GetEncoding(encName), ref owq, Utf32(endian));
+        public static uint ConvertToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, string encName) {
+            uint ret = ConvertCaught(ref ss, GetEncoding(encName), ref output, Utf32(endian));
             return ret;
         }
 
-        public static uint ConvertFromUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, string encName) {
-            uint ret = ConvertCaught(ref ss, Utf32(endian), ref owq, GetEncoding(encName));
+        public static uint ConvertFromUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, string encName) {
+            uint ret = ConvertCaught(ref ss, Utf32(endian), ref output, GetEncoding(encName));
             return ret;
         }
 
-        public static uint Utf8ToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint Utf8ToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding u8en = GetEncoding("utf-8");
-                    ret = ConvertEncoding(ref ss, u8en, ref owq, new UTF32Encoding(0 == endian, false));
+                    ret = ConvertEncoding(ref ss, u8en, ref output, new UTF32Encoding(0 == endian, false));
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertToUtf32(ref ss, ref owq, endian, "utf-8");
+                ret = ConvertToUtf32(ref ss, ref output, endian, "utf-8");
             }
             return ret;
         }
 
-        public static uint Utf32ToUtf8(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint Utf32ToUtf8(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding u8en = GetEncoding("utf-8");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref owq, u8en);
+                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, u8en);
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertFromUtf32(ref ss, ref owq, endian, "utf-8");
+                ret = ConvertFromUtf32(ref ss, ref output, endian, "utf-8");
             }
             return ret;
         }
@@ -630,44 +630,44 @@ namespace DiskTools {
         /// <summary>
         /// UTF-16 (big-endian when isBE is set) to UTF-32 in the byte order endian.
         /// </summary>
-        public static uint ConvertUtf16(ref TextSpan ss, byte isBE, ref TextBuilder owq, byte endian) {
-            uint ret = ConvertCaught(ref ss, Utf16(isBE), ref owq, Utf32(endian));
+        public static uint ConvertUtf16(ref TextSpan ss, byte isBE, ref TextBuilder output, byte endian) {
+            uint ret = ConvertCaught(ref ss, Utf16(isBE), ref output, Utf32(endian));
             return ret;
         }
 
         /// <summary>
         /// UTF-32 in the byte order endian to UTF-16 (big-endian when isBE is set).
         /// </summary>
-        public static uint ConvertUtf16Out(ref TextSpan ss, byte isBE, ref TextBuilder owq, byte endian) {
-            uint ret = ConvertCaught(ref ss, Utf32(endian), ref owq, Utf16(isBE));
+        public static uint ConvertUtf16Out(ref TextSpan ss, byte isBE, ref TextBuilder output, byte endian) {
+            uint ret = ConvertCaught(ref ss, Utf32(endian), ref output, Utf16(isBE));
             return ret;
         }
 
-        public static uint ConvertUtf32In(ref TextSpan ss, byte isBE, ref TextBuilder owq, byte endian) {
-            uint ret = ConvertCaught(ref ss, Utf32(isBE), ref owq, Utf32(endian));
+        public static uint ConvertUtf32In(ref TextSpan ss, byte isBE, ref TextBuilder output, byte endian) {
+            uint ret = ConvertCaught(ref ss, Utf32(isBE), ref output, Utf32(endian));
             return ret;
         }
 
-        public static uint ConvertUtf32Out(ref TextSpan ss, byte isBE, ref TextBuilder owq, byte endian) {
-            uint ret = ConvertCaught(ref ss, Utf32(endian), ref owq, Utf32(isBE));
+        public static uint ConvertUtf32Out(ref TextSpan ss, byte isBE, ref TextBuilder output, byte endian) {
+            uint ret = ConvertCaught(ref ss, Utf32(endian), ref output, Utf32(isBE));
             return ret;
         }
 
         /// <summary>
         /// Writes a code point up to 0xFF as one byte; returns 1, or 0xFFFFFFFF.
         /// </summary>
-        public static uint AppendCodePointByte(uint cp, ref TextBuilder owq) {
+        public static uint AppendCodePointByte(uint cp, ref TextBuilder output) {
             if (cp > 0xFF) {
                 return 0xFFFFFFFF;
             }
-            uint ret = AppendBytes(ref owq, new byte[] { (byte)cp });
+            uint ret = AppendBytes(ref output, new byte[] { (byte)cp });
             return ret;
         }
 
-        public static uint AppendCodePointUtf16(uint cp, ref TextBuilder owq, byte isBE) {
+        public static uint AppendCodePointUtf16(uint cp, ref TextBuilder output, byte isBE) {
             uint ret;
             try {
-                ret = AppendBytes(ref owq, Utf16(isBE).GetBytes(char.ConvertFromUtf32((int)cp)));
+                ret = AppendBytes(ref output, Utf16(isBE).GetBytes(char.ConvertFromUtf32((int)cp)));
             }
             catch {
                 ret = 0xFFFFFFFF;
@@ -675,12 +675,12 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint AppendCodePointUtf32(uint cp, ref TextBuilder owq, byte isBE) {
+        public static uint AppendCodePointUtf32(uint cp, ref TextBuilder output, byte isBE) {
             byte[] bytes = new byte[4];
             for (int i = 0; i < 4; i++) {
                 bytes[(0 != isBE) ? 3 - i : i] = (byte)(cp >> (8 * i));
             }
-            uint ret = AppendBytes(ref owq, bytes);
+            uint ret = AppendBytes(ref output, bytes);
             return ret;
         }
 

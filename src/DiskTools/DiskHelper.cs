@@ -738,11 +738,11 @@ namespace DiskTools {
         /// byRetbuf travels in a one-element array so the callee can change it. The possibly
         /// changed value is copied back after the call.
         /// </summary>
-        public static int InvokeCreateCallback(CreateOptions ctx, uint startSektor, uint numSectors, ref byte byRetbuf, BytePtr buf) {
+        public static int InvokeCreateCallback(CreateOptions ctx, uint startSector, uint numSectors, ref byte byRetbuf, BytePtr buf) {
             int ret;
             object[] objs = new object[5];
             objs[0] = ctx.State;
-            objs[1] = startSektor;
+            objs[1] = startSector;
             objs[2] = numSectors;
             byte[] bytes = new byte[1];
             bytes[0] = byRetbuf;
@@ -1295,19 +1295,19 @@ namespace DiskTools {
         /// Ceiling division for non-negative inputs. For example, 10 and 8 give (10 + 7) / 8 = 2,
         /// and 16 and 8 give 2. A divisor of 0 throws DivideByZeroException.
         /// </summary>
-        public static long DivideRoundUp(long divident, long divisor) {
+        public static long DivideRoundUp(long dividend, long divisor) {
             long cand = divisor - 1;
-            long mod = divident + cand;
+            long mod = dividend + cand;
             long ret = mod / divisor;
             return ret;
         }
 
         /// <summary>
-        /// The uint form wraps if divident + divisor - 1 passes uint.MaxValue.
+        /// The uint form wraps if dividend + divisor - 1 passes uint.MaxValue.
         /// </summary>
-        public static uint DivideRoundUp(uint divident, uint divisor) {
+        public static uint DivideRoundUp(uint dividend, uint divisor) {
             uint cand = divisor - 1;
-            uint mod = divident + cand;
+            uint mod = dividend + cand;
             uint ret = mod / divisor;
             return ret;
         }
@@ -1511,146 +1511,146 @@ namespace DiskTools {
         /// 0 is Shift_JIS, 1 EUC-JP, 3 and 4 UTF-16 BE and LE, 5 and 6 UTF-32 BE and LE, and other
         /// values UTF-8. Codes past the table length throw.
         /// </summary>
-        public static CharCheckFunc GetCharChecker(uint kct) {
-            CharCheckFunc n = EncodingTables.CharCheckers[kct];
+        public static CharCheckFunc GetCharChecker(uint code) {
+            CharCheckFunc n = EncodingTables.CharCheckers[code];
             return n;
         }
 
-        public static CharLengthFunc GetCharLengthFunc(uint kct) {
-            CharLengthFunc n = EncodingTables.CharLengths[kct];
+        public static CharLengthFunc GetCharLengthFunc(uint code) {
+            CharLengthFunc n = EncodingTables.CharLengths[code];
             return n;
         }
 
-        public static CharCompareFunc GetCharComparer(uint kct) {
-            CharCompareFunc n = EncodingTables.CharComparers[kct];
+        public static CharCompareFunc GetCharComparer(uint code) {
+            CharCompareFunc n = EncodingTables.CharComparers[code];
             return n;
         }
 
-        public static DigitParseFunc GetDigitParser(uint kct) {
-            DigitParseFunc n = EncodingTables.DigitParsers[kct];
+        public static DigitParseFunc GetDigitParser(uint code) {
+            DigitParseFunc n = EncodingTables.DigitParsers[code];
             return n;
         }
 
-        public static CharTestFunc GetAlphaTest(uint kct) {
-            CharTestFunc n = EncodingTables.AlphaTests[kct];
+        public static CharTestFunc GetAlphaTest(uint code) {
+            CharTestFunc n = EncodingTables.AlphaTests[code];
             return n;
         }
 
-        public static BytePtr GetTerminator(uint kct) {
-            BytePtr n = EncodingTables.Terminators[kct];
+        public static BytePtr GetTerminator(uint code) {
+            BytePtr n = EncodingTables.Terminators[code];
             return n;
         }
 
-        public static BytePtr GetBackslashChar(uint kct) {
-            BytePtr n = EncodingTables.Backslashes[kct];
+        public static BytePtr GetBackslashChar(uint code) {
+            BytePtr n = EncodingTables.Backslashes[code];
             return n;
         }
 
-        public static BytePtr GetSlashChar(uint kct) {
-            BytePtr n = EncodingTables.Slashes[kct];
+        public static BytePtr GetSlashChar(uint code) {
+            BytePtr n = EncodingTables.Slashes[code];
             return n;
         }
 
-        public static BytePtr GetAuxChar(uint kct) {
-            BytePtr n = EncodingTables.AuxChars[kct];
+        public static BytePtr GetAuxChar(uint code) {
+            BytePtr n = EncodingTables.AuxChars[code];
             return n;
         }
 
-        public static ref TextSpan GetDelimiterSet(uint kct) {
-            return ref EncodingTables.DelimiterSets[kct];
+        public static ref TextSpan GetDelimiterSet(uint code) {
+            return ref EncodingTables.DelimiterSets[code];
         }
 
-        public static ref TextSpan GetDelimiter(uint kct) {
-            return ref EncodingTables.Delimiters[kct];
+        public static ref TextSpan GetDelimiter(uint code) {
+            return ref EncodingTables.Delimiters[code];
         }
 
-        public static ref TextSpan GetSecondaryDelimiter(uint kct) {
-            return ref EncodingTables.SecondaryDelimiters[kct];
+        public static ref TextSpan GetSecondaryDelimiter(uint code) {
+            return ref EncodingTables.SecondaryDelimiters[code];
         }
 
-        public static ref TextSpan GetWhitespaceSet(uint kct) {
-            return ref EncodingTables.WhitespaceSets[kct];
+        public static ref TextSpan GetWhitespaceSet(uint code) {
+            return ref EncodingTables.WhitespaceSets[code];
         }
 
-        public static ref TextSpan GetReservedText1(uint kct) {
-            return ref EncodingTables.ReservedTexts1[kct];
+        public static ref TextSpan GetReservedText1(uint code) {
+            return ref EncodingTables.ReservedTexts1[code];
         }
 
-        public static ref TextSpan GetParentDirText(uint kct) {
-            return ref EncodingTables.ParentDirTexts[kct];
+        public static ref TextSpan GetParentDirText(uint code) {
+            return ref EncodingTables.ParentDirTexts[code];
         }
 
-        public static ref TextSpan GetReservedText2(uint kct) {
-            return ref EncodingTables.ReservedTexts2[kct];
+        public static ref TextSpan GetReservedText2(uint code) {
+            return ref EncodingTables.ReservedTexts2[code];
         }
 
-        public static ref TextSpan GetDriveColon(uint kct) {
-            return ref EncodingTables.DriveColons[kct];
+        public static ref TextSpan GetDriveColon(uint code) {
+            return ref EncodingTables.DriveColons[code];
         }
 
-        public static ref TextSpan GetBackslashText(uint kct) {
-            return ref EncodingTables.BackslashTexts[kct];
+        public static ref TextSpan GetBackslashText(uint code) {
+            return ref EncodingTables.BackslashTexts[code];
         }
 
-        public static ref TextSpan GetSlashText(uint kct) {
-            return ref EncodingTables.SlashTexts[kct];
+        public static ref TextSpan GetSlashText(uint code) {
+            return ref EncodingTables.SlashTexts[code];
         }
 
-        public static ref TextSpan GetInvalidWindowsChars(uint kct) {
-            return ref EncodingTables.InvalidWindowsChars[kct];
+        public static ref TextSpan GetInvalidWindowsChars(uint code) {
+            return ref EncodingTables.InvalidWindowsChars[code];
         }
 
-        public static ref TextSpan GetInvalidUnixChars(uint kct) {
-            return ref EncodingTables.InvalidUnixChars[kct];
+        public static ref TextSpan GetInvalidUnixChars(uint code) {
+            return ref EncodingTables.InvalidUnixChars[code];
         }
 
-        public static ref TextSpan GetInvalidWindowsSequence(uint kct) {
-            return ref EncodingTables.InvalidWindowsSequences[kct];
+        public static ref TextSpan GetInvalidWindowsSequence(uint code) {
+            return ref EncodingTables.InvalidWindowsSequences[code];
         }
 
-        public static ref TextSpan GetInvalidUnixSequence(uint kct) {
-            return ref EncodingTables.InvalidUnixSequences[kct];
+        public static ref TextSpan GetInvalidUnixSequence(uint code) {
+            return ref EncodingTables.InvalidUnixSequences[code];
         }
 
-        public static ref TextSpan GetPlusSign(uint kct) {
-            return ref EncodingTables.PlusSigns[kct];
+        public static ref TextSpan GetPlusSign(uint code) {
+            return ref EncodingTables.PlusSigns[code];
         }
 
-        public static ref TextSpan GetMinusSign(uint kct) {
-            return ref EncodingTables.MinusSigns[kct];
+        public static ref TextSpan GetMinusSign(uint code) {
+            return ref EncodingTables.MinusSigns[code];
         }
 
         /// <summary>
         /// Only codes 3 to 6, the UTF-16 and UTF-32 forms, have their own lead text. Every other
         /// code shares the default.
         /// </summary>
-        public static ref TextSpan GetLeadText(uint kct) {
-            if (3 == kct) {
+        public static ref TextSpan GetLeadText(uint code) {
+            if (3 == code) {
                 return ref EncodingTables.Lead3;
             }
-            if (4 == kct) {
+            if (4 == code) {
                 return ref EncodingTables.Lead4;
             }
-            if (5 == kct) {
+            if (5 == code) {
                 return ref EncodingTables.Lead5;
             }
-            if (6 == kct) {
+            if (6 == code) {
                 return ref EncodingTables.Lead6;
             }
             return ref EncodingTables.DefaultLead;
         }
 
-        public static ref TextSpan GetTrailText(uint kct) {
-            if (3 == kct) {
+        public static ref TextSpan GetTrailText(uint code) {
+            if (3 == code) {
                 return ref EncodingTables.Trail3;
             }
-            if (4 == kct) {
+            if (4 == code) {
                 return ref EncodingTables.Trail4;
             }
-            if (5 == kct) {
+            if (5 == code) {
                 return ref EncodingTables.Trail5;
             }
-            if (6 == kct) {
+            if (6 == code) {
                 return ref EncodingTables.Trail6;
             }
             return ref EncodingTables.DefaultTrail;
@@ -1667,11 +1667,11 @@ namespace DiskTools {
             return ref EncodingTables.SlashTexts[TextSpan.DefaultEncoding];
         }
 
-        public static ref TextSpan GetSeparatorText(uint kct) {
+        public static ref TextSpan GetSeparatorText(uint code) {
             if (0 == TextSpan.PathStyle) {
-                return ref EncodingTables.BackslashTexts[kct];
+                return ref EncodingTables.BackslashTexts[code];
             }
-            return ref EncodingTables.SlashTexts[kct];
+            return ref EncodingTables.SlashTexts[code];
         }
 
         public static ref TextSpan GetSeparatorText(uint idx, uint code) {
@@ -3020,131 +3020,131 @@ namespace DiskTools {
             return ret;
         }
 
-        public static void JoinPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn) {
+        public static void JoinPath(ref TextSpan first, ref TextSpan second, ref TextSpan result) {
             if (0 == TextSpan.PathStyle) {
-                JoinWindowsPath(ref xs, ref qxq, ref asn);
+                JoinWindowsPath(ref first, ref second, ref result);
             } else {
-                JoinUnixPath(ref xs, ref qxq, ref asn);
+                JoinUnixPath(ref first, ref second, ref result);
             }
         }
 
-        public static void JoinPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, uint code) {
-            JoinPath(ref xs, ref qxq, ref asn, code, TextSpan.PathStyle);
+        public static void JoinPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code) {
+            JoinPath(ref first, ref second, ref result, code, TextSpan.PathStyle);
         }
 
-        public static void JoinWindowsPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn) {
-            BytePtr octct = GetBackslashChar(TextSpan.DefaultEncoding);
-            JoinPathCore(ref xs, ref qxq, ref asn, octct, TextSpan.DefaultEncoding);
+        public static void JoinWindowsPath(ref TextSpan first, ref TextSpan second, ref TextSpan result) {
+            BytePtr separator = GetBackslashChar(TextSpan.DefaultEncoding);
+            JoinPathCore(ref first, ref second, ref result, separator, TextSpan.DefaultEncoding);
         }
 
-        public static void JoinUnixPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn) {
-            BytePtr octct = GetSlashChar(TextSpan.DefaultEncoding);
-            JoinPathCore(ref xs, ref qxq, ref asn, octct, TextSpan.DefaultEncoding);
+        public static void JoinUnixPath(ref TextSpan first, ref TextSpan second, ref TextSpan result) {
+            BytePtr separator = GetSlashChar(TextSpan.DefaultEncoding);
+            JoinPathCore(ref first, ref second, ref result, separator, TextSpan.DefaultEncoding);
         }
 
-        public static void JoinWindowsPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, uint code) {
-            BytePtr octct = GetBackslashChar(code);
-            JoinPathCore(ref xs, ref qxq, ref asn, octct, code);
+        public static void JoinWindowsPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code) {
+            BytePtr separator = GetBackslashChar(code);
+            JoinPathCore(ref first, ref second, ref result, separator, code);
         }
 
-        public static void JoinUnixPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, uint code) {
-            BytePtr octct = GetSlashChar(code);
-            JoinPathCore(ref xs, ref qxq, ref asn, octct, code);
+        public static void JoinUnixPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code) {
+            BytePtr separator = GetSlashChar(code);
+            JoinPathCore(ref first, ref second, ref result, separator, code);
         }
 
         /// <summary>
         /// isBE selects the path style here, not byte order: 0 means Windows, and nonzero means
         /// Unix.
         /// </summary>
-        public static void JoinPath(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, uint code, uint isBE) {
+        public static void JoinPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code, uint isBE) {
             if (0 == isBE) {
-                JoinWindowsPath(ref xs, ref qxq, ref asn, code);
+                JoinWindowsPath(ref first, ref second, ref result, code);
             } else {
-                JoinUnixPath(ref xs, ref qxq, ref asn, code);
+                JoinUnixPath(ref first, ref second, ref result, code);
             }
         }
 
-        public static void JoinPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq) {
-            JoinPath3(ref xs, ref qxq, ref asn, ref olq, TextSpan.DefaultEncoding);
+        public static void JoinPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result) {
+            JoinPath3(ref first, ref second, ref third, ref result, TextSpan.DefaultEncoding);
         }
 
-        public static void JoinPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq, uint code) {
-            JoinPath3(ref xs, ref qxq, ref asn, ref olq, code, TextSpan.PathStyle);
+        public static void JoinPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code) {
+            JoinPath3(ref first, ref second, ref third, ref result, code, TextSpan.PathStyle);
         }
 
-        public static void JoinPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq, uint code, uint isBE) {
+        public static void JoinPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code, uint isBE) {
             if (0 == isBE) {
-                JoinWindowsPath3(ref xs, ref qxq, ref asn, ref olq, code);
+                JoinWindowsPath3(ref first, ref second, ref third, ref result, code);
             } else {
-                JoinUnixPath3(ref xs, ref qxq, ref asn, ref olq, code);
+                JoinUnixPath3(ref first, ref second, ref third, ref result, code);
             }
         }
 
-        public static void JoinWindowsPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq) {
-            BytePtr octct = GetBackslashChar(TextSpan.DefaultEncoding);
-            JoinPath3Core(ref xs, ref qxq, ref asn, ref olq, octct, TextSpan.DefaultEncoding);
+        public static void JoinWindowsPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result) {
+            BytePtr separator = GetBackslashChar(TextSpan.DefaultEncoding);
+            JoinPath3Core(ref first, ref second, ref third, ref result, separator, TextSpan.DefaultEncoding);
         }
 
-        public static void JoinUnixPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq) {
-            BytePtr octct = GetSlashChar(TextSpan.DefaultEncoding);
-            JoinPath3Core(ref xs, ref qxq, ref asn, ref olq, octct, TextSpan.DefaultEncoding);
+        public static void JoinUnixPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result) {
+            BytePtr separator = GetSlashChar(TextSpan.DefaultEncoding);
+            JoinPath3Core(ref first, ref second, ref third, ref result, separator, TextSpan.DefaultEncoding);
         }
 
-        public static void JoinWindowsPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq, uint code) {
-            BytePtr octct = GetBackslashChar(code);
-            JoinPath3Core(ref xs, ref qxq, ref asn, ref olq, octct, code);
+        public static void JoinWindowsPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code) {
+            BytePtr separator = GetBackslashChar(code);
+            JoinPath3Core(ref first, ref second, ref third, ref result, separator, code);
         }
 
-        public static void JoinUnixPath3(ref TextSpan xs, ref TextSpan qxq, ref TextSpan asn, ref TextSpan olq, uint code) {
-            BytePtr octct = GetSlashChar(code);
-            JoinPath3Core(ref xs, ref qxq, ref asn, ref olq, octct, code);
+        public static void JoinUnixPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code) {
+            BytePtr separator = GetSlashChar(code);
+            JoinPath3Core(ref first, ref second, ref third, ref result, separator, code);
         }
 
-        public static void ClearBuilder(ref TextBuilder ass) {
+        public static void ClearBuilder(ref TextBuilder output) {
             MutableBytePtr p;
             p = MutableBytePtr.FromValue(null);
-            ass.Buffer = p;
-            ass.Length = 0;
-            ass.Capacity = 0;
+            output.Buffer = p;
+            output.Length = 0;
+            output.Capacity = 0;
         }
 
         /// <summary>
-        /// Makes sr2 a fresh builder over the unused tail of qt. Text written there can then be
-        /// committed without copying.
+        /// Makes slice a fresh builder over the unused tail of builder. Text written there can then
+        /// be committed without copying.
         /// </summary>
-        public static void SliceBuilder(ref TextBuilder sr2, ref TextBuilder qt) {
+        public static void SliceBuilder(ref TextBuilder slice, ref TextBuilder builder) {
             MutableBytePtr p;
-            p = MutableBytePtr.Advance(ref qt.Buffer, (int)qt.Length);
-            InitBuilder(ref sr2, p, 0, qt.Capacity - qt.Length);
+            p = MutableBytePtr.Advance(ref builder.Buffer, (int)builder.Length);
+            InitBuilder(ref slice, p, 0, builder.Capacity - builder.Length);
         }
 
         /// <summary>
-        /// Adds st's length to sr2, then makes st cover the new free tail. Commit only after
-        /// writing into a slice from SliceBuilder.
+        /// Adds slice's length to builder, then makes slice cover the new free tail. Commit only
+        /// after writing into a slice from SliceBuilder.
         /// </summary>
-        public static void CommitBuilder(ref TextBuilder st, ref TextBuilder sr2) {
-            sr2.Length = sr2.Length + st.Length;
-            SliceBuilder(ref st, ref sr2);
+        public static void CommitBuilder(ref TextBuilder slice, ref TextBuilder builder) {
+            builder.Length = builder.Length + slice.Length;
+            SliceBuilder(ref slice, ref builder);
         }
 
-        public static void InitBuilder(ref TextBuilder st, MutableBytePtr dom, uint ida, uint cda) {
-            st.Buffer = dom;
-            st.Length = ida;
-            st.Capacity = cda;
+        public static void InitBuilder(ref TextBuilder st, MutableBytePtr buffer, uint length, uint capacity) {
+            st.Buffer = buffer;
+            st.Length = length;
+            st.Capacity = capacity;
         }
 
-        public static void SwapBuilders(ref TextBuilder st, ref TextBuilder t_mp) {
+        public static void SwapBuilders(ref TextBuilder st, ref TextBuilder other) {
             uint tmp;
             MutableBytePtr p;
             p = st.Buffer;
-            st.Buffer = t_mp.Buffer;
-            t_mp.Buffer = p;
+            st.Buffer = other.Buffer;
+            other.Buffer = p;
             tmp = st.Length;
-            st.Length = t_mp.Length;
-            t_mp.Length = tmp;
+            st.Length = other.Length;
+            other.Length = tmp;
             tmp = st.Capacity;
-            st.Capacity = t_mp.Capacity;
-            t_mp.Capacity = tmp;
+            st.Capacity = other.Capacity;
+            other.Capacity = tmp;
         }
 
         public static void BuilderToText(ref TextBuilder st, ref TextSpan rv) {
@@ -3218,33 +3218,33 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte AppendBuilder(ref TextBuilder ass, ref TextBuilder qt) {
+        public static byte AppendBuilder(ref TextBuilder output, ref TextBuilder qt) {
             byte ret;
-            if (ass.Length + qt.Length > ass.Capacity) {
+            if (output.Length + qt.Length > output.Capacity) {
                 ret = 0;
             } else {
                 BytePtr p;
                 MutableBytePtr p0;
-                p0 = MutableBytePtr.Advance(ref ass.Buffer, (int)ass.Length);
+                p0 = MutableBytePtr.Advance(ref output.Buffer, (int)output.Length);
                 p = MutableBytePtr.AsReadOnly(ref qt.Buffer);
                 MutableBytePtr.Copy(ref p, ref p0, (int)qt.Length);
-                ass.Length = ass.Length + qt.Length;
+                output.Length = output.Length + qt.Length;
                 ret = 1;
             }
             return ret;
         }
 
-        public static byte AppendText(ref TextBuilder ass, ref TextSpan qt) {
+        public static byte AppendText(ref TextBuilder output, ref TextSpan qt) {
             byte ret;
-            if (ass.Length + qt.Length > ass.Capacity) {
+            if (output.Length + qt.Length > output.Capacity) {
                 ret = 0;
             } else {
                 MutableBytePtr p0;
                 BytePtr p;
-                p0 = MutableBytePtr.Advance(ref ass.Buffer, (int)ass.Length);
+                p0 = MutableBytePtr.Advance(ref output.Buffer, (int)output.Length);
                 p = qt.Data;
                 MutableBytePtr.Copy(ref p, ref p0, (int)qt.Length);
-                ass.Length = ass.Length + qt.Length;
+                output.Length = output.Length + qt.Length;
                 ret = 1;
             }
             return ret;
@@ -3262,11 +3262,11 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte AppendTwo(ref TextBuilder ass, ref TextSpan qt, ref TextSpan ws) {
+        public static byte AppendTwo(ref TextBuilder output, ref TextSpan qt, ref TextSpan ws) {
             byte ret;
-            if (0 == AppendText(ref ass, ref qt)) {
+            if (0 == AppendText(ref output, ref qt)) {
                 ret = 0;
-            } else if (0 == AppendText(ref ass, ref ws)) {
+            } else if (0 == AppendText(ref output, ref ws)) {
                 ret = 0;
             } else {
                 ret = 1;
@@ -3277,37 +3277,37 @@ namespace DiskTools {
         /// <summary>
         /// Copies exactly size bytes from qt, whatever qt's own length is.
         /// </summary>
-        public static byte AppendText(ref TextBuilder ass, ref TextSpan qt, uint size) {
+        public static byte AppendText(ref TextBuilder output, ref TextSpan qt, uint size) {
             byte ret;
-            if (ass.Length + size > ass.Capacity) {
+            if (output.Length + size > output.Capacity) {
                 ret = 0;
             } else {
                 BytePtr p;
                 MutableBytePtr p0;
-                p0 = MutableBytePtr.Advance(ref ass.Buffer, (int)ass.Length);
+                p0 = MutableBytePtr.Advance(ref output.Buffer, (int)output.Length);
                 p = qt.Data;
                 MutableBytePtr.Copy(ref p, ref p0, (int)size);
-                ass.Length = ass.Length + size;
+                output.Length = output.Length + size;
                 ret = 1;
             }
             return ret;
         }
 
-        public static byte AppendChar(ref TextBuilder ass, BytePtr qt) {
-            byte ret = AppendChar(ref ass, qt, TextSpan.DefaultEncoding);
+        public static byte AppendChar(ref TextBuilder output, BytePtr qt) {
+            byte ret = AppendChar(ref output, qt, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte AppendChar(ref TextBuilder ass, BytePtr qt, uint code) {
+        public static byte AppendChar(ref TextBuilder output, BytePtr qt, uint code) {
             byte pco;
-            uint octct = GetCharLengthFunc(code)(qt);
-            if (ass.Length + octct > ass.Capacity) {
+            uint separator = GetCharLengthFunc(code)(qt);
+            if (output.Length + separator > output.Capacity) {
                 pco = 0;
             } else {
                 MutableBytePtr p0;
-                p0 = MutableBytePtr.Advance(ref ass.Buffer, (int)ass.Length);
-                MutableBytePtr.Copy(ref qt, ref p0, (int)octct);
-                ass.Length = ass.Length + octct;
+                p0 = MutableBytePtr.Advance(ref output.Buffer, (int)output.Length);
+                MutableBytePtr.Copy(ref qt, ref p0, (int)separator);
+                output.Length = output.Length + separator;
                 pco = 1;
             }
             return pco;
@@ -3389,36 +3389,36 @@ namespace DiskTools {
         /// For int.MinValue, -val0 wraps to itself, and the uint cast still gives the correct
         /// magnitude 2147483648.
         /// </summary>
-        public static byte FormatInt32(ref TextBuilder ass, int val0, uint code) {
+        public static byte FormatInt32(ref TextBuilder output, int val0, uint code) {
             byte ret;
             if (val0 >= 0) {
-                ret = FormatUInt32(ref ass, (uint)val0, 0, -1, 10, 0, code);
+                ret = FormatUInt32(ref output, (uint)val0, 0, -1, 10, 0, code);
             } else {
                 TextBuilder a;
                 a = default(TextBuilder);
                 // The sign and digits go into one slice, so a failure partway commits nothing to
-                // ass.
-                SliceBuilder(ref a, ref ass);
+                // output.
+                SliceBuilder(ref a, ref output);
                 if (0 == AppendAscii(ref a, 45, code)) {
                     ret = 0;
                 } else if (0 == FormatUInt32(ref a, (uint)(-val0), 0, -1, 10, 0, code)) {
                     ret = 0;
                 } else {
-                    CommitBuilder(ref a, ref ass);
+                    CommitBuilder(ref a, ref output);
                     ret = 1;
                 }
             }
             return ret;
         }
 
-        public static byte FormatUInt64(ref TextBuilder ass, ulong vals, uint code) {
+        public static byte FormatUInt64(ref TextBuilder output, ulong vals, uint code) {
             byte ret;
             if (0ul == vals) {
-                ret = AppendAscii(ref ass, 48, code);
+                ret = AppendAscii(ref output, 48, code);
             } else {
                 TextBuilder OrgPC;
                 OrgPC = default(TextBuilder);
-                SliceBuilder(ref OrgPC, ref ass);
+                SliceBuilder(ref OrgPC, ref output);
                 while (vals > 0ul) {
                     ulong tmp = vals % 10;
                     if (0 == AppendAscii(ref OrgPC, (byte)(tmp + 48), code)) {
@@ -3427,7 +3427,7 @@ namespace DiskTools {
                     vals = vals / 10;
                 }
                 ReverseBuilder(ref OrgPC, code);
-                CommitBuilder(ref OrgPC, ref ass);
+                CommitBuilder(ref OrgPC, ref output);
                 ret = 1;
             }
             return ret;
@@ -3457,17 +3457,17 @@ namespace DiskTools {
             return ret;
         }
 
-        public static void ReplaceAll(ref TextBuilder ass, ref TextSpan qt, ref TextSpan da) {
-            ReplaceAll(ref ass, ref qt, ref da, TextSpan.DefaultEncoding);
+        public static void ReplaceAll(ref TextBuilder output, ref TextSpan qt, ref TextSpan da) {
+            ReplaceAll(ref output, ref qt, ref da, TextSpan.DefaultEncoding);
         }
 
-        public static void ReplaceAll(ref TextBuilder ass, ref TextSpan qt, ref TextSpan da, uint code) {
+        public static void ReplaceAll(ref TextBuilder output, ref TextSpan qt, ref TextSpan da, uint code) {
             uint pos0;
             TextSpan sa;
             MutableBytePtr cir;
             BytePtr th;
             sa = default(TextSpan);
-            BuilderToText(ref ass, ref sa);
+            BuilderToText(ref output, ref sa);
             for (;;) {
                 if (sa.Length <= 0) {
                     break;
@@ -3484,33 +3484,33 @@ namespace DiskTools {
             }
         }
 
-        public static byte NormalizePath(ref TextSpan sr2, ref TextBuilder ass) {
-            byte ret = NormalizePath(ref sr2, ref ass, TextSpan.DefaultEncoding, TextSpan.PathStyle);
+        public static byte NormalizePath(ref TextSpan path, ref TextBuilder output) {
+            byte ret = NormalizePath(ref path, ref output, TextSpan.DefaultEncoding, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte NormalizeWindowsPath(ref TextSpan sr2, ref TextBuilder ass) {
-            byte ret = NormalizeWindowsPath(ref sr2, ref ass, TextSpan.DefaultEncoding);
+        public static byte NormalizeWindowsPath(ref TextSpan path, ref TextBuilder output) {
+            byte ret = NormalizeWindowsPath(ref path, ref output, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte NormalizeUnixPath(ref TextSpan sr2, ref TextBuilder ass) {
-            byte ret = NormalizeUnixPath(ref sr2, ref ass, TextSpan.DefaultEncoding);
+        public static byte NormalizeUnixPath(ref TextSpan path, ref TextBuilder output) {
+            byte ret = NormalizeUnixPath(ref path, ref output, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte NormalizeWindowsPath(ref TextSpan sr2, ref TextBuilder ass, uint code) {
-            byte ret = NormalizePathCore(ref sr2, ref ass, code, 0);
+        public static byte NormalizeWindowsPath(ref TextSpan path, ref TextBuilder output, uint code) {
+            byte ret = NormalizePathCore(ref path, ref output, code, 0);
             return ret;
         }
 
-        public static byte NormalizeUnixPath(ref TextSpan sr2, ref TextBuilder ass, uint code) {
-            byte ret = NormalizePathCore(ref sr2, ref ass, code, 1);
+        public static byte NormalizeUnixPath(ref TextSpan path, ref TextBuilder output, uint code) {
+            byte ret = NormalizePathCore(ref path, ref output, code, 1);
             return ret;
         }
 
-        public static byte NormalizePath(ref TextSpan sr2, ref TextBuilder ass, uint code, uint isBE) {
-            byte ret = NormalizePathCore(ref sr2, ref ass, code, isBE);
+        public static byte NormalizePath(ref TextSpan path, ref TextBuilder output, uint code, uint isBE) {
+            byte ret = NormalizePathCore(ref path, ref output, code, isBE);
             return ret;
         }
 
@@ -3519,16 +3519,16 @@ namespace DiskTools {
         /// ("\\srv\"). A drive without a separator, such as "C:x", or a leading letter without a
         /// colon gives 0.
         /// </summary>
-        public static uint GetWindowsRootLength(ref TextSpan sr2, uint code) {
+        public static uint GetWindowsRootLength(ref TextSpan path, uint code) {
             ref TextSpan sep = ref GetBackslashText(code);
             uint ocsz;
             uint ret;
             uint len;
             TextSpan orgsrc;
-            if (0 == sr2.Length) {
+            if (0 == path.Length) {
                 ret = 0;
             } else {
-                orgsrc = sr2;
+                orgsrc = path;
                 ocsz = GetCharSize(orgsrc.Data, code);
                 if (0 != IsAlpha(orgsrc.Data, ocsz, code)) {
                     ref TextSpan colon = ref GetDriveColon(code);
@@ -3579,12 +3579,12 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint GetUnixRootLength(ref TextSpan sr2, uint code) {
+        public static uint GetUnixRootLength(ref TextSpan path, uint code) {
             uint ret;
             ref TextSpan sep = ref GetSlashText(code);
-            if (0 == sr2.Length) {
+            if (0 == path.Length) {
                 ret = 0;
-            } else if (0 == CompareText(ref sep, ref sr2, sep.Length, 1, code)) {
+            } else if (0 == CompareText(ref sep, ref path, sep.Length, 1, code)) {
                 ret = sep.Length;
             } else {
                 ret = 0;
@@ -3592,12 +3592,12 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint GetRootLength(ref TextSpan sr2, uint code, uint isBE) {
+        public static uint GetRootLength(ref TextSpan path, uint code, uint isBE) {
             uint ret;
             if (isBE == 0) {
-                ret = GetWindowsRootLength(ref sr2, code);
+                ret = GetWindowsRootLength(ref path, code);
             } else {
-                ret = GetUnixRootLength(ref sr2, code);
+                ret = GetUnixRootLength(ref path, code);
             }
             return ret;
         }
@@ -3606,15 +3606,15 @@ namespace DiskTools {
         /// The root is copied as written, and only the segments after it are normalised. The flag
         /// passed on is 1 when there is no root, meaning the path is relative.
         /// </summary>
-        public static byte NormalizePathCore(ref TextSpan sr2, ref TextBuilder ass, uint code, uint isBE) {
+        public static byte NormalizePathCore(ref TextSpan path, ref TextBuilder output, uint code, uint isBE) {
             byte ret;
             uint occt;
             TextSpan rem;
-            occt = GetRootLength(ref sr2, code, isBE);
-            if (0 == AppendText(ref ass, ref sr2, occt)) {
+            occt = GetRootLength(ref path, code, isBE);
+            if (0 == AppendText(ref output, ref path, occt)) {
                 ret = 0;
             } else {
-                rem = sr2;
+                rem = path;
                 SkipText(ref rem, occt);
                 byte cond;
                 if (0 == occt) {
@@ -3622,147 +3622,148 @@ namespace DiskTools {
                 } else {
                     cond = 0;
                 }
-                ret = NormalizeSegments(ref rem, ref ass, cond, code, isBE);
+                ret = NormalizeSegments(ref rem, ref output, cond, code, isBE);
             }
             return ret;
         }
 
-        public static byte MakeRelativePath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass) {
-            byte ret = MakeRelativePath(ref sr2, ref pu, ref ass, TextSpan.DefaultEncoding);
+        public static byte MakeRelativePath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output) {
+            byte ret = MakeRelativePath(ref basePath, ref targetPath, ref output, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte MakeRelativePath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass, uint code) {
-            byte ret = MakeRelativePath(ref sr2, ref pu, ref ass, code, TextSpan.PathStyle);
+        public static byte MakeRelativePath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code) {
+            byte ret = MakeRelativePath(ref basePath, ref targetPath, ref output, code, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte MakeRelativePath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass, uint code, uint isBE) {
+        public static byte MakeRelativePath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code, uint isBE) {
             byte ret;
             if (0 == isBE) {
-                ret = MakeRelativeWindowsPath(ref sr2, ref pu, ref ass, code);
+                ret = MakeRelativeWindowsPath(ref basePath, ref targetPath, ref output, code);
             } else {
-                ret = MakeRelativeUnixPath(ref sr2, ref pu, ref ass, code);
+                ret = MakeRelativeUnixPath(ref basePath, ref targetPath, ref output, code);
             }
             return ret;
         }
 
-        public static byte MakeRelativeWindowsPath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass) {
-            byte ret = MakeRelativeWindowsPath(ref sr2, ref pu, ref ass, TextSpan.DefaultEncoding);
+        public static byte MakeRelativeWindowsPath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output) {
+            byte ret = MakeRelativeWindowsPath(ref basePath, ref targetPath, ref output, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte MakeRelativeUnixPath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass) {
-            byte ret = MakeRelativeUnixPath(ref sr2, ref pu, ref ass, TextSpan.DefaultEncoding);
+        public static byte MakeRelativeUnixPath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output) {
+            byte ret = MakeRelativeUnixPath(ref basePath, ref targetPath, ref output, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte MakeRelativeWindowsPath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass, uint code) {
+        public static byte MakeRelativeWindowsPath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code) {
             byte ret;
-            BytePtr octct = GetBackslashChar(code);
-            ret = MakeRelativePathCore(ref sr2, ref pu, ref ass, ref GetBackslashText(code), octct, 3, 1, code);
+            BytePtr separator = GetBackslashChar(code);
+            ret = MakeRelativePathCore(ref basePath, ref targetPath, ref output, ref GetBackslashText(code), separator, 3, 1, code);
             return ret;
         }
 
-        public static byte MakeRelativeUnixPath(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass, uint code) {
+        public static byte MakeRelativeUnixPath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code) {
             byte ret;
-            BytePtr octct = GetSlashChar(code);
-            ret = MakeRelativePathCore(ref sr2, ref pu, ref ass, ref GetSlashText(code), octct, 1, 0, code);
+            BytePtr separator = GetSlashChar(code);
+            ret = MakeRelativePathCore(ref basePath, ref targetPath, ref output, ref GetSlashText(code), separator, 1, 0, code);
             return ret;
         }
 
         /// <summary>
-        /// Skips the first itsGde characters of both paths, which is 3 for "C:\" and 1 for "/".
-        /// Leading segments they share are dropped. Each separator left in sr2 then adds one parent
-        /// step before the rest of pu. Example: sr2 "C:\a\b\c" and pu "C:\a\d\e" give "..\d\e".
+        /// Skips the first rootLength characters of both paths, which is 3 for "C:\" and 1 for "/".
+        /// Leading segments they share are dropped. Each separator left in basePath then adds one
+        /// parent step before the rest of targetPath. Example: basePath "C:\a\b\c" and targetPath
+        /// "C:\a\d\e" give "..\d\e".
         /// </summary>
-        public static byte MakeRelativePathCore(ref TextSpan sr2, ref TextSpan pu, ref TextBuilder ass, ref TextSpan prefix0, BytePtr oCah, uint itsGde, byte ignoreCase, uint code) {
+        public static byte MakeRelativePathCore(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, ref TextSpan prefix0, BytePtr separator, uint rootLength, byte ignoreCase, uint code) {
             byte ret;
-            TextSpan mpu;
-            TextSpan msr;
+            TextSpan targetRest;
+            TextSpan baseRest;
             uint iter;
-            uint bsr;
-            uint bpu;
+            uint baseCharSize;
+            uint targetCharSize;
             uint pos0;
             uint pm0;
             ref TextSpan parent = ref GetParentDirText(code);
-            msr = sr2;
-            mpu = pu;
-            for (iter = 0; iter < itsGde; iter++) {
-                bsr = GetCharSize(sr2.Data, code);
-                bpu = GetCharSize(pu.Data, code);
-                msr.Data = BytePtr.Advance(ref msr.Data, (int)bsr);
-                msr.Length = msr.Length - bsr;
-                mpu.Data = BytePtr.Advance(ref mpu.Data, (int)bpu);
-                mpu.Length = mpu.Length - bpu;
+            baseRest = basePath;
+            targetRest = targetPath;
+            for (iter = 0; iter < rootLength; iter++) {
+                baseCharSize = GetCharSize(basePath.Data, code);
+                targetCharSize = GetCharSize(targetPath.Data, code);
+                baseRest.Data = BytePtr.Advance(ref baseRest.Data, (int)baseCharSize);
+                baseRest.Length = baseRest.Length - baseCharSize;
+                targetRest.Data = BytePtr.Advance(ref targetRest.Data, (int)targetCharSize);
+                targetRest.Length = targetRest.Length - targetCharSize;
             }
-            ass.Length = 0;
+            output.Length = 0;
             for (;;) {
-                pos0 = FindChar(msr.Data, msr.Length, oCah, 1, BytePtr.FromValue(null), code);
-                pm0 = FindChar(mpu.Data, mpu.Length, oCah, 1, BytePtr.FromValue(null), code);
+                pos0 = FindChar(baseRest.Data, baseRest.Length, separator, 1, BytePtr.FromValue(null), code);
+                pm0 = FindChar(targetRest.Data, targetRest.Length, separator, 1, BytePtr.FromValue(null), code);
                 if (pos0 == 0xFFFFFFFF) {
-                    ret = AppendText(ref ass, ref mpu);
+                    ret = AppendText(ref output, ref targetRest);
                     break;
                 }
                 // Segments match only if they end at the same offset and compare equal. Windows
                 // compares ignoring case and Unix does not.
-                if (pm0 == 0xFFFFFFFF || pos0 != pm0 || 0 != CompareText(ref msr, ref mpu, pos0, ignoreCase, code)) {
+                if (pm0 == 0xFFFFFFFF || pos0 != pm0 || 0 != CompareText(ref baseRest, ref targetRest, pos0, ignoreCase, code)) {
                     ret = 1;
                     for (;;) {
-                        pos0 = FindChar(msr.Data, msr.Length, oCah, 1, BytePtr.FromValue(null), code);
+                        pos0 = FindChar(baseRest.Data, baseRest.Length, separator, 1, BytePtr.FromValue(null), code);
                         if (0xFFFFFFFF == pos0) {
                             break;
                         }
-                        if (0 == AppendText(ref ass, ref parent)) {
+                        if (0 == AppendText(ref output, ref parent)) {
                             ret = 0;
                             break;
                         }
-                        if (0 == AppendChar(ref ass, oCah, code)) {
+                        if (0 == AppendChar(ref output, separator, code)) {
                             ret = 0;
                             break;
                         }
-                        msr.Data = BytePtr.Advance(ref msr.Data, (int)(pos0 + prefix0.Length));
-                        msr.Length = msr.Length - (pos0 + prefix0.Length);
+                        baseRest.Data = BytePtr.Advance(ref baseRest.Data, (int)(pos0 + prefix0.Length));
+                        baseRest.Length = baseRest.Length - (pos0 + prefix0.Length);
                     }
-                    if (0 != ret && 0 == AppendText(ref ass, ref mpu)) {
+                    if (0 != ret && 0 == AppendText(ref output, ref targetRest)) {
                         ret = 0;
                     }
                     break;
                 }
-                msr.Data = BytePtr.Advance(ref msr.Data, (int)(pos0 + prefix0.Length));
-                msr.Length = msr.Length - (pos0 + prefix0.Length);
-                mpu.Data = BytePtr.Advance(ref mpu.Data, (int)(pm0 + prefix0.Length));
-                mpu.Length = mpu.Length - (pm0 + prefix0.Length);
+                baseRest.Data = BytePtr.Advance(ref baseRest.Data, (int)(pos0 + prefix0.Length));
+                baseRest.Length = baseRest.Length - (pos0 + prefix0.Length);
+                targetRest.Data = BytePtr.Advance(ref targetRest.Data, (int)(pm0 + prefix0.Length));
+                targetRest.Length = targetRest.Length - (pm0 + prefix0.Length);
             }
             return ret;
         }
 
-        public static byte HaveSameDrive(ref TextSpan sr2, ref TextSpan pu) {
+        public static byte HaveSameDrive(ref TextSpan path, ref TextSpan other) {
             byte ret;
             if (TextSpan.PathStyle == 0) {
-                ret = HaveSameWindowsDrive(ref sr2, ref pu);
+                ret = HaveSameWindowsDrive(ref path, ref other);
             } else {
                 ret = 1;
             }
             return ret;
         }
 
-        public static byte HaveSameDrive(ref TextSpan sr2, ref TextSpan pu, uint code) {
+        public static byte HaveSameDrive(ref TextSpan path, ref TextSpan other, uint code) {
             byte ret;
             if (TextSpan.PathStyle == 0) {
-                ret = HaveSameWindowsDrive(ref sr2, ref pu, code);
+                ret = HaveSameWindowsDrive(ref path, ref other, code);
             } else {
-                ret = HaveSameUnixDrive(ref sr2, ref pu, code);
+                ret = HaveSameUnixDrive(ref path, ref other, code);
             }
             return ret;
         }
 
-        public static byte HaveSameWindowsDrive(ref TextSpan sr2, ref TextSpan pu) {
-            byte ret = HaveSameWindowsDrive(ref sr2, ref pu, TextSpan.DefaultEncoding);
+        public static byte HaveSameWindowsDrive(ref TextSpan path, ref TextSpan other) {
+            byte ret = HaveSameWindowsDrive(ref path, ref other, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte HaveSameUnixDrive(ref TextSpan sr2, ref TextSpan pu) {
+        public static byte HaveSameUnixDrive(ref TextSpan path, ref TextSpan other) {
             return 1;
         }
 
@@ -3770,46 +3771,46 @@ namespace DiskTools {
         /// Compares only the first character of each path, ignoring case, so "c:\x" and "C:\y"
         /// count as the same drive.
         /// </summary>
-        public static byte HaveSameWindowsDrive(ref TextSpan sr2, ref TextSpan pu, uint code) {
-            uint msr;
-            uint mpu;
-            byte pur;
-            msr = GetCharSize(sr2.Data, code);
-            mpu = GetCharSize(pu.Data, code);
-            if (0 == CompareChar(sr2.Data, msr, pu.Data, mpu, 1, code)) {
-                pur = 1;
+        public static byte HaveSameWindowsDrive(ref TextSpan path, ref TextSpan other, uint code) {
+            uint pathCharSize;
+            uint otherCharSize;
+            byte result;
+            pathCharSize = GetCharSize(path.Data, code);
+            otherCharSize = GetCharSize(other.Data, code);
+            if (0 == CompareChar(path.Data, pathCharSize, other.Data, otherCharSize, 1, code)) {
+                result = 1;
             } else {
-                pur = 0;
+                result = 0;
             }
-            return pur;
+            return result;
         }
 
-        public static byte HaveSameUnixDrive(ref TextSpan sr2, ref TextSpan pu, uint code) {
+        public static byte HaveSameUnixDrive(ref TextSpan path, ref TextSpan other, uint code) {
             return 1;
         }
 
-        public static byte IsValidPath(ref TextSpan sr2) {
-            byte ret = IsValidPath(ref sr2, TextSpan.DefaultEncoding);
+        public static byte IsValidPath(ref TextSpan path) {
+            byte ret = IsValidPath(ref path, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte IsValidPath(ref TextSpan sr2, uint code) {
+        public static byte IsValidPath(ref TextSpan path, uint code) {
             byte ret;
             if (TextSpan.PathStyle == 0) {
-                ret = IsValidWindowsPath(ref sr2, code);
+                ret = IsValidWindowsPath(ref path, code);
             } else {
-                ret = IsValidUnixPath(ref sr2, code);
+                ret = IsValidUnixPath(ref path, code);
             }
             return ret;
         }
 
-        public static byte IsValidWindowsPath(ref TextSpan sr2) {
-            byte ret = IsValidWindowsPath(ref sr2, TextSpan.DefaultEncoding);
+        public static byte IsValidWindowsPath(ref TextSpan path) {
+            byte ret = IsValidWindowsPath(ref path, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte IsValidUnixPath(ref TextSpan sr2) {
-            byte ret = IsValidUnixPath(ref sr2, TextSpan.DefaultEncoding);
+        public static byte IsValidUnixPath(ref TextSpan path) {
+            byte ret = IsValidUnixPath(ref path, TextSpan.DefaultEncoding);
             return ret;
         }
 
@@ -3818,15 +3819,15 @@ namespace DiskTools {
         /// After any drive prefix, the rest must not start with a separator or contain an invalid
         /// character or the invalid sequence. Empty paths are valid.
         /// </summary>
-        public static byte IsValidWindowsPath(ref TextSpan sr2, uint code) {
+        public static byte IsValidWindowsPath(ref TextSpan path, uint code) {
             uint msrct;
             byte ret;
             TextSpan msr, clc;
             ref TextSpan invalidChars = ref GetInvalidWindowsChars(code);
             ref TextSpan invalidSequence = ref GetInvalidWindowsSequence(code);
             ref TextSpan sep = ref GetBackslashText(code);
-            msr = sr2;
-            clc = sr2;
+            msr = path;
+            clc = path;
             if (clc.Length > 0) {
                 msrct = GetCharSize(clc.Data, code);
                 if (0 != IsAlpha(clc.Data, msrct, code)) {
@@ -3873,12 +3874,12 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte IsValidUnixPath(ref TextSpan sr2, uint code) {
+        public static byte IsValidUnixPath(ref TextSpan path, uint code) {
             byte ret;
             TextSpan msr;
             ref TextSpan invalidChars = ref GetInvalidUnixChars(code);
             ref TextSpan invalidSequence = ref GetInvalidUnixSequence(code);
-            msr = sr2;
+            msr = path;
             if (0 == msr.Length) {
                 ret = 1;
             } else if (IndexOfAny(ref msr, ref invalidChars, code) != 0xFFFFFFFF) {
@@ -3891,18 +3892,18 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte IsAbsolutePath(ref TextSpan sr2) {
-            byte ret = IsAbsolutePath(ref sr2, TextSpan.DefaultEncoding, TextSpan.PathStyle);
+        public static byte IsAbsolutePath(ref TextSpan path) {
+            byte ret = IsAbsolutePath(ref path, TextSpan.DefaultEncoding, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte IsAbsoluteWindowsPath(ref TextSpan sr2) {
-            byte ret = IsAbsoluteWindowsPath(ref sr2, TextSpan.DefaultEncoding);
+        public static byte IsAbsoluteWindowsPath(ref TextSpan path) {
+            byte ret = IsAbsoluteWindowsPath(ref path, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static byte IsAbsoluteUnixPath(ref TextSpan sr2) {
-            byte ret = IsAbsoluteUnixPath(ref sr2, TextSpan.DefaultEncoding);
+        public static byte IsAbsoluteUnixPath(ref TextSpan path) {
+            byte ret = IsAbsoluteUnixPath(ref path, TextSpan.DefaultEncoding);
             return ret;
         }
 
@@ -3910,12 +3911,12 @@ namespace DiskTools {
         /// Windows absolute means exactly letter, colon, separator. UNC and "\x" forms return 0
         /// here.
         /// </summary>
-        public static byte IsAbsoluteWindowsPath(ref TextSpan sr2, uint code) {
+        public static byte IsAbsoluteWindowsPath(ref TextSpan path, uint code) {
             byte ret;
             uint msrct;
             TextSpan msr;
             ref TextSpan suf = ref GetBackslashText(code);
-            msr = sr2;
+            msr = path;
             ret = 0;
             if (msr.Length > 0) {
                 msrct = GetCharSize(msr.Data, code);
@@ -3941,11 +3942,11 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte IsAbsoluteUnixPath(ref TextSpan sr2, uint code) {
+        public static byte IsAbsoluteUnixPath(ref TextSpan path, uint code) {
             byte ret;
             ref TextSpan dqksr = ref GetSlashText(code);
-            uint octct = GetCharSize(sr2.Data, code);
-            if (0 == CompareChar(sr2.Data, octct, dqksr.Data, dqksr.Length, 0, code)) {
+            uint separator = GetCharSize(path.Data, code);
+            if (0 == CompareChar(path.Data, separator, dqksr.Data, dqksr.Length, 0, code)) {
                 ret = 1;
             } else {
                 ret = 0;
@@ -3953,42 +3954,42 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte IsAbsolutePath(ref TextSpan sr2, uint code, uint isBE) {
+        public static byte IsAbsolutePath(ref TextSpan path, uint code, uint isBE) {
             byte ret;
             if (0 == isBE) {
-                ret = IsAbsoluteWindowsPath(ref sr2, code);
+                ret = IsAbsoluteWindowsPath(ref path, code);
             } else {
-                ret = IsAbsoluteUnixPath(ref sr2, code);
+                ret = IsAbsoluteUnixPath(ref path, code);
             }
             return ret;
         }
 
-        public static int ComparePaths(ref TextSpan sr2, ref TextSpan otsr) {
+        public static int ComparePaths(ref TextSpan path, ref TextSpan other) {
             int ret;
             if (0 == TextSpan.PathStyle) {
-                ret = CompareWindowsPaths(ref sr2, ref otsr);
+                ret = CompareWindowsPaths(ref path, ref other);
             } else {
-                ret = CompareUnixPaths(ref sr2, ref otsr);
+                ret = CompareUnixPaths(ref path, ref other);
             }
             return ret;
         }
 
-        public static int CompareWindowsPaths(ref TextSpan sr2, ref TextSpan otsr) {
-            int ret = CompareWindowsPaths(ref sr2, ref otsr, TextSpan.DefaultEncoding);
+        public static int CompareWindowsPaths(ref TextSpan path, ref TextSpan other) {
+            int ret = CompareWindowsPaths(ref path, ref other, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static int CompareUnixPaths(ref TextSpan sr2, ref TextSpan otsr) {
-            int ret = CompareUnixPaths(ref sr2, ref otsr, TextSpan.DefaultEncoding);
+        public static int CompareUnixPaths(ref TextSpan path, ref TextSpan other) {
+            int ret = CompareUnixPaths(ref path, ref other, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static int ComparePaths(ref TextSpan sr2, ref TextSpan otsr, uint code) {
+        public static int ComparePaths(ref TextSpan path, ref TextSpan other, uint code) {
             int ret;
             if (TextSpan.PathStyle == 0) {
-                ret = CompareWindowsPaths(ref sr2, ref otsr, code);
+                ret = CompareWindowsPaths(ref path, ref other, code);
             } else {
-                ret = CompareUnixPaths(ref sr2, ref otsr, code);
+                ret = CompareUnixPaths(ref path, ref other, code);
             }
             return ret;
         }
@@ -3997,33 +3998,33 @@ namespace DiskTools {
         /// Windows paths compare ignoring case and Unix paths compare case-sensitively. Both
         /// compare the whole text.
         /// </summary>
-        public static int CompareWindowsPaths(ref TextSpan sr2, ref TextSpan otsr, uint code) {
-            int ret = CompareText(ref sr2, ref otsr, uint.MaxValue, 1, code);
+        public static int CompareWindowsPaths(ref TextSpan path, ref TextSpan other, uint code) {
+            int ret = CompareText(ref path, ref other, uint.MaxValue, 1, code);
             return ret;
         }
 
-        public static int CompareUnixPaths(ref TextSpan sr2, ref TextSpan otsr, uint code) {
-            int ret = CompareText(ref sr2, ref otsr, uint.MaxValue, 0, code);
+        public static int CompareUnixPaths(ref TextSpan path, ref TextSpan other, uint code) {
+            int ret = CompareText(ref path, ref other, uint.MaxValue, 0, code);
             return ret;
         }
 
-        public static byte ProcessPathPair(ref TextSpan sr2, ref TextSpan ac, ref TextBuilder dom, ref TextBuilder loq) {
-            byte ret = ProcessPathPair(ref sr2, ref ac, ref dom, ref loq, TextSpan.DefaultEncoding, TextSpan.PathStyle);
+        public static byte ProcessPathPair(ref TextSpan first, ref TextSpan second, ref TextBuilder scratch, ref TextBuilder output) {
+            byte ret = ProcessPathPair(ref first, ref second, ref scratch, ref output, TextSpan.DefaultEncoding, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte ProcessPathPair(ref TextSpan sr2, ref TextSpan ac, ref TextBuilder dom, ref TextBuilder loq, uint code) {
-            byte ret = ProcessPathPair(ref sr2, ref ac, ref dom, ref loq, code, TextSpan.PathStyle);
+        public static byte ProcessPathPair(ref TextSpan first, ref TextSpan second, ref TextBuilder scratch, ref TextBuilder output, uint code) {
+            byte ret = ProcessPathPair(ref first, ref second, ref scratch, ref output, code, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte ProcessPathPair(ref TextSpan sr2, uint ia, ref TextSpan rs_2, uint irs_2, ref TextBuilder dom, ref TextBuilder loq, uint code) {
-            byte ret = ProcessPathPair(ref sr2, ia, ref rs_2, irs_2, ref dom, ref loq, code, TextSpan.PathStyle);
+        public static byte ProcessPathPair(ref TextSpan first, uint firstCode, ref TextSpan second, uint secondCode, ref TextBuilder scratch, ref TextBuilder output, uint code) {
+            byte ret = ProcessPathPair(ref first, firstCode, ref second, secondCode, ref scratch, ref output, code, TextSpan.PathStyle);
             return ret;
         }
 
-        public static byte ProcessPathPair(ref TextSpan sr2, ref TextSpan ac, ref TextBuilder dom, ref TextBuilder loq, uint code, uint isBE) {
-            byte ret = ProcessPathPair(ref sr2, code, ref ac, code, ref dom, ref loq, code, isBE);
+        public static byte ProcessPathPair(ref TextSpan first, ref TextSpan second, ref TextBuilder scratch, ref TextBuilder output, uint code, uint isBE) {
+            byte ret = ProcessPathPair(ref first, code, ref second, code, ref scratch, ref output, code, isBE);
             return ret;
         }
         
@@ -4045,43 +4046,43 @@ namespace DiskTools {
             return enc;
         }
 
-        public static uint SjisToEuc(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "shift_jis", ref owq, "euc-jp");
+        public static uint SjisToEuc(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "shift_jis", ref output, "euc-jp");
             return ret;
         }
 
-        public static uint SjisToUtf8(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "shift_jis", ref owq, "utf-8");
+        public static uint SjisToUtf8(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "shift_jis", ref output, "utf-8");
             return ret;
         }
 
-        public static uint EucToSjis(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "euc-jp", ref owq, "shift_jis");
+        public static uint EucToSjis(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "euc-jp", ref output, "shift_jis");
             return ret;
         }
 
-        public static uint EucToUtf8(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "euc-jp", ref owq, "utf-8");
+        public static uint EucToUtf8(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "euc-jp", ref output, "utf-8");
             return ret;
         }
 
-        public static uint Utf8ToSjis(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "utf-8", ref owq, "shift_jis");
+        public static uint Utf8ToSjis(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "utf-8", ref output, "shift_jis");
             return ret;
         }
 
-        public static uint Utf8ToEuc(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ConvertEncoding(ref ss, "utf-8", ref owq, "euc-jp");
+        public static uint Utf8ToEuc(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ConvertEncoding(ref ss, "utf-8", ref output, "euc-jp");
             return ret;
         }
 
-        public static uint SjisToUtf32Be(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = SjisToUtf32(ref ss, ref owq, 1);
+        public static uint SjisToUtf32Be(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = SjisToUtf32(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint SjisToUtf32Le(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = SjisToUtf32(ref ss, ref owq, 0);
+        public static uint SjisToUtf32Le(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = SjisToUtf32(ref ss, ref output, 0);
             return ret;
         }
 
@@ -4089,248 +4090,248 @@ namespace DiskTools {
         /// With bom set, the UTF-32 encoder is built without byte-order-mark emission, so the BOM
         /// path and the plain path differ only in the converter used.
         /// </summary>
-        public static uint SjisToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint SjisToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding shen = GetEncoding("shift_jis");
                     // UTF32Encoding's first argument means big-endian, hence 0 == endian. Here
                     // endian 1 means little-endian, unlike the isBE flags elsewhere.
-                    ret = ConvertEncoding(ref ss, shen, ref owq, new UTF32Encoding(0 == endian, false));
+                    ret = ConvertEncoding(ref ss, shen, ref output, new UTF32Encoding(0 == endian, false));
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertToUtf32(ref ss, ref owq, endian, "shift_jis");
+                ret = ConvertToUtf32(ref ss, ref output, endian, "shift_jis");
             }
             return ret;
         }
 
-        public static uint SjisToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = SjisToUtf32(ref ss, ref owq, endian, 0);
+        public static uint SjisToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = SjisToUtf32(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint SjisToUtf32WithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = SjisToUtf32(ref ss, ref owq, endian, 1);
+        public static uint SjisToUtf32WithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = SjisToUtf32(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint Utf32BeToSjis(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToSjis(ref ss, ref owq, 1);
+        public static uint Utf32BeToSjis(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToSjis(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint Utf32LeToSjis(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToSjis(ref ss, ref owq, 0);
+        public static uint Utf32LeToSjis(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToSjis(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint Utf32ToSjis(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint Utf32ToSjis(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding shen = GetEncoding("shift_jis");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref owq, shen);
+                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, shen);
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertFromUtf32(ref ss, ref owq, endian, "shift_jis");
+                ret = ConvertFromUtf32(ref ss, ref output, endian, "shift_jis");
             }
             return ret;
         }
 
-        public static uint Utf32ToSjis(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToSjis(ref ss, ref owq, endian, 0);
+        public static uint Utf32ToSjis(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToSjis(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint Utf32ToSjisWithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToSjis(ref ss, ref owq, endian, 1);
+        public static uint Utf32ToSjisWithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToSjis(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint EucToUtf32Be(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = EucToUtf32(ref ss, ref owq, 1);
+        public static uint EucToUtf32Be(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = EucToUtf32(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint EucToUtf32Le(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = EucToUtf32(ref ss, ref owq, 0);
+        public static uint EucToUtf32Le(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = EucToUtf32(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint EucToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint EucToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding euen = GetEncoding("euc-jp");
-                    ret = ConvertEncoding(ref ss, euen, ref owq, new UTF32Encoding(0 == endian, false));
+                    ret = ConvertEncoding(ref ss, euen, ref output, new UTF32Encoding(0 == endian, false));
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertToUtf32(ref ss, ref owq, endian, "euc-jp");
+                ret = ConvertToUtf32(ref ss, ref output, endian, "euc-jp");
             }
             return ret;
         }
 
-        public static uint EucToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = EucToUtf32(ref ss, ref owq, endian, 0);
+        public static uint EucToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = EucToUtf32(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint EucToUtf32WithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = EucToUtf32(ref ss, ref owq, endian, 1);
+        public static uint EucToUtf32WithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = EucToUtf32(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint Utf32BeToEuc(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToEuc(ref ss, ref owq, 1);
+        public static uint Utf32BeToEuc(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToEuc(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint Utf32LeToEuc(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToEuc(ref ss, ref owq, 0);
+        public static uint Utf32LeToEuc(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToEuc(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint Utf32ToEuc(ref TextSpan ss, ref TextBuilder owq, byte endian, byte bom) {
+        public static uint Utf32ToEuc(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
                 try {
                     Encoding euen = GetEncoding("euc-jp");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref owq, euen);
+                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, euen);
                 }
                 catch {
                     ret = 0xFFFFFFFF;
                 }
             } else {
-                ret = ConvertFromUtf32(ref ss, ref owq, endian, "euc-jp");
+                ret = ConvertFromUtf32(ref ss, ref output, endian, "euc-jp");
             }
             return ret;
         }
 
-        public static uint Utf32ToEuc(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToEuc(ref ss, ref owq, endian, 0);
+        public static uint Utf32ToEuc(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToEuc(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint Utf32ToEucWithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToEuc(ref ss, ref owq, endian, 1);
+        public static uint Utf32ToEucWithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToEuc(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint Utf8ToUtf32Be(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf8ToUtf32(ref ss, ref owq, 1);
+        public static uint Utf8ToUtf32Be(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf8ToUtf32(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint Utf8ToUtf32Le(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf8ToUtf32(ref ss, ref owq, 0);
+        public static uint Utf8ToUtf32Le(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf8ToUtf32(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint Utf8ToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf8ToUtf32(ref ss, ref owq, endian, 0);
+        public static uint Utf8ToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf8ToUtf32(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint Utf8ToUtf32WithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf8ToUtf32(ref ss, ref owq, endian, 1);
+        public static uint Utf8ToUtf32WithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf8ToUtf32(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint Utf32BeToUtf8(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToUtf8(ref ss, ref owq, 1);
+        public static uint Utf32BeToUtf8(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToUtf8(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint Utf32LeToUtf8(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = Utf32ToUtf8(ref ss, ref owq, 0);
+        public static uint Utf32LeToUtf8(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = Utf32ToUtf8(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint Utf32ToUtf8(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToUtf8(ref ss, ref owq, endian, 0);
+        public static uint Utf32ToUtf8(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToUtf8(ref ss, ref output, endian, 0);
             return ret;
         }
 
-        public static uint Utf32ToUtf8WithBom(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = Utf32ToUtf8(ref ss, ref owq, endian, 1);
+        public static uint Utf32ToUtf8WithBom(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = Utf32ToUtf8(ref ss, ref output, endian, 1);
             return ret;
         }
 
-        public static uint ToUtf32Be(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ToUtf32(ref ss, ref owq, 1);
+        public static uint ToUtf32Be(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ToUtf32(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint ToUtf32Le(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = ToUtf32(ref ss, ref owq, 0);
+        public static uint ToUtf32Le(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = ToUtf32(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint ToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = ToUtf32(ref ss, ref owq, endian, TextSpan.DefaultEncoding);
+        public static uint ToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = ToUtf32(ref ss, ref output, endian, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static uint ToUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, uint code) {
+        public static uint ToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, uint code) {
             uint ret;
             if (code == 0) {
-                ret = SjisToUtf32(ref ss, ref owq, endian);
+                ret = SjisToUtf32(ref ss, ref output, endian);
             } else if (code == 1) {
-                ret = EucToUtf32(ref ss, ref owq, endian);
+                ret = EucToUtf32(ref ss, ref output, endian);
             } else if (code == 3) {
-                ret = ConvertUtf16(ref ss, 1, ref owq, endian);
+                ret = ConvertUtf16(ref ss, 1, ref output, endian);
             } else if (code == 4) {
-                ret = ConvertUtf16(ref ss, 0, ref owq, endian);
+                ret = ConvertUtf16(ref ss, 0, ref output, endian);
             } else if (code == 5) {
-                ret = ConvertUtf32In(ref ss, 1, ref owq, endian);
+                ret = ConvertUtf32In(ref ss, 1, ref output, endian);
             } else if (code == 6) {
-                ret = ConvertUtf32In(ref ss, 0, ref owq, endian);
+                ret = ConvertUtf32In(ref ss, 0, ref output, endian);
             } else {
-                ret = Utf8ToUtf32(ref ss, ref owq, endian);
+                ret = Utf8ToUtf32(ref ss, ref output, endian);
             }
             return ret;
         }
 
-        public static uint FromUtf32Be(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = FromUtf32(ref ss, ref owq, 1);
+        public static uint FromUtf32Be(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = FromUtf32(ref ss, ref output, 1);
             return ret;
         }
 
-        public static uint FromUtf32Le(ref TextSpan ss, ref TextBuilder owq) {
-            uint ret = FromUtf32(ref ss, ref owq, 0);
+        public static uint FromUtf32Le(ref TextSpan ss, ref TextBuilder output) {
+            uint ret = FromUtf32(ref ss, ref output, 0);
             return ret;
         }
 
-        public static uint FromUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian) {
-            uint ret = FromUtf32(ref ss, ref owq, endian, TextSpan.DefaultEncoding);
+        public static uint FromUtf32(ref TextSpan ss, ref TextBuilder output, byte endian) {
+            uint ret = FromUtf32(ref ss, ref output, endian, TextSpan.DefaultEncoding);
             return ret;
         }
 
-        public static uint FromUtf32(ref TextSpan ss, ref TextBuilder owq, byte endian, uint code) {
+        public static uint FromUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, uint code) {
             uint ret;
             if (code == 0) {
-                ret = Utf32ToSjis(ref ss, ref owq, endian);
+                ret = Utf32ToSjis(ref ss, ref output, endian);
             } else if (code == 1) {
-                ret = Utf32ToEuc(ref ss, ref owq, endian);
+                ret = Utf32ToEuc(ref ss, ref output, endian);
             } else if (code == 3) {
-                ret = ConvertUtf16Out(ref ss, 1, ref owq, endian);
+                ret = ConvertUtf16Out(ref ss, 1, ref output, endian);
             } else if (code == 4) {
-                ret = ConvertUtf16Out(ref ss, 0, ref owq, endian);
+                ret = ConvertUtf16Out(ref ss, 0, ref output, endian);
             } else if (code == 5) {
-                ret = ConvertUtf32Out(ref ss, 1, ref owq, endian);
+                ret = ConvertUtf32Out(ref ss, 1, ref output, endian);
             } else if (code == 6) {
-                ret = ConvertUtf32Out(ref ss, 0, ref owq, endian);
+                ret = ConvertUtf32Out(ref ss, 0, ref output, endian);
             } else {
-                ret = Utf32ToUtf8(ref ss, ref owq, endian);
+                ret = Utf32ToUtf8(ref ss, ref output, endian);
             }
             return ret;
         }
@@ -4357,22 +4358,22 @@ namespace DiskTools {
         /// Codes 0 to 2 share the single-byte code-point writer. Codes above 6 return 0xFFFFFFFF
         /// without writing.
         /// </summary>
-        public static uint AppendCodePoint(uint lct, ref TextBuilder owq, uint code) {
+        public static uint AppendCodePoint(uint lct, ref TextBuilder output, uint code) {
             uint lctct;
             if ((0 == code) || (1 == code) || (2 == code)) {
-                lctct = AppendCodePointByte(lct, ref owq);
+                lctct = AppendCodePointByte(lct, ref output);
             }
             else if (3 == code) {
-                lctct = AppendCodePointUtf16(lct, ref owq, 1);
+                lctct = AppendCodePointUtf16(lct, ref output, 1);
             }
             else if (4 == code) {
-                lctct = AppendCodePointUtf16(lct, ref owq, 0);
+                lctct = AppendCodePointUtf16(lct, ref output, 0);
             }
             else if (5 == code) {
-                lctct = AppendCodePointUtf32(lct, ref owq, 1);
+                lctct = AppendCodePointUtf32(lct, ref output, 1);
             }
             else if (6 == code) {
-                lctct = AppendCodePointUtf32(lct, ref owq, 0);
+                lctct = AppendCodePointUtf32(lct, ref output, 0);
             }
             else {
                 lctct = 0xFFFFFFFF;
@@ -4404,13 +4405,13 @@ namespace DiskTools {
         }
 
         /// <summary>
-        /// printf-style formatting into owq in encoding lp0, from a format in encoding lfp0. "%%"
+        /// printf-style formatting into output in encoding lp0, from a format in encoding lfp0. "%%"
         /// gives "%". An optional width with a leading 0 affects only u, x and X. d and i take an
         /// int, w a long, and u, x and X a uint. s takes a BytePtr plus its encoding code, t a
         /// TextSpan plus its code. Any other specifier, or a missing one, returns 0. Successful
         /// output always ends with a terminator.
         /// </summary>
-        public static byte FormatText(ref TextBuilder owq, uint lp0, BytePtr fp0, uint lfp0, params Object[] args) {
+        public static byte FormatText(ref TextBuilder output, uint lp0, BytePtr fp0, uint lfp0, params Object[] args) {
             byte ret;
             uint rpct;
             uint argIndex = 0;
@@ -4431,27 +4432,27 @@ namespace DiskTools {
                 byte zeroPad = 0;
                 int width = -1;
                 if (rest.Length == 0) {
-                    ret = (0 != AppendTerminator(ref owq, lp0)) ? (byte)1 : (byte)0;
+                    ret = (0 != AppendTerminator(ref output, lp0)) ? (byte)1 : (byte)0;
                     break;
                 }
                 rpct = IndexOf(ref rest, percent.Data, lfp0);
                 if (0xFFFFFFFF == rpct) {
-                    if (0xFFFFFFFF == ConvertText(ref rest, lfp0, ref owq, lp0)) {
+                    if (0xFFFFFFFF == ConvertText(ref rest, lfp0, ref output, lp0)) {
                         ret = 0;
                         break;
                     }
-                    ret = (0 != AppendTerminator(ref owq, lp0)) ? (byte)1 : (byte)0;
+                    ret = (0 != AppendTerminator(ref output, lp0)) ? (byte)1 : (byte)0;
                     break;
                 }
                 SetText(ref literal, rest.Data, rpct);
-                if (0xFFFFFFFF == ConvertText(ref literal, lfp0, ref owq, lp0)) {
+                if (0xFFFFFFFF == ConvertText(ref literal, lfp0, ref output, lp0)) {
                     ret = 0;
                     break;
                 }
                 SkipText(ref rest, rpct + percent.Length);
                 // The literal "%" is emitted from encoding 0, the byte form, not from lfp0.
                 if (0 == CompareText(ref rest, ref percent, percent.Length, 0, lfp0)) {
-                    if (0xFFFFFFFF == ConvertText(ref percent, 0, ref owq, lp0)) {
+                    if (0xFFFFFFFF == ConvertText(ref percent, 0, ref output, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4490,7 +4491,7 @@ namespace DiskTools {
                 if (0 != MatchesAny(ref rest, ref signedSpecs, 0, 0)) {
                     int value = (int)args[argIndex];
                     argIndex++;
-                    if (0 == FormatInt32(ref owq, value, lp0)) {
+                    if (0 == FormatInt32(ref output, value, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4510,7 +4511,7 @@ namespace DiskTools {
                         radix = 16;
                         capital = 1;
                     }
-                    if (0 == FormatUInt32(ref owq, value, zeroPad, width, radix, capital, lp0)) {
+                    if (0 == FormatUInt32(ref output, value, zeroPad, width, radix, capital, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4522,7 +4523,7 @@ namespace DiskTools {
                     argIndex++;
                     TextSpan textSpan = default(TextSpan);
                     InitText(ref textSpan, text, textCode);
-                    if (0xFFFFFFFF == ConvertText(ref textSpan, textCode, ref owq, lp0)) {
+                    if (0xFFFFFFFF == ConvertText(ref textSpan, textCode, ref output, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4530,7 +4531,7 @@ namespace DiskTools {
                 } else if (0 != MatchesAny(ref rest, ref wideSpec, 0, lfp0)) {
                     long value = (long)(args[argIndex]);
                     argIndex++;
-                    if (0 == FormatInt64(ref owq, value, lp0)) {
+                    if (0 == FormatInt64(ref output, value, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4544,7 +4545,7 @@ namespace DiskTools {
                     argIndex++;
                     uint textCode = (uint)(args[argIndex]);
                     argIndex++;
-                    if (0xFFFFFFFF == ConvertText(ref textSpan, textCode, ref owq, lp0)) {
+                    if (0xFFFFFFFF == ConvertText(ref textSpan, textCode, ref output, lp0)) {
                         ret = 0;
                         break;
                     }
@@ -4554,8 +4555,8 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte Format(ref TextBuilder owq, uint lp0, BytePtr fp0, uint lfp0, params Object[] args) {
-            byte ret = FormatText(ref owq, lp0, fp0, lfp0, args);
+        public static byte Format(ref TextBuilder output, uint lp0, BytePtr fp0, uint lfp0, params Object[] args) {
+            byte ret = FormatText(ref output, lp0, fp0, lfp0, args);
             return ret;
         }
 
