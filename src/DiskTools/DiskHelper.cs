@@ -3053,11 +3053,10 @@ namespace DiskTools {
         }
 
         /// <summary>
-        /// isBE selects the path style here, not byte order: 0 means Windows, and nonzero means
-        /// Unix.
+        /// pathStyle 0 means Windows, and nonzero means Unix.
         /// </summary>
-        public static void JoinPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code, uint isBE) {
-            if (0 == isBE) {
+        public static void JoinPath(ref TextSpan first, ref TextSpan second, ref TextSpan result, uint code, uint pathStyle) {
+            if (0 == pathStyle) {
                 JoinWindowsPath(ref first, ref second, ref result, code);
             } else {
                 JoinUnixPath(ref first, ref second, ref result, code);
@@ -3072,8 +3071,8 @@ namespace DiskTools {
             JoinPath3(ref first, ref second, ref third, ref result, code, TextSpan.PathStyle);
         }
 
-        public static void JoinPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code, uint isBE) {
-            if (0 == isBE) {
+        public static void JoinPath3(ref TextSpan first, ref TextSpan second, ref TextSpan third, ref TextSpan result, uint code, uint pathStyle) {
+            if (0 == pathStyle) {
                 JoinWindowsPath3(ref first, ref second, ref third, ref result, code);
             } else {
                 JoinUnixPath3(ref first, ref second, ref third, ref result, code);
@@ -3509,8 +3508,8 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte NormalizePath(ref TextSpan path, ref TextBuilder output, uint code, uint isBE) {
-            byte ret = NormalizePathCore(ref path, ref output, code, isBE);
+        public static byte NormalizePath(ref TextSpan path, ref TextBuilder output, uint code, uint pathStyle) {
+            byte ret = NormalizePathCore(ref path, ref output, code, pathStyle);
             return ret;
         }
 
@@ -3592,9 +3591,9 @@ namespace DiskTools {
             return ret;
         }
 
-        public static uint GetRootLength(ref TextSpan path, uint code, uint isBE) {
+        public static uint GetRootLength(ref TextSpan path, uint code, uint pathStyle) {
             uint ret;
-            if (isBE == 0) {
+            if (pathStyle == 0) {
                 ret = GetWindowsRootLength(ref path, code);
             } else {
                 ret = GetUnixRootLength(ref path, code);
@@ -3606,11 +3605,11 @@ namespace DiskTools {
         /// The root is copied as written, and only the segments after it are normalised. The flag
         /// passed on is 1 when there is no root, meaning the path is relative.
         /// </summary>
-        public static byte NormalizePathCore(ref TextSpan path, ref TextBuilder output, uint code, uint isBE) {
+        public static byte NormalizePathCore(ref TextSpan path, ref TextBuilder output, uint code, uint pathStyle) {
             byte ret;
             uint occt;
             TextSpan rem;
-            occt = GetRootLength(ref path, code, isBE);
+            occt = GetRootLength(ref path, code, pathStyle);
             if (0 == AppendText(ref output, ref path, occt)) {
                 ret = 0;
             } else {
@@ -3622,7 +3621,7 @@ namespace DiskTools {
                 } else {
                     cond = 0;
                 }
-                ret = NormalizeSegments(ref rem, ref output, cond, code, isBE);
+                ret = NormalizeSegments(ref rem, ref output, cond, code, pathStyle);
             }
             return ret;
         }
@@ -3637,9 +3636,9 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte MakeRelativePath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code, uint isBE) {
+        public static byte MakeRelativePath(ref TextSpan basePath, ref TextSpan targetPath, ref TextBuilder output, uint code, uint pathStyle) {
             byte ret;
-            if (0 == isBE) {
+            if (0 == pathStyle) {
                 ret = MakeRelativeWindowsPath(ref basePath, ref targetPath, ref output, code);
             } else {
                 ret = MakeRelativeUnixPath(ref basePath, ref targetPath, ref output, code);
@@ -3954,9 +3953,9 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte IsAbsolutePath(ref TextSpan path, uint code, uint isBE) {
+        public static byte IsAbsolutePath(ref TextSpan path, uint code, uint pathStyle) {
             byte ret;
-            if (0 == isBE) {
+            if (0 == pathStyle) {
                 ret = IsAbsoluteWindowsPath(ref path, code);
             } else {
                 ret = IsAbsoluteUnixPath(ref path, code);
@@ -4023,8 +4022,8 @@ namespace DiskTools {
             return ret;
         }
 
-        public static byte ProcessPathPair(ref TextSpan first, ref TextSpan second, ref TextBuilder scratch, ref TextBuilder output, uint code, uint isBE) {
-            byte ret = ProcessPathPair(ref first, code, ref second, code, ref scratch, ref output, code, isBE);
+        public static byte ProcessPathPair(ref TextSpan first, ref TextSpan second, ref TextBuilder scratch, ref TextBuilder output, uint code, uint pathStyle) {
+            byte ret = ProcessPathPair(ref first, code, ref second, code, ref scratch, ref output, code, pathStyle);
             return ret;
         }
         
