@@ -592,7 +592,7 @@ namespace Buffers
 		/// <summary>
 		/// The cast throws if the sink is not also a ByteSource.
 		/// </summary>
-		public static SourceSlice ToRegion(ref SourceCursor x) { SourceSlice v = new SourceSlice((ByteSource)x.Source, x.Offset, x.Stride); return v; }
+		public static SourceSlice ToRegion(ref SourceCursor x) { SourceSlice v = new SourceSlice(x.Source, x.Offset, x.Stride); return v; }
 		public static void CopyBlock(ref SourceSlice x, ref SourceCursor y, int z)
 		{
 			// The copy target is y's sink. z is passed straight through as the length.
@@ -610,8 +610,8 @@ namespace Buffers
 				x.Source.WriteByte(x.Offset + (i), y); ++i;
 			}
 		}
-		public static MutableBytePtr ToDataBlock(ref SourceCursor x) { MutableBytePtr v = new MutableBytePtr(x.Source, x.Offset); return v; }
-		public static BytePtr ToRowView(ref SourceCursor x) { BytePtr v = new BytePtr((ByteSource)x.Source, x.Offset); return v; }
+		public static MutableBytePtr ToMutableBytePtr(ref SourceCursor x) { MutableBytePtr v = new MutableBytePtr(x.Source, x.Offset); return v; }
+		public static BytePtr ToRowView(ref SourceCursor x) { BytePtr v = new BytePtr(x.Source, x.Offset); return v; }
 
 	}
 	internal class CursorHandle
@@ -642,8 +642,8 @@ namespace Buffers
 		/// This returns a reference to the field itself, so assigning through it changes this
 		/// handle.
 		/// </summary>
-		public static ref MutableUIntSpan GetPositionRef(CursorHandle thiz)
-		{ return ref thiz.position; }
+		public static ref MutableUIntSpan GetPositionRef(CursorHandle handle)
+		{ return ref handle.position; }
 	}
 
 
