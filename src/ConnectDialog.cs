@@ -67,7 +67,7 @@ namespace Buffers
         if (get_filespec != 0)
         {
           this.Controls.Add(DialogLayout.CreateLabel(1, 23, 14, 2, "CdVmSpecLabel", 19));
-          vmSpecTextBox = DialogLayout.CreateStepper(15, 23, 25, 2, 20);
+          vmSpecTextBox = DialogLayout.CreateFileDropBox(15, 23, 25, 2, 20);
           this.Controls.Add(vmSpecTextBox);
         }
         this.Controls.Add(DialogLayout.CreateDivider(RangeForm.ScaleWidth(1), RangeForm.ScaleHeight(bottom), RangeForm.ScaleWidth(39)));

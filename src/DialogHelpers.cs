@@ -220,7 +220,7 @@ namespace Buffers
 			return c;
 		}
 
-		public static FileDropTextBox CreateStepper(int x, int y, int cx, int cy, int ti)
+		public static FileDropTextBox CreateFileDropBox(int x, int y, int cx, int cy, int ti)
 		{
 			FileDropTextBox c = new FileDropTextBox();
 
