@@ -233,9 +233,9 @@ namespace Buffers
     }
     internal class PackedRecord
     {
-        public IntPtr Address;
+        public IntPtr Connection;
         public object Owner;
-        public ulong Bits;
+        public ulong ErrorCode;
     }
     /// <summary>
     /// This is a read/write view over a ushort array. Byte ip maps to values[ip / 2], with the low

@@ -87,7 +87,7 @@ public static ValueSlot BuildCallbackContext(Object context) {
 
 public static Int32 RunDiskStep(Object state) {
   PackedRecord record = (PackedRecord)state;
-  Int32 result = DiskHelper.Connect(ref record.Address, record.Owner, 1, ref record.Bits);
+  Int32 result = DiskHelper.Connect(ref record.Connection, record.Owner, 1, ref record.ErrorCode);
   return result;
 }
 
@@ -107,14 +107,14 @@ public static Int32 OpenDisk(Object session, String path, Byte readOnly, Object 
     disk.IsInitialized = 1;
     ValueSlot slot = BuildCallbackContext(context);
     PackedRecord record = new PackedRecord();
-    record.Address = IntPtr.Zero;
+    record.Connection = IntPtr.Zero;
     record.Owner = slot.Extra;
-    record.Bits = 0ul;
+    record.ErrorCode = 0ul;
     // The connect step runs through the caller-supplied invoker. On a -215 result the library code
-    // is taken from record.Bits rather than from a direct call.
+    // is taken from record.ErrorCode rather than from a direct call.
     result = slot.Second.Invoke(new CallbackEvent(RunDiskStep), record, slot.State);
     if (result == 0) {
-      disk.ConnectionHandle = record.Address;
+      disk.ConnectionHandle = record.Connection;
       UInt32 flags;
       // A nonzero readOnly opens the disk with flag 4, which QueryDiskInfo also uses to open for
       // inspection only.
@@ -137,7 +137,7 @@ public static Int32 OpenDisk(Object session, String path, Byte readOnly, Object 
         }
       }
     } else if (result == -215) {
-      LastError = record.Bits;
+      LastError = record.ErrorCode;
     }
   }
   CloseSession(session);
