@@ -453,13 +453,13 @@ namespace DiskTools {
         /// </summary>
         public static byte InvokePercentCallback(uint _p0, uint _p1, Object _params) {
             object[] objs;
-            CallbackPairD fp1 = (CallbackPairD)_params;
+            CallbackPairD pair = (CallbackPairD)_params;
             objs = new object[3];
             objs[0] = _p0;
             objs[1] = _p1;
-            objs[2] = fp1.State;
-            byte retv = (byte)(fp1.Callback.DynamicInvoke(objs));
-            return retv;
+            objs[2] = pair.State;
+            byte result = (byte)(pair.Callback.DynamicInvoke(objs));
+            return result;
         }
 
         /// <summary>
@@ -537,8 +537,8 @@ namespace DiskTools {
         }
 
         public static DiskSession CreateSession() {
-            DiskSession vmcp1 = new DiskSession();
-            return vmcp1;
+            DiskSession session = new DiskSession();
+            return session;
         }
 
         /// <summary>
@@ -547,41 +547,41 @@ namespace DiskTools {
         /// must match the cast, or the cast throws.
         /// </summary>
         public static byte InvokeCallbackA(ulong _p1, ulong _p2, Object _params) {
-            CallbackPairA fp1 = (CallbackPairA)_params;
+            CallbackPairA pair = (CallbackPairA)_params;
             object[] objs = new object[3];
             objs[0] = _p1;
             objs[1] = _p2;
-            objs[2] = fp1.State;
-            byte b = (byte)(fp1.Callback.DynamicInvoke(objs));
+            objs[2] = pair.State;
+            byte b = (byte)(pair.Callback.DynamicInvoke(objs));
             return b;
         }
 
         public static int InvokeCallbackB(CallbackEvent _p1, Object _p2, Object _params) {
-            CallbackPairB fp1 = (CallbackPairB)_params;
+            CallbackPairB pair = (CallbackPairB)_params;
             object[] objs = new object[3];
             objs[0] = _p1;
             objs[1] = _p2;
-            objs[2] = fp1.State;
-            int rv = (int)(fp1.Callback.DynamicInvoke(objs));
+            objs[2] = pair.State;
+            int rv = (int)(pair.Callback.DynamicInvoke(objs));
             return rv;
         }
 
         public static byte InvokeCallbackC(uint _p, Object _params) {
-            CallbackPairC fp1 = (CallbackPairC)_params;
+            CallbackPairC pair = (CallbackPairC)_params;
             object[] objs = new object[2];
             objs[0] = _p;
-            objs[1] = fp1.State;
-            byte b = (byte)(fp1.Callback.DynamicInvoke(objs));
+            objs[1] = pair.State;
+            byte b = (byte)(pair.Callback.DynamicInvoke(objs));
             return b;
         }
 
         public static byte InvokeCallbackD(uint _p1, uint _p2, Object _params) {
-            CallbackPairD fp1 = (CallbackPairD)_params;
+            CallbackPairD pair = (CallbackPairD)_params;
             object[] objs = new object[3];
             objs[0] = _p1;
             objs[1] = _p2;
-            objs[2] = fp1.State;
-            byte b = (byte)(fp1.Callback.DynamicInvoke(objs));
+            objs[2] = pair.State;
+            byte b = (byte)(pair.Callback.DynamicInvoke(objs));
             return b;
         }
 
@@ -2260,17 +2260,17 @@ namespace DiskTools {
         public static uint LastIndexOf(ref TextSpan ap, BytePtr ac, uint code) {
             uint res;
             uint ret;
-            uint lsct = 0;
+            uint offset = 0;
             ret = 0xFFFFFFFF;
             for (;;) {
                 BytePtr pm = BytePtr.FromValue(null);
-                res = FindChar(BytePtr.Advance(ref ap.Data, (int)lsct), ap.Length - lsct, ac, 1, pm, code);
+                res = FindChar(BytePtr.Advance(ref ap.Data, (int)offset), ap.Length - offset, ac, 1, pm, code);
                 if (0xFFFFFFFF == res) {
                     break;
                 }
-                ret = lsct + res;
+                ret = offset + res;
                 BytePtr p = BytePtr.Advance(ref ap.Data, (int)ret);
-                lsct = ret + GetCharSize(p, code);
+                offset = ret + GetCharSize(p, code);
             }
             return ret;
         }
@@ -2783,7 +2783,7 @@ namespace DiskTools {
         /// input fails. There is no range check: a value past uint.MaxValue wraps modulo 2^32.
         /// </summary>
         public static byte ParseUInt32(ref TextSpan ap, ref uint str, uint code) {
-            uint ncp;
+            uint charSize;
             uint num = 0;
             uint i;
             BytePtr p0;
@@ -2798,11 +2798,11 @@ namespace DiskTools {
             i = 0;
             while (i < rp.Length) {
                 p0 = BytePtr.Advance(ref rp.Data, (int)i);
-                ncp = GetCharSize(p0, code);
-                if (0 == ParseDigit(p0, ncp, ref num, code)) {
+                charSize = GetCharSize(p0, code);
+                if (0 == ParseDigit(p0, charSize, ref num, code)) {
                     return 0;
                 }
-                i += ncp;
+                i += charSize;
                 sl = sl * 10;
                 sl = sl + num;
             }
@@ -2821,7 +2821,7 @@ namespace DiskTools {
         /// </summary>
         public static byte ParseInt32(ref TextSpan ap, ref int str, uint code) {
             uint num = 0;
-            uint ncp;
+            uint charSize;
             uint i;
             BytePtr p0;
             int sl;
@@ -2841,26 +2841,26 @@ namespace DiskTools {
             plus = true;
             while (i < rp.Length) {
                 p0 = BytePtr.Advance(ref rp.Data, (int)i);
-                ncp = GetCharSize(p0, code);
+                charSize = GetCharSize(p0, code);
                 if (0 != sw) {
-                    if (0 == CompareChar(p0, ncp, plusSign.Data, plusSign.Length, 0, code)) {
+                    if (0 == CompareChar(p0, charSize, plusSign.Data, plusSign.Length, 0, code)) {
                         plus = true;
-                    } else if (0 == CompareChar(p0, ncp, minusSign.Data, minusSign.Length, 0, code)) {
+                    } else if (0 == CompareChar(p0, charSize, minusSign.Data, minusSign.Length, 0, code)) {
                         plus = false;
-                    } else if (0 != ParseDigit(p0, ncp, ref num, code)) {
+                    } else if (0 != ParseDigit(p0, charSize, ref num, code)) {
                         sl *= 10;
                         sl += (int)num;
                     } else {
                         return 0;
                     }
                     sw = 0;
-                } else if (0 != ParseDigit(p0, ncp, ref num, code)) {
+                } else if (0 != ParseDigit(p0, charSize, ref num, code)) {
                     sl *= 10;
                     sl += (int)num;
                 } else {
                     return 0;
                 }
-                i += ncp;
+                i += charSize;
             }
             if (!plus) {
                 sl = -sl;
@@ -2947,7 +2947,7 @@ namespace DiskTools {
         public static byte ParseInt64(ref TextSpan ap, ref Int64 str, uint code) {
             uint num = 0;
             long sl;
-            uint ncp;
+            uint charSize;
             uint i;
             BytePtr ip;
             bool plus;
@@ -2966,26 +2966,26 @@ namespace DiskTools {
             plus = true;
             while (i < rp.Length) {
                 ip = BytePtr.Advance(ref rp.Data, (int)i);
-                ncp = GetCharSize(ip, code);
+                charSize = GetCharSize(ip, code);
                 if (0 != sw) {
-                    if (CompareChar(ip, ncp, plusSign.Data, plusSign.Length, 0, code) == 0) {
+                    if (CompareChar(ip, charSize, plusSign.Data, plusSign.Length, 0, code) == 0) {
                         plus = true;
-                    } else if (CompareChar(ip, ncp, minusSign.Data, minusSign.Length, 0, code) == 0) {
+                    } else if (CompareChar(ip, charSize, minusSign.Data, minusSign.Length, 0, code) == 0) {
                         plus = false;
-                    } else if (ParseDigit(ip, ncp, ref num, code) != 0) {
+                    } else if (ParseDigit(ip, charSize, ref num, code) != 0) {
                         sl *= 10;
                         sl += num;
                     } else {
                         return 0;
                     }
                     sw = 0;
-                } else if (ParseDigit(ip, ncp, ref num, code) != 0) {
+                } else if (ParseDigit(ip, charSize, ref num, code) != 0) {
                     sl *= 10;
                     sl += num;
                 } else {
                     return 0;
                 }
-                i += ncp;
+                i += charSize;
             }
             if (!plus) {
                 sl = -sl;
@@ -3155,11 +3155,11 @@ namespace DiskTools {
 
         public static byte CopyTerminated(ref TextBuilder str, MutableBytePtr ap, uint size) {
             byte ret;
-            uint lapp;
+            uint charLength;
             BytePtr p;
             p = GetTerminator(TextSpan.DefaultEncoding);
-            lapp = GetCharLengthFunc(TextSpan.DefaultEncoding)(p);
-            if (str.Length + lapp > size) {
+            charLength = GetCharLengthFunc(TextSpan.DefaultEncoding)(p);
+            if (str.Length + charLength > size) {
                 ret = 0;
             } else {
                 BytePtr p0;
@@ -3167,7 +3167,7 @@ namespace DiskTools {
                 p0 = MutableBytePtr.AsReadOnly(ref str.Buffer);
                 MutableBytePtr.Copy(ref p0, ref ap, (int)str.Length);
                 p1 = MutableBytePtr.Advance(ref ap, (int)str.Length);
-                MutableBytePtr.Copy(ref p, ref p1, (int)lapp);
+                MutableBytePtr.Copy(ref p, ref p1, (int)charLength);
                 ret = 1;
             }
             return ret;
@@ -3183,16 +3183,16 @@ namespace DiskTools {
         /// </summary>
         public static byte AppendTerminator(ref TextBuilder str, uint code) {
             byte ret;
-            uint lapp;
+            uint charLength;
             BytePtr p;
             p = GetTerminator(code);
-            lapp = GetCharLengthFunc(code)(p);
-            if (str.Length + lapp > str.Capacity) {
+            charLength = GetCharLengthFunc(code)(p);
+            if (str.Length + charLength > str.Capacity) {
                 ret = 0;
             } else {
                 MutableBytePtr p0;
                 p0 = MutableBytePtr.Advance(ref str.Buffer, (int)str.Length);
-                MutableBytePtr.Copy(ref p, ref p0, (int)lapp);
+                MutableBytePtr.Copy(ref p, ref p0, (int)charLength);
                 ret = 1;
             }
             return ret;
@@ -3298,18 +3298,18 @@ namespace DiskTools {
         }
 
         public static byte AppendChar(ref TextBuilder output, BytePtr qt, uint code) {
-            byte pco;
-            uint separator = GetCharLengthFunc(code)(qt);
-            if (output.Length + separator > output.Capacity) {
-                pco = 0;
+            byte result;
+            uint charLength = GetCharLengthFunc(code)(qt);
+            if (output.Length + charLength > output.Capacity) {
+                result = 0;
             } else {
                 MutableBytePtr p0;
                 p0 = MutableBytePtr.Advance(ref output.Buffer, (int)output.Length);
-                MutableBytePtr.Copy(ref qt, ref p0, (int)separator);
-                output.Length = output.Length + separator;
-                pco = 1;
+                MutableBytePtr.Copy(ref qt, ref p0, (int)charLength);
+                output.Length = output.Length + charLength;
+                result = 1;
             }
-            return pco;
+            return result;
         }
 
         /// <summary>
@@ -3344,15 +3344,15 @@ namespace DiskTools {
                 SliceBuilder(ref OrgPC, ref pc);
                 while (num > 0) {
                     byte cr;
-                    uint valu = num % radix;
-                    if (valu < 10) {
-                        cr = (byte)(valu + 48);
+                    uint digit = num % radix;
+                    if (digit < 10) {
+                        cr = (byte)(digit + 48);
                     } else {
-                        valu -= 10;
+                        digit -= 10;
                         if (0 != isCapital) {
-                            cr = (byte)(valu + 65);
+                            cr = (byte)(digit + 65);
                         } else {
-                            cr = (byte)(valu + 97);
+                            cr = (byte)(digit + 97);
                         }
                     }
                     if (0 == AppendAscii(ref OrgPC, cr, code)) {
@@ -3520,7 +3520,7 @@ namespace DiskTools {
         /// </summary>
         public static uint GetWindowsRootLength(ref TextSpan path, uint code) {
             ref TextSpan sep = ref GetBackslashText(code);
-            uint ocsz;
+            uint charSize;
             uint ret;
             uint len;
             TextSpan orgsrc;
@@ -3528,11 +3528,11 @@ namespace DiskTools {
                 ret = 0;
             } else {
                 orgsrc = path;
-                ocsz = GetCharSize(orgsrc.Data, code);
-                if (0 != IsAlpha(orgsrc.Data, ocsz, code)) {
+                charSize = GetCharSize(orgsrc.Data, code);
+                if (0 != IsAlpha(orgsrc.Data, charSize, code)) {
                     ref TextSpan colon = ref GetDriveColon(code);
-                    SkipText(ref orgsrc, ocsz);
-                    len = ocsz;
+                    SkipText(ref orgsrc, charSize);
+                    len = charSize;
                     if (0 == orgsrc.Length) {
                         ret = 0;
                     } else if (0 != CompareText(ref colon, ref orgsrc, colon.Length, 1, code)) {
@@ -3607,16 +3607,16 @@ namespace DiskTools {
         /// </summary>
         public static byte NormalizePathCore(ref TextSpan path, ref TextBuilder output, uint code, uint pathStyle) {
             byte ret;
-            uint occt;
+            uint rootLength;
             TextSpan rem;
-            occt = GetRootLength(ref path, code, pathStyle);
-            if (0 == AppendText(ref output, ref path, occt)) {
+            rootLength = GetRootLength(ref path, code, pathStyle);
+            if (0 == AppendText(ref output, ref path, rootLength)) {
                 ret = 0;
             } else {
                 rem = path;
-                SkipText(ref rem, occt);
+                SkipText(ref rem, rootLength);
                 byte cond;
-                if (0 == occt) {
+                if (0 == rootLength) {
                     cond = 1;
                 } else {
                     cond = 0;
@@ -3819,7 +3819,7 @@ namespace DiskTools {
         /// character or the invalid sequence. Empty paths are valid.
         /// </summary>
         public static byte IsValidWindowsPath(ref TextSpan path, uint code) {
-            uint msrct;
+            uint charSize;
             byte ret;
             TextSpan msr, clc;
             ref TextSpan invalidChars = ref GetInvalidWindowsChars(code);
@@ -3828,21 +3828,21 @@ namespace DiskTools {
             msr = path;
             clc = path;
             if (clc.Length > 0) {
-                msrct = GetCharSize(clc.Data, code);
-                if (0 != IsAlpha(clc.Data, msrct, code)) {
-                    clc.Data = BytePtr.Advance(ref clc.Data, (int)msrct);
-                    clc.Length = clc.Length - msrct;
+                charSize = GetCharSize(clc.Data, code);
+                if (0 != IsAlpha(clc.Data, charSize, code)) {
+                    clc.Data = BytePtr.Advance(ref clc.Data, (int)charSize);
+                    clc.Length = clc.Length - charSize;
                     if (clc.Length > 0) {
                         ref TextSpan x = ref GetDriveColon(code);
-                        msrct = GetCharSize(clc.Data, code);
-                        if (CompareChar(clc.Data, msrct, x.Data, x.Length, 0, code) == 0) {
-                            clc.Data = BytePtr.Advance(ref clc.Data, (int)msrct);
-                            clc.Length = clc.Length - msrct;
+                        charSize = GetCharSize(clc.Data, code);
+                        if (CompareChar(clc.Data, charSize, x.Data, x.Length, 0, code) == 0) {
+                            clc.Data = BytePtr.Advance(ref clc.Data, (int)charSize);
+                            clc.Length = clc.Length - charSize;
                             if (clc.Length > 0) {
-                                msrct = GetCharSize(clc.Data, code);
-                                if (CompareChar(clc.Data, msrct, sep.Data, sep.Length, 0, code) == 0) {
-                                    clc.Data = BytePtr.Advance(ref clc.Data, (int)msrct);
-                                    clc.Length = clc.Length - msrct;
+                                charSize = GetCharSize(clc.Data, code);
+                                if (CompareChar(clc.Data, charSize, sep.Data, sep.Length, 0, code) == 0) {
+                                    clc.Data = BytePtr.Advance(ref clc.Data, (int)charSize);
+                                    clc.Length = clc.Length - charSize;
                                     msr = clc;
                                 } else {
                                     return 0;
@@ -3861,8 +3861,8 @@ namespace DiskTools {
             } else if (IndexOfAny(ref msr, ref invalidChars, code) != 0xFFFFFFFF) {
                 ret = 0;
             } else {
-                msrct = GetCharSize(msr.Data, code);
-                if (CompareChar(msr.Data, msrct, sep.Data, sep.Length, 0, code) == 0) {
+                charSize = GetCharSize(msr.Data, code);
+                if (CompareChar(msr.Data, charSize, sep.Data, sep.Length, 0, code) == 0) {
                     ret = 0;
                 } else if (IndexOfText(ref msr, ref invalidSequence, code) != 0xFFFFFFFF) {
                     ret = 0;
@@ -3912,25 +3912,25 @@ namespace DiskTools {
         /// </summary>
         public static byte IsAbsoluteWindowsPath(ref TextSpan path, uint code) {
             byte ret;
-            uint msrct;
+            uint charSize;
             TextSpan msr;
             ref TextSpan suf = ref GetBackslashText(code);
             msr = path;
             ret = 0;
             if (msr.Length > 0) {
-                msrct = GetCharSize(msr.Data, code);
-                if (IsAlpha(msr.Data, msrct, code) != 0) {
-                    msr.Data = BytePtr.Advance(ref msr.Data, (int)msrct);
-                    msr.Length = msr.Length - msrct;
+                charSize = GetCharSize(msr.Data, code);
+                if (IsAlpha(msr.Data, charSize, code) != 0) {
+                    msr.Data = BytePtr.Advance(ref msr.Data, (int)charSize);
+                    msr.Length = msr.Length - charSize;
                     if (msr.Length > 0) {
                         ref TextSpan x = ref GetDriveColon(code);
-                        msrct = GetCharSize(msr.Data, code);
-                        if (CompareChar(msr.Data, msrct, x.Data, x.Length, 0, code) == 0) {
-                            msr.Data = BytePtr.Advance(ref msr.Data, (int)msrct);
-                            msr.Length = msr.Length - msrct;
+                        charSize = GetCharSize(msr.Data, code);
+                        if (CompareChar(msr.Data, charSize, x.Data, x.Length, 0, code) == 0) {
+                            msr.Data = BytePtr.Advance(ref msr.Data, (int)charSize);
+                            msr.Length = msr.Length - charSize;
                             if (msr.Length > 0) {
-                                msrct = GetCharSize(msr.Data, code);
-                                if (CompareChar(msr.Data, msrct, suf.Data, suf.Length, 0, code) == 0) {
+                                charSize = GetCharSize(msr.Data, code);
+                                if (CompareChar(msr.Data, charSize, suf.Data, suf.Length, 0, code) == 0) {
                                     ret = 1;
                                 }
                             }
@@ -3943,9 +3943,9 @@ namespace DiskTools {
 
         public static byte IsAbsoluteUnixPath(ref TextSpan path, uint code) {
             byte ret;
-            ref TextSpan dqksr = ref GetSlashText(code);
-            uint separator = GetCharSize(path.Data, code);
-            if (0 == CompareChar(path.Data, separator, dqksr.Data, dqksr.Length, 0, code)) {
+            ref TextSpan slash = ref GetSlashText(code);
+            uint charSize = GetCharSize(path.Data, code);
+            if (0 == CompareChar(path.Data, charSize, slash.Data, slash.Length, 0, code)) {
                 ret = 1;
             } else {
                 ret = 0;
@@ -4412,7 +4412,7 @@ namespace DiskTools {
         /// </summary>
         public static byte FormatText(ref TextBuilder output, uint lp0, BytePtr fp0, uint lfp0, params Object[] args) {
             byte ret;
-            uint rpct;
+            uint percentPos;
             uint argIndex = 0;
             uint radixIndex = 0;
             uint widthValue = 0;
@@ -4434,8 +4434,8 @@ namespace DiskTools {
                     ret = (0 != AppendTerminator(ref output, lp0)) ? (byte)1 : (byte)0;
                     break;
                 }
-                rpct = IndexOf(ref rest, percent.Data, lfp0);
-                if (0xFFFFFFFF == rpct) {
+                percentPos = IndexOf(ref rest, percent.Data, lfp0);
+                if (0xFFFFFFFF == percentPos) {
                     if (0xFFFFFFFF == ConvertText(ref rest, lfp0, ref output, lp0)) {
                         ret = 0;
                         break;
@@ -4443,12 +4443,12 @@ namespace DiskTools {
                     ret = (0 != AppendTerminator(ref output, lp0)) ? (byte)1 : (byte)0;
                     break;
                 }
-                SetText(ref literal, rest.Data, rpct);
+                SetText(ref literal, rest.Data, percentPos);
                 if (0xFFFFFFFF == ConvertText(ref literal, lfp0, ref output, lp0)) {
                     ret = 0;
                     break;
                 }
-                SkipText(ref rest, rpct + percent.Length);
+                SkipText(ref rest, percentPos + percent.Length);
                 // The literal "%" is emitted from encoding 0, the byte form, not from lfp0.
                 if (0 == CompareText(ref rest, ref percent, percent.Length, 0, lfp0)) {
                     if (0xFFFFFFFF == ConvertText(ref percent, 0, ref output, lp0)) {
@@ -4458,15 +4458,15 @@ namespace DiskTools {
                     SkipText(ref rest, percent.Length);
                     continue;
                 }
-                rpct = IndexOfAny(ref rest, ref specifiers, lfp0);
-                if (rpct == 0xFFFFFFFF) {
+                percentPos = IndexOfAny(ref rest, ref specifiers, lfp0);
+                if (percentPos == 0xFFFFFFFF) {
                     ret = 0;
                     break;
                 }
-                if (rpct != 0) {
+                if (percentPos != 0) {
                     TextSpan widthText = default(TextSpan);
                     widthText.Data = rest.Data;
-                    widthText.Length = rpct;
+                    widthText.Length = percentPos;
                     if (0 == CompareText(ref widthText, ref zeroFlag, zeroFlag.Length, 0, lfp0)) {
                         zeroPad = 1;
                         SkipText(ref widthText, zeroFlag.Length);
@@ -4482,8 +4482,8 @@ namespace DiskTools {
                     }
                     width = (int)widthValue;
                 }
-                SkipText(ref rest, rpct);
-                rpct = GetCharSize(rest.Data, lfp0);
+                SkipText(ref rest, percentPos);
+                percentPos = GetCharSize(rest.Data, lfp0);
                 // Checked in order: d and i, then u, x and X, where the index picks radix 10, 16
                 // lowercase or 16 uppercase, then s, w and t. Each branch consumes its arguments
                 // in that order, so args must match the format exactly.
@@ -4494,7 +4494,7 @@ namespace DiskTools {
                         ret = 0;
                         break;
                     }
-                    SkipText(ref rest, rpct);
+                    SkipText(ref rest, percentPos);
                 } else if (0 != MatchesAnyAt(ref rest, ref unsignedSpecs, 0, ref radixIndex, lfp0)) {
                     uint value = (uint)args[argIndex];
                     argIndex++;
@@ -4514,7 +4514,7 @@ namespace DiskTools {
                         ret = 0;
                         break;
                     }
-                    SkipText(ref rest, rpct);
+                    SkipText(ref rest, percentPos);
                 } else if (0 != MatchesAny(ref rest, ref stringSpec, 0, lfp0)) {
                     BytePtr text = (BytePtr)(args[argIndex]);
                     argIndex++;
@@ -4526,7 +4526,7 @@ namespace DiskTools {
                         ret = 0;
                         break;
                     }
-                    SkipText(ref rest, rpct);
+                    SkipText(ref rest, percentPos);
                 } else if (0 != MatchesAny(ref rest, ref wideSpec, 0, lfp0)) {
                     long value = (long)(args[argIndex]);
                     argIndex++;
@@ -4534,7 +4534,7 @@ namespace DiskTools {
                         ret = 0;
                         break;
                     }
-                    SkipText(ref rest, rpct);
+                    SkipText(ref rest, percentPos);
                 } else {
                     if (0 == MatchesAny(ref rest, ref textSpec, 0, lfp0)) {
                         ret = 0;
@@ -4548,7 +4548,7 @@ namespace DiskTools {
                         ret = 0;
                         break;
                     }
-                    SkipText(ref rest, rpct);
+                    SkipText(ref rest, percentPos);
                 }
             }
             return ret;
