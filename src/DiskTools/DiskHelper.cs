@@ -532,8 +532,8 @@ namespace DiskTools {
         }
 
         public static ConnectSettings CreateConnectSettings() {
-            ConnectSettings vmcp = new ConnectSettings();
-            return vmcp;
+            ConnectSettings settings = new ConnectSettings();
+            return settings;
         }
 
         public static DiskSession CreateSession() {
@@ -2134,32 +2134,32 @@ namespace DiskTools {
         /// character must fit in 16 bytes. If conversion fails, it falls back to a raw byte
         /// comparison of the original inputs.
         /// </summary>
-        public static int CompareConvertedChar(BytePtr ap, uint lap, uint time, BytePtr ct, uint lct, uint timect, byte ignoreCase, uint code) {
+        public static int CompareConvertedChar(BytePtr ap, uint lap, uint apCode, BytePtr ct, uint lct, uint ctCode, byte ignoreCase, uint code) {
             MutableBytePtr ct0, ap0;
             int ret;
             BytePtr apInput = ap;
             uint lapInput = lap;
             ap0 = new MutableBytePtr(16);
             ct0 = new MutableBytePtr(16);
-            if (code != time) {
+            if (code != apCode) {
                 TextBuilder pp = default(TextBuilder);
                 TextSpan p1 = default(TextSpan);
                 InitBuilder(ref pp, ap0, 0, 16);
                 p1.Data = ap;
                 p1.Length = lap;
-                if (ConvertText(ref p1, time, ref pp, code) == 0xFFFFFFFF) {
+                if (ConvertText(ref p1, apCode, ref pp, code) == 0xFFFFFFFF) {
                     return CompareBytes(ap, lap, ct, lct);
                 }
                 ap = MutableBytePtr.AsReadOnly(ref ap0);
                 lap = pp.Length;
             }
-            if (code != timect) {
+            if (code != ctCode) {
                 TextBuilder pp = default(TextBuilder);
                 TextSpan p1 = default(TextSpan);
                 InitBuilder(ref pp, ct0, 0, 16);
                 p1.Data = ct;
                 p1.Length = lct;
-                if (ConvertText(ref p1, timect, ref pp, code) == 0xFFFFFFFF) {
+                if (ConvertText(ref p1, ctCode, ref pp, code) == 0xFFFFFFFF) {
                     return CompareBytes(apInput, lapInput, ct, lct);
                 }
                 ct = MutableBytePtr.AsReadOnly(ref ct0);
@@ -2170,11 +2170,11 @@ namespace DiskTools {
         }
 
         /// <summary>
-        /// ilap and lct are the encodings of ap and ct, not lengths. Characters are compared
-        /// pairwise after conversion to code. At the first invalid character, the remaining bytes
-        /// are compared raw.
+        /// apCode and ctCode are the encodings of ap and ct. Characters are compared pairwise after
+        /// conversion to code. At the first invalid character, the remaining bytes are compared
+        /// raw.
         /// </summary>
-        public static int CompareConvertedText(ref TextSpan ap, uint ilap, ref TextSpan ct, uint lct, byte ignoreCase, uint code) {
+        public static int CompareConvertedText(ref TextSpan ap, uint apCode, ref TextSpan ct, uint ctCode, byte ignoreCase, uint code) {
             uint idx = 0;
             uint idx0 = 0;
             uint lp = 0;
@@ -2196,8 +2196,8 @@ namespace DiskTools {
                 }
                 BytePtr p = BytePtr.Advance(ref ap.Data, (int)idx);
                 BytePtr pc = BytePtr.Advance(ref ct.Data, (int)idx0);
-                if (0 != CheckChar(p, ap.Length - idx, ref lp, ilap) && 0 != CheckChar(pc, ct.Length - idx0, ref lpc, lct)) {
-                    int cmp = CompareConvertedChar(p, lp, ilap, pc, lpc, lct, ignoreCase, code);
+                if (0 != CheckChar(p, ap.Length - idx, ref lp, apCode) && 0 != CheckChar(pc, ct.Length - idx0, ref lpc, ctCode)) {
+                    int cmp = CompareConvertedChar(p, lp, apCode, pc, lpc, ctCode, ignoreCase, code);
                     if (0 != cmp) {
                         ret = cmp;
                         break;
@@ -4093,10 +4093,10 @@ namespace DiskTools {
             uint ret;
             if (0 != bom) {
                 try {
-                    Encoding shen = GetEncoding("shift_jis");
+                    Encoding sjis = GetEncoding("shift_jis");
                     // UTF32Encoding's first argument means big-endian, hence 0 == endian. Here
                     // endian 1 means little-endian, unlike the isBE flags elsewhere.
-                    ret = ConvertEncoding(ref ss, shen, ref output, new UTF32Encoding(0 == endian, false));
+                    ret = ConvertEncoding(ref ss, sjis, ref output, new UTF32Encoding(0 == endian, false));
                 }
                 catch {
                     ret = 0xFFFFFFFF;
@@ -4131,8 +4131,8 @@ namespace DiskTools {
             uint ret;
             if (0 != bom) {
                 try {
-                    Encoding shen = GetEncoding("shift_jis");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, shen);
+                    Encoding sjis = GetEncoding("shift_jis");
+                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, sjis);
                 }
                 catch {
                     ret = 0xFFFFFFFF;
@@ -4167,8 +4167,8 @@ namespace DiskTools {
             uint ret;
             if (0 != bom) {
                 try {
-                    Encoding euen = GetEncoding("euc-jp");
-                    ret = ConvertEncoding(ref ss, euen, ref output, new UTF32Encoding(0 == endian, false));
+                    Encoding euc = GetEncoding("euc-jp");
+                    ret = ConvertEncoding(ref ss, euc, ref output, new UTF32Encoding(0 == endian, false));
                 }
                 catch {
                     ret = 0xFFFFFFFF;
@@ -4203,8 +4203,8 @@ namespace DiskTools {
             uint ret;
             if (0 != bom) {
                 try {
-                    Encoding euen = GetEncoding("euc-jp");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, euen);
+                    Encoding euc = GetEncoding("euc-jp");
+                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, euc);
                 }
                 catch {
                     ret = 0xFFFFFFFF;
