@@ -170,7 +170,7 @@ namespace Buffers
       return 0;
     }
 
-    public static UInt64 VixDiskLib_Connect_UidPasswd(ref UidPasswdConnectParams parameters, ref nint connection)
+    public static UInt64 VixDiskLib_Connect_UidPasswd(ref UidPasswdConnectParams parameters, ref IntPtr connection)
     {
       if (String.IsNullOrEmpty(parameters.ServerName) || String.IsNullOrEmpty(parameters.Creds.UidPasswd.UserName))
         return CannotConnectToHost;
@@ -178,7 +178,7 @@ namespace Buffers
       return 0;
     }
 
-    public static UInt64 VixDiskLib_Connect_SessionId(ref SessionIdConnectParams parameters, ref nint connection)
+    public static UInt64 VixDiskLib_Connect_SessionId(ref SessionIdConnectParams parameters, ref IntPtr connection)
     {
       if (String.IsNullOrEmpty(parameters.ServerName) || String.IsNullOrEmpty(parameters.Creds.SessionId.Cookie))
         return CannotConnectToHost;
