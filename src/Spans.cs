@@ -15,7 +15,7 @@ public abstract class ByteSource
       int otherOffset,
       int count)
     {
-      int index = (int)0;
+      int index = 0;
       for (
         ;
         index < count;
@@ -86,7 +86,7 @@ public abstract class ByteSink : ByteSource
         // and count 8, byte 4 lands on 0 before byte 8 lands on 4.
         if (offset < sourceOffset)
           for (
-            int forward = (int)0;
+            int forward = 0;
             forward < count;
             ++forward)
             this.WriteByte ((int)(offset + forward), (byte)source.ReadByte ((int)(sourceOffset + forward)));
@@ -108,7 +108,7 @@ public abstract class ByteSink : ByteSource
       int offset,
       int count)
     {
-      int index = (int)0;
+      int index = 0;
       for (
         ;
         index < count;
@@ -434,7 +434,7 @@ public struct MutableULongSpan
     public static void Fill (MutableULongSpan span, byte value, int count)
     {
       for (
-        int index = (int)0;
+        int index = 0;
         index < count;
         ++index)
         span.Sink.WriteByte (unchecked(span.Offset + index), value);
@@ -737,7 +737,7 @@ public struct MutableUIntSpan
     public static void Fill (MutableUIntSpan span, byte value, int count)
     {
       for (
-        int index = (int)0;
+        int index = 0;
         index < count;
         ++index)
         span.Sink.WriteByte (unchecked(span.Offset + index), value);
@@ -1060,7 +1060,7 @@ public struct MutableUShortSpan
     public static void Fill (MutableUShortSpan span, byte value, int count)
     {
       for (
-        int index = (int)0;
+        int index = 0;
         index < count;
         ++index)
         span.Sink.WriteByte (unchecked(span.Offset + index), value);

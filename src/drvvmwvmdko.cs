@@ -43,7 +43,7 @@ public static void ReleaseContext(Object context) {
 /// </summary>
 public static void ResetSession(Object session) {
   DiskSession disk = (DiskSession)session;
-  disk.IsInitialized = (byte)0;
+  disk.IsInitialized = 0;
   disk.ConnectionHandle = IntPtr.Zero;
   disk.DiskHandle = IntPtr.Zero;
   disk.InfoHandle = IntPtr.Zero;
