@@ -598,13 +598,7 @@ namespace DiskTools {
         public static uint Utf8ToUtf32(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
-                try {
-                    Encoding u8en = GetEncoding("utf-8");
-                    ret = ConvertEncoding(ref ss, u8en, ref output, new UTF32Encoding(0 == endian, false));
-                }
-                catch {
-                    ret = 0xFFFFFFFF;
-                }
+                ret = ConvertCaught(ref ss, GetEncoding("utf-8"), ref output, new UTF32Encoding(0 == endian, false));
             } else {
                 ret = ConvertToUtf32(ref ss, ref output, endian, "utf-8");
             }
@@ -614,13 +608,7 @@ namespace DiskTools {
         public static uint Utf32ToUtf8(ref TextSpan ss, ref TextBuilder output, byte endian, byte bom) {
             uint ret;
             if (0 != bom) {
-                try {
-                    Encoding u8en = GetEncoding("utf-8");
-                    ret = ConvertEncoding(ref ss, new UTF32Encoding(0 == endian, false), ref output, u8en);
-                }
-                catch {
-                    ret = 0xFFFFFFFF;
-                }
+                ret = ConvertCaught(ref ss, new UTF32Encoding(0 == endian, false), ref output, GetEncoding("utf-8"));
             } else {
                 ret = ConvertFromUtf32(ref ss, ref output, endian, "utf-8");
             }
